@@ -204,7 +204,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private async Task<bool> TryValidateStoredDeviceAsync(EvraTia.Shared.Library.Services.RenbeToApiService apiService, UserSettings settings)
     {
-        string hwid = NortaLio.Services.BdwHardwareId.Get();
+        string hwid = EvraTia.Shared.Library.Services.HardwareIdService.GenerateHardwareId();
 
         var result = await apiService.ValidateDeviceAsync(hwid);
         var data = result?.Data;

@@ -228,7 +228,7 @@ public static class HardwareIdService
         return UnknownMachineGuid;
     }
 
-    private static bool IsServerOperatingSystem()
+    public static bool IsServerOperatingSystem()
     {
         try
         {
@@ -270,7 +270,7 @@ public static class HardwareIdService
         }
     }
 
-    private static string GetWmiValue(
+    public static string GetWmiValue(
         string query,
         string propertyName,
         string fallbackValue,

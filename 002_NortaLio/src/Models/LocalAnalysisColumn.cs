@@ -1,7 +1,7 @@
 namespace NortaLio.Models
 {
     /// <summary>
-    /// IsSafeDimension defaults to false, so a column must opt in to it explicitly.
+    /// IsAggregate and IsSafeDimension default to false, so a column must opt in to them explicitly.
     /// </summary>
-    internal sealed record LocalAnalysisColumn(string Key, string Label, bool IsAggregate, bool IsSafeDimension = false);
+    internal sealed record LocalAnalysisColumn(string Key, string Label, bool IsAggregate = false, bool IsSafeDimension = false);
 }

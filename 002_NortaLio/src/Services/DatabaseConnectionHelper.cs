@@ -49,6 +49,16 @@ public static class DatabaseConnectionHelper
     }
 
     /// <summary>
+    /// Creates a READ_WRITE connection that is already open, for callers that write.
+    /// </summary>
+    public static DuckDBConnection CreateConnection(string connectionString)
+    {
+        var connection = CreateReadWriteConnection(connectionString);
+        connection.Open();
+        return connection;
+    }
+
+    /// <summary>
     /// Adds or updates the access_mode parameter in the connection string.
     /// </summary>
     /// <param name="connectionString">Original connection string</param>
@@ -57,6 +67,9 @@ public static class DatabaseConnectionHelper
     private static string AddAccessModeParameter(string connectionString, string accessMode)
     {
         // Remove existing access_mode parameter if present (case-insensitive)
+        // A bare file path (no key=value pair) is taken as the Data Source.
+        if (!connectionString.Contains('='))
+            connectionString = $"Data Source={connectionString}";
         var cleanedConnectionString = RemoveAccessModeParameter(connectionString);
         
         // Add the new access_mode parameter

@@ -235,7 +235,7 @@ internal sealed class LocalAnalysisSession : IDisposable
     /// <summary>A biztonságos dimenziók és a mértékoszlopok, amelyek értékei megoszthatók.</summary>
     public static IReadOnlyList<LocalAnalysisColumn> ShareableColumns { get; } = Sources.Values
         .SelectMany(source => source.Dimensions.Where(entry => entry.Value.Safe)
-            .Select(entry => new LocalAnalysisColumn(entry.Key, entry.Value.Label, Shareable: true)))
+            .Select(entry => new LocalAnalysisColumn(entry.Key, entry.Value.Label, IsSafeDimension: true)))
         .Concat(Sources.Values.SelectMany(source => source.Measures.SelectMany(
             entry => GetMeasureColumns(entry.Key, entry.Value, false).Concat(
                 GetMeasureColumns(entry.Key, entry.Value, true)))))
@@ -384,7 +384,7 @@ internal sealed class LocalAnalysisSession : IDisposable
     public LocalAnalysisResult? GetResult(string handle)
         => FindStored(handle)?.Result;
 
-    public Task<LocalAnalysisResult> QueryAsync(
+    public Task<LocalAnalysisResult> QueryBusinessDataAsync(
         JsonElement args, CancellationToken cancellationToken = default)
     {
         // Argument parsing runs synchronously inside prepare, so invalid arguments throw before
@@ -396,7 +396,7 @@ internal sealed class LocalAnalysisSession : IDisposable
         }, cancellationToken);
     }
 
-    public Task<LocalAnalysisResult> QueryTopAuditXmlCustomersByQuarterAsync(
+    public Task<LocalAnalysisResult> GetTopAuditXmlCustomersByQuarterAsync(
         JsonElement args, CancellationToken cancellationToken = default)
     {
         return ExecuteStoredQueryAsync(() =>

@@ -56,9 +56,9 @@ internal static class SqlParameterBindingHelper
     /// Null falls back to the default before clamping, e.g. null with default 20 gives 20, and 500
     /// gives 100.
     /// </summary>
-    public static int NormalizeLimit(int? value, int defaultValue, int minValue = 1, int maxValue = 100)
+    public static int NormalizeLimit(int? value, int defaultLimit, int minValue = 1, int maxLimit = 100)
     {
-        return Math.Clamp(value ?? defaultValue, minValue, maxValue);
+        return Math.Clamp(value ?? defaultLimit, minValue, maxLimit);
     }
 
     /// <summary>

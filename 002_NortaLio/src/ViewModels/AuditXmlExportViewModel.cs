@@ -179,9 +179,9 @@ namespace NortaLio.ViewModels
                 connectionString: _connectionString,
                 config: Config,
                 includeHeaderBlock: ShouldIncludeHeaderBlock,
-                closedCompanyName: AppSettings.Instance.OpenCompanyInfo?.Cegnev,
-                alapnezetMaxRows: AppSettings.Instance.ExcelExportMaxRowsPerSheet,
-                setStatus: status => ExportStatus = status);
+                companyName: AppSettings.Instance.OpenCompanyInfo?.Cegnev ?? string.Empty,
+                maxRowsPerSheet: AppSettings.Instance.ExcelExportMaxRowsPerSheet,
+                statusCallback: status => ExportStatus = status);
         }
     }
 }

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using NortaLio.Models;
 using NortaLio.Services;
 using DuckDB.NET.Data;
-using Info_ONE_Online_Library;
 
 namespace NortaLio.ViewModels;
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NortaLio.Dialogs;
 using NortaLio.Models;
 using NortaLio.Services;
 using DuckDB.NET.Data;

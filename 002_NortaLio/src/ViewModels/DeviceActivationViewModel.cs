@@ -33,7 +33,7 @@ public partial class DeviceActivationViewModel : ObservableObject
     /// Read once per view model, and the same value is sent to both the claim and the validation
     /// calls.
     /// </summary>
-    public string HardwareId { get; } = BdwHardwareId.Get();
+    public string HardwareId { get; } = EvraTia.Shared.Library.Services.HardwareIdService.GenerateHardwareId();
 
     public DeviceActivationViewModel(RenbeToApiService apiService)
     {

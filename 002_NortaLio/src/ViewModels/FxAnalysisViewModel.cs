@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NortaLio.Api;
 using NortaLio.Models;
 using NortaLio.Services;
 using DuckDB.NET.Data;

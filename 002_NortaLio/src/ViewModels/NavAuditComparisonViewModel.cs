@@ -336,7 +336,7 @@ public partial class NavAuditComparisonViewModel : ObservableObject
                 : "A vizsgálat indításához futtassa az elemzést.";
 
             var dirLabel = dir == ComparisonDirection.OUTBOUND ? "OUTBOUND" : "INBOUND";
-            var keyLabel = mode == MatchKeyMode.PuAzo ? "puazo" : "bizszam";
+            var keyLabel = mode == MatchKeyMode.PuazoToKey ? "puazo" : "bizszam";
             var naploLabel = naploCodes == null ? "mind" : $"{naploCodes.Count} napló";
 
             // Card severity is "Info" when the count is zero. Existence and partner differences

@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NortaLio.Models;
 using NortaLio.Services;
-using NortaLio.Services.Ai;
 using DuckDB.NET.Data;
 
 namespace NortaLio.ViewModels;

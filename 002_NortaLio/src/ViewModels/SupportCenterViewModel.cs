@@ -79,7 +79,7 @@ public partial class SupportCenterViewModel : ObservableObject
     {
         _apiService = apiService;
         // The hardware id is read once and reused in every request's metadata.
-        _hardwareId = BdwHardwareId.Get();
+        _hardwareId = EvraTia.Shared.Library.Services.HardwareIdService.GenerateHardwareId();
         LocalHardwareIdText = _hardwareId;
     }
 

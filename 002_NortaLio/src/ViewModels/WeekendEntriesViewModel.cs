@@ -62,7 +62,7 @@ public partial class WeekendEntriesViewModel : ObservableObject
             var queryResults = await Task.Run(() =>
             {
                 var service = new SavedQueryResultService();
-                return service.ListSavedQueryResults(dbPath, dataSourceType: DataSourceType.AuditXML);
+                return service.ListSavedQueryResults(dbPath, filterDataSource: DataSourceType.AuditXML);
             });
 
             foreach (var qr in queryResults)
@@ -100,7 +100,7 @@ public partial class WeekendEntriesViewModel : ObservableObject
             var queryResults = await Task.Run(() =>
             {
                 var service = new SavedQueryResultService();
-                return service.ListSavedQueryResults(dbPath, dataSourceType: DataSourceType.NAVHeader);
+                return service.ListSavedQueryResults(dbPath, filterDataSource: DataSourceType.NAVHeader);
             });
 
             foreach (var qr in queryResults)

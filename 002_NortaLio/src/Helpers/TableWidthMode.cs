@@ -1,0 +1,8 @@
+namespace NortaLio.Helpers
+{
+    public enum TableWidthMode
+    {
+        Percent,
+        Dxa
+    }
+}

@@ -1,0 +1,22 @@
+using System.Text.Json.Serialization;
+
+namespace NortaLio.Models
+{
+    public class LongName
+    {
+        [JsonPropertyName("name")]
+        public string? Name { get; set; }
+    }
+
+    public class ShortName
+    {
+        [JsonPropertyName("name")]
+        public string? Name { get; set; }
+    }
+
+    public class Representative
+    {
+        [JsonPropertyName("name")]
+        public string? Name { get; set; }
+    }
+}
