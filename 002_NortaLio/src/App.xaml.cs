@@ -1,7 +1,9 @@
 using System.Windows;
+using EvraTia.Shared.Library.Services;
 using Microsoft.Extensions.DependencyInjection;
 using NortaLio.Services;
 using NortaLio.Services.Interfaces;
+using NortaLio.ViewModels;
 
 namespace NortaLio;
 
@@ -23,6 +25,10 @@ public partial class App : Application
     {
         var services = new ServiceCollection();
         services.AddSingleton<IDatabaseService, DuckDbDatabaseService>();
+        services.AddSingleton(new RenbeToApiService(Environment.GetEnvironmentVariable("NORTALIO_RENBETO_URL") ?? "https://renbeto.vendor.example/"));
+        services.AddTransient<DatabaseInfoService>();
+        services.AddTransient<SupportCenterViewModel>();
+        services.AddTransient<AltmanZAnalysisViewModel>();
         return services.BuildServiceProvider();
     }
 }
