@@ -23,6 +23,8 @@ public partial class App : Application
     {
         var services = new ServiceCollection();
         services.AddSingleton<IDatabaseService, DuckDbDatabaseService>();
+        services.AddSingleton<ChangelogService>();
+        services.AddTransient<NortaLio.ViewModels.ChangelogViewModel>();
         return services.BuildServiceProvider();
     }
 }

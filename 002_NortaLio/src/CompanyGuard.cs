@@ -25,7 +25,7 @@ public static class CompanyGuard
     {
         // Returns false after the user dismisses the warning.
         if (IsOpen) return true;
-        MessageBox.Show("Nincs megnyitott cég! Kérem először nyisson meg egy céget.", "Figyelmeztetés", MessageBoxButton.OK, MessageBoxImage.Warning);
+        Dialog.Warning("Nincs megnyitott cég! Kérem először nyisson meg egy céget.", "Figyelmeztetés");
         return false;
     }
 }

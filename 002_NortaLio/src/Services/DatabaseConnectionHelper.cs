@@ -24,8 +24,10 @@ public static class DatabaseConnectionHelper
         // Add READ_ONLY access mode parameter
         var readOnlyConnectionString = AddAccessModeParameter(connectionString, "READ_ONLY");
         
-        // The connection is returned unopened; the caller owns opening and disposing it.
+        // The connection is returned open, as every caller reads from it at once; the caller
+        // owns disposing it.
         var connection = new DuckDBConnection(readOnlyConnectionString);
+        connection.Open();
         return connection;
     }
 

@@ -23,6 +23,8 @@ public class MnbExchangeRateService
     private const string Source = "mnb";
 
     private readonly HttpClient _httpClient;
+    // NORTALIO_MNB_URL points the service elsewhere, e.g. at the local stand-in.
+    private readonly string _serviceUrl = Environment.GetEnvironmentVariable("NORTALIO_MNB_URL") ?? ServiceUrl;
 
     public MnbExchangeRateService()
     {
@@ -325,7 +327,8 @@ ORDER BY rate_date, currency_code";
             var result = cmd.ExecuteScalar();
             if (result == null || result == DBNull.Value)
                 return null;
-            return Convert.ToDateTime(result);
+            // DATE comes back as DateOnly, which Convert.ToDateTime does not take.
+            return result is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : Convert.ToDateTime(result);
         }
         catch
         {
@@ -342,7 +345,7 @@ ORDER BY rate_date, currency_code";
         // to dispatch the call.
         content.Headers.Add("SOAPAction", $"\"http://www.mnb.hu/webservices/{action}\"");
 
-        var response = await _httpClient.PostAsync(ServiceUrl, content);
+        var response = await _httpClient.PostAsync(_serviceUrl, content);
         // A non-success status throws here instead of feeding an error page to the XML parser.
         response.EnsureSuccessStatusCode();
 
