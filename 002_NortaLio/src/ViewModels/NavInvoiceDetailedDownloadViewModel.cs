@@ -210,7 +210,7 @@ namespace NortaLio.ViewModels
                     StatusMessage = "Letöltés befejezve!";
                     // CurrentInvoiceIndex holds the last progress index reported. For BOTH, that
                     // comes from the inbound pass only.
-                    Helpers.Dialog.Info($"A részletes adatok letöltése sikeresen befejeződött!\n\n" +
+                    Dialog.Info($"A részletes adatok letöltése sikeresen befejeződött!\n\n" +
                             $"Letöltött számlák: {CurrentInvoiceIndex} db", "Letöltés kész");
                 }
                 
@@ -226,7 +226,7 @@ namespace NortaLio.ViewModels
             catch (Exception ex)
             {
                 StatusMessage = $"Hiba: {ex.Message}";
-                Helpers.Dialog.Error($"Hiba történt a letöltés során:\n\n{ex.Message}", "Hiba");
+                Dialog.Error($"Hiba történt a letöltés során:\n\n{ex.Message}", "Hiba");
             }
             finally
             {
@@ -264,11 +264,11 @@ namespace NortaLio.ViewModels
                     await _downloadService.RetryFailedInvoicesAsync(InvoiceDirection);
                 }
                 await LoadStatisticsAsync();
-                Helpers.Dialog.Info("A hibás számlák újrapróbálásra lettek beállítva.", "Sikeres művelet");
+                Dialog.Info("A hibás számlák újrapróbálásra lettek beállítva.", "Sikeres művelet");
             }
             catch (Exception ex)
             {
-                Helpers.Dialog.Error($"Hiba történt: {ex.Message}", "Hiba");
+                Dialog.Error($"Hiba történt: {ex.Message}", "Hiba");
             }
         }
         

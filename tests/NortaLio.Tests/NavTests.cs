@@ -1,0 +1,208 @@
+using System.Globalization;
+using System.IO.Compression;
+using System.Reflection;
+using DuckDB.NET.Data;
+using NortaLio.Helpers;
+using NortaLio.Models;
+using NortaLio.Services;
+using NortaLio.ViewModels;
+
+namespace NortaLio.Tests;
+
+public class NavTests : IDisposable
+{
+    private const string SigningKey = "ab-12cd-34ef-5678-9abc-def01234567";
+    private readonly string _dir = Directory.CreateTempSubdirectory("nav").FullName;
+    private readonly string _data;
+    private readonly NavOnlineServer _server;
+
+    public NavTests()
+    {
+        _data = Path.Combine(_dir, "data");
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Data", "Nav"), "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(_data, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "Data", "Nav"), file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        _server = new NavOnlineServer(_data, pageSize: 2);
+        _server.Start();
+        Environment.SetEnvironmentVariable("NORTALIO_NAV_URL", _server.BaseAddress);
+    }
+
+    public void Dispose()
+    {
+        _server.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public async Task DigestDownloadStoresBothDirectionsOfThePeriodOnce()
+    {
+        var company = Company(SigningKey);
+        var vm = new NavInvoiceDownloadViewModel(company);
+        Assert.Equal("TEST", vm.NavEnvironment);
+        // The view model's own page loop and insert end in Application.Current.Dispatcher (WPF), so its service drives the same calls here.
+        var nav = (NAVService)typeof(NavInvoiceDownloadViewModel).GetField("_navService", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(vm)!;
+        for (var run = 0; run < 2; run++)
+            foreach (var direction in new[] { "OUTBOUND", "INBOUND" })
+                Assert.Null(await Download(nav, company, direction));
+
+        Assert.Equal(["INBOUND B-001 CREATE  33333333 HUF 1", "OUTBOUND K-001 CREATE  11111111 HUF 1", "OUTBOUND K-002 CREATE  11111111 EUR 390",
+            "OUTBOUND K-003 MODIFY K-001 11111111 HUF 1"],
+            Sql(company, "SELECT invoice_direction, invoice_number, invoice_operation, original_invoice_number, supplier_tax_number, currency_code, exchange_rate FROM nav_invoice ORDER BY 1, 2"));
+    }
+
+    [Fact]
+    public async Task WrongSigningKeyGetsTheApiErrorAndNoRows()
+    {
+        var company = Company("rossz-kulcs");
+        Assert.Equal("Helytelen kérés aláírás!", await Download(Service(company), company, "OUTBOUND"));
+        Assert.Equal(["0"], Sql(company, "SELECT COUNT(*) FROM nav_invoice"));
+    }
+
+    [Fact]
+    public async Task DetailedDownloadFillsLinesAndRetriesTheInvoiceTheServerLacked()
+    {
+        var company = Company(SigningKey);
+        var nav = Service(company);
+        await Download(nav, company, "OUTBOUND");
+        await Download(nav, company, "INBOUND");
+        var k002 = Path.Combine(_data, "invoices", "K-002.xml");
+        using (var gz = new GZipStream(File.Create(k002 + ".gz"), CompressionLevel.Optimal)) gz.Write(File.ReadAllBytes(k002));
+        File.Delete(k002);
+        var b001 = Path.Combine(_data, "invoices", "B-001.xml");
+        File.Move(b001, Path.Combine(_dir, "B-001.xml"));
+        var service = new NavInvoiceDetailedDownloadService(company, nav);
+        var errors = new List<string>();
+        service.InvoiceDownloadError += (_, e) => errors.Add(e.InvoiceNumber + ": " + e.ErrorMessage);
+
+        await service.StartDownloadAsync("OUTBOUND", new CancellationToken(true));
+        Assert.Equal(new(3, 3, 0, 0), await service.GetStatisticsAsync("OUTBOUND"));
+        await service.StartDownloadAsync("OUTBOUND", CancellationToken.None);
+        await service.StartDownloadAsync("INBOUND", CancellationToken.None);
+        Assert.Equal(new(3, 0, 3, 0), await service.GetStatisticsAsync("OUTBOUND"));
+        Assert.Equal(new(1, 0, 0, 1), await service.GetStatisticsAsync("INBOUND"));
+        Assert.Equal(["B-001: A NAV válasz nem tartalmazott számla XML-t."], errors);
+
+        Assert.Equal(["K-001 2 Budapest 2000 1 100000 100000 0.27  ", "K-001 2 Budapest 2000 2 25000 50000 0 AAM ",
+            "K-002 1 Budapest 2000 1 39000 117000 0.27  85234910", "K-003 1 Budapest 2000 1 10000 -10000 0.27  "], Sql(company, """
+            SELECT n.invoice_number, n.line_count, n.supplier_city, n.customer_postal_code, l.line_number, l.unit_price_huf, l.line_net_amount_huf,
+                   l.vat_percentage, l.vat_exemption, json_extract_string(l.product_codes, '$[0].value')
+            FROM nav_invoice n JOIN nav_invoice_lines l ON l.nav_invoice_id = n.id ORDER BY 1, 5
+            """));
+
+        File.Move(Path.Combine(_dir, "B-001.xml"), b001);
+        await service.RetryFailedInvoicesAsync("INBOUND");
+        Assert.Equal(new(1, 1, 0, 0), await service.GetStatisticsAsync("INBOUND"));
+        await service.StartDownloadAsync("INBOUND", CancellationToken.None);
+        Assert.Equal(["1 completed "], Sql(company, "SELECT COUNT(l.id), n.detailed_download_status, n.detailed_download_error FROM nav_invoice n JOIN nav_invoice_lines l ON l.nav_invoice_id = n.id WHERE n.invoice_number = 'B-001' GROUP BY ALL"));
+    }
+
+    [Fact]
+    public async Task TaxpayerLookupAndSingleInvoiceQueryReturnTheStandInsData()
+    {
+        var nav = new NAVService(new NAVConfiguration { Login = "tesztlogin1", Password = "Jelszo123!", TaxNumber = "11111111", SignKey = SigningKey }, false);
+
+        var taxpayer = await nav.QueryTaxpayerAsync("22222222");
+        Assert.True(taxpayer.TaxpayerValidity);
+        Assert.Equal("PÉLDA SZOLGÁLTATÓ KORLÁTOLT FELELŐSSÉGŰ TÁRSASÁG", taxpayer.TaxpayerData.TaxpayerName);
+        Assert.Equal("22222222-2-13", $"{taxpayer.TaxpayerData.TaxNumberDetail.TaxpayerId}-{taxpayer.TaxpayerData.TaxNumberDetail.VatCode}-{taxpayer.TaxpayerData.TaxNumberDetail.CountyCode}");
+        Assert.Equal("SZENTENDRE", taxpayer.TaxpayerData.TaxpayerAddressList.TaxpayerAddressItems.Single(a => a.TaxpayerAddressType == "HQ").TaxpayerAddress.City);
+        Assert.False((await nav.QueryTaxpayerAsync("99999999")).TaxpayerValidity);
+
+        var invoice = await nav.QueryInvoiceDataAsync("B-001", "INBOUND", null, "33333333");
+        Assert.Equal("OK", invoice.Result.FuncCode);
+        Assert.Contains("<invoiceNumber>B-001</invoiceNumber>", InvoiceDataHelper.DecodeInvoiceData(invoice.InvoiceDataResult.InvoiceDataContent, invoice.InvoiceDataResult.CompressedContentIndicator));
+    }
+
+    [Fact]
+    public void RequestSignatureAndPasswordHashFollowTheNavV3Rules()
+    {
+        // SHA3-512 of requestId + UTC timestamp as yyyyMMddHHmmss + signing key; SHA-512 of the password; both upper-case hex.
+        Assert.Equal("7A5FDA6F44AD1AEBF5BB3ED66706A6B71B419C7E16AECCAAA079D7AF83F5663B12A33D7B2EF4E7F2A146D980FC6D9099DA866426BA5C6A5DAC19DF3D8C3458AE",
+            CryptoHelper.GenerateRequestSignature("RID1", "2024-05-06T07:08:09.123Z", "key"));
+        Assert.Equal("A4284D97A863813ADDC2C81DFAA4098DAAAF6F91FC546710FC9D2916405FF0CAF5DEB7E7F9220F1E5C43CE506AE8616284D1048C63E8BF34834BDC2F1DDD68F4",
+            CryptoHelper.HashPassword("Jelszo123!"));
+        Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{3}Z$", CryptoHelper.GetTimestamp());
+    }
+
+    /// <summary>
+    /// The digest pages of January 2024 stored as NavInvoiceDownloadViewModel.SavePeriodInvoicesToDatabaseAsync does
+    /// (the columns the detailed download reads); the API's message when it answers with an error.
+    /// </summary>
+    private static async Task<string?> Download(NAVService nav, string company, string direction)
+    {
+        var digests = new List<InvoiceDigestType>();
+        for (int page = 1, pages = 1; page <= pages; page++)
+        {
+            var response = await nav.QueryInvoiceDigestAsync(new DateTime(2024, 1, 1), new DateTime(2024, 1, 31), direction, page, false);
+            if (response.Result.FuncCode != "OK") return response.Result.Message;
+            pages = response.InvoiceDigestResult.AvailablePage;
+            digests.AddRange(response.InvoiceDigestResult.InvoiceDigests);
+        }
+        foreach (var d in digests)
+            Sql(company, """
+                INSERT INTO nav_invoice (invoice_direction, tax_number, invoice_number, supplier_tax_number, invoice_operation, original_invoice_number,
+                    currency_code, exchange_rate, issue_date) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)
+                ON CONFLICT (invoice_number, invoice_direction, tax_number) DO NOTHING
+                """, direction, d.SupplierTaxNumber[..8], d.InvoiceNumber, d.SupplierTaxNumber[..8], d.InvoiceOperation,
+                (object?)d.OriginalInvoiceNumber ?? DBNull.Value, d.Currency, d.ExchangeRate, DateTime.Parse(d.InvoiceIssueDate, CultureInfo.InvariantCulture));
+        return null;
+    }
+
+    private static NAVService Service(string company)
+    {
+        var user = NavTechnicalUserService.GetTechnicalUser(company)!;
+        return new NAVService(NAVConfiguration.CreateFromTechnicalUser(user), user.Environment == "TEST");
+    }
+
+    private string Company(string signingKey)
+    {
+        var path = Path.Combine(_dir, "ceg.awdb");
+        // TEMP until the company schema (Data/Migrations/v1.0.sql) is merged: CreateDatabase fails without it, so the NAV tables are made here.
+        if (!new DuckDbDatabaseService().CreateDatabase(path, new DbInfo { Cegnev = "Teszt Kft.", Adoszam = "11111111-2-41", CegEv = "2024" }, out _))
+            Sql(path, TempSchema);
+        Sql(path, "INSERT INTO nav_technical_user (login, password, signing_key, exchange_key, tax_number, environment, created_at) VALUES (?, ?, ?, ?, ?, 'TEST', CURRENT_TIMESTAMP)",
+            "tesztlogin1", "Jelszo123!", signingKey, "cserekulcs", "11111111-2-41");
+        return path;
+    }
+
+    /// <summary>Rows as their values joined by spaces (decimals without trailing zeros, NULL as empty).</summary>
+    private static List<string> Sql(string path, string sql, params object[] values)
+    {
+        using var connection = new DuckDBConnection($"Data Source={path};");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        foreach (var value in values) command.Parameters.Add(new DuckDBParameter(value));
+        using var reader = command.ExecuteReader();
+        var rows = new List<string>();
+        while (reader.Read())
+            rows.Add(string.Join(" ", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) is decimal d ? d.ToString("0.##", CultureInfo.InvariantCulture) : reader.GetValue(i))));
+        return rows;
+    }
+
+    // TEMP: the NAV tables as the code reads and writes them, until v1.0.sql arrives.
+    private const string TempSchema = """
+        CREATE TABLE nav_technical_user (login VARCHAR, password VARCHAR, signing_key VARCHAR, exchange_key VARCHAR, tax_number VARCHAR,
+            environment VARCHAR, created_at TIMESTAMP, updated_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP);
+        CREATE SEQUENCE seq_nav_invoice; CREATE SEQUENCE seq_nav_invoice_lines;
+        CREATE TABLE nav_invoice (id BIGINT PRIMARY KEY DEFAULT nextval('seq_nav_invoice'), invoice_direction VARCHAR, tax_number VARCHAR,
+            invoice_number VARCHAR, original_invoice_number VARCHAR, issue_date DATE, supplier_tax_number VARCHAR, supplier_group_member_tax_number VARCHAR,
+            supplier_name VARCHAR, customer_tax_number VARCHAR, customer_group_member_tax_number VARCHAR, customer_name VARCHAR, invoice_operation VARCHAR,
+            invoice_category VARCHAR, source VARCHAR, invoice_net_amount DECIMAL(18,2), invoice_vat_amount DECIMAL(18,2), invoice_gross_amount DECIMAL(18,2),
+            invoice_net_amount_huf DECIMAL(18,2), invoice_vat_amount_huf DECIMAL(18,2), invoice_gross_amount_huf DECIMAL(18,2), currency_code VARCHAR,
+            exchange_rate DECIMAL(18,6), modification_index INTEGER, batch_index INTEGER, delivery_date DATE, payment_date DATE, payment_method VARCHAR,
+            invoice_appearance VARCHAR, transaction_id VARCHAR, supplier_postal_code VARCHAR, supplier_city VARCHAR, supplier_country_code VARCHAR,
+            customer_postal_code VARCHAR, customer_city VARCHAR, customer_country_code VARCHAR, supplier_bank_account_number VARCHAR, customer_vat_status VARCHAR,
+            detailed_download_status VARCHAR, detailed_download_attempted_at TIMESTAMP, detailed_download_completed_at TIMESTAMP, detailed_download_error VARCHAR,
+            line_count INTEGER, UNIQUE (invoice_number, invoice_direction, tax_number));
+        CREATE TABLE nav_invoice_lines (id BIGINT PRIMARY KEY DEFAULT nextval('seq_nav_invoice_lines'), nav_invoice_id BIGINT, line_number INTEGER,
+            line_description VARCHAR, quantity DECIMAL(18,6), unit_of_measure VARCHAR, unit_price DECIMAL(18,6), unit_price_huf DECIMAL(18,6),
+            line_net_amount DECIMAL(18,2), line_net_amount_huf DECIMAL(18,2), line_vat_amount DECIMAL(18,2), line_vat_amount_huf DECIMAL(18,2),
+            line_gross_amount DECIMAL(18,2), line_gross_amount_huf DECIMAL(18,2), line_amount_simplified INTEGER, vat_percentage DECIMAL(9,4),
+            vat_content DECIMAL(9,4), vat_exemption VARCHAR, vat_out_of_scope VARCHAR, vat_domestic_reverse_charge INTEGER, no_vat_charge INTEGER,
+            margin_scheme_indicator VARCHAR, line_expression_indicator INTEGER, intermediated_service INTEGER, advance_indicator INTEGER, product_codes VARCHAR);
+        """;
+}
