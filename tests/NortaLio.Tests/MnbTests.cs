@@ -37,20 +37,10 @@ public sealed class MnbTests : IDisposable
                 .Where(d => d.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday))
                 .Select(d => string.Create(CultureInfo.InvariantCulture, $"{c},{d:yyyy-MM-dd},{Unit(c)},{Rate(c, d, shift)}"))));
 
-    /// <summary>TEMP until the company schema (Data/Migrations/v1.0.sql) lands; then the body becomes
-    /// Assert.True(new DuckDbDatabaseService().CreateDatabase(path, new DbInfo { Cegnev = "Teszt Kft.", CegEv = "2024" }, out var err), err);</summary>
     private string Company()
     {
         var path = Path.Combine(_dir, "ceg.awdb");
-        using var conn = new DuckDBConnection($"Data Source={path}");
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = """
-            CREATE SEQUENCE seq_rates;
-            CREATE TABLE currency_exchange_rates (id BIGINT DEFAULT nextval('seq_rates'), currency_code VARCHAR, rate_date DATE, unit INTEGER,
-                rate_huf DOUBLE, source VARCHAR, created_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP, updated_at TIMESTAMP)
-            """;
-        cmd.ExecuteNonQuery();
+        Assert.True(new DuckDbDatabaseService().CreateDatabase(path, new DbInfo { Cegnev = "Teszt Kft.", CegEv = "2024" }, out var err), err);
         return path;
     }
 

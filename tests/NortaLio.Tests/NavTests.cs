@@ -160,9 +160,7 @@ public class NavTests : IDisposable
     private string Company(string signingKey)
     {
         var path = Path.Combine(_dir, "ceg.awdb");
-        // TEMP until the company schema (Data/Migrations/v1.0.sql) is merged: CreateDatabase fails without it, so the NAV tables are made here.
-        if (!new DuckDbDatabaseService().CreateDatabase(path, new DbInfo { Cegnev = "Teszt Kft.", Adoszam = "11111111-2-41", CegEv = "2024" }, out _))
-            Sql(path, TempSchema);
+        Assert.True(new DuckDbDatabaseService().CreateDatabase(path, new DbInfo { Cegnev = "Teszt Kft.", Adoszam = "11111111-2-41", CegEv = "2024" }, out var error), error);
         Sql(path, "INSERT INTO nav_technical_user (login, password, signing_key, exchange_key, tax_number, environment, created_at) VALUES (?, ?, ?, ?, ?, 'TEST', CURRENT_TIMESTAMP)",
             "tesztlogin1", "Jelszo123!", signingKey, "cserekulcs", "11111111-2-41");
         return path;
@@ -182,27 +180,4 @@ public class NavTests : IDisposable
             rows.Add(string.Join(" ", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) is decimal d ? d.ToString("0.##", CultureInfo.InvariantCulture) : reader.GetValue(i))));
         return rows;
     }
-
-    // TEMP: the NAV tables as the code reads and writes them, until v1.0.sql arrives.
-    private const string TempSchema = """
-        CREATE TABLE nav_technical_user (login VARCHAR, password VARCHAR, signing_key VARCHAR, exchange_key VARCHAR, tax_number VARCHAR,
-            environment VARCHAR, created_at TIMESTAMP, updated_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP);
-        CREATE SEQUENCE seq_nav_invoice; CREATE SEQUENCE seq_nav_invoice_lines;
-        CREATE TABLE nav_invoice (id BIGINT PRIMARY KEY DEFAULT nextval('seq_nav_invoice'), invoice_direction VARCHAR, tax_number VARCHAR,
-            invoice_number VARCHAR, original_invoice_number VARCHAR, issue_date DATE, supplier_tax_number VARCHAR, supplier_group_member_tax_number VARCHAR,
-            supplier_name VARCHAR, customer_tax_number VARCHAR, customer_group_member_tax_number VARCHAR, customer_name VARCHAR, invoice_operation VARCHAR,
-            invoice_category VARCHAR, source VARCHAR, invoice_net_amount DECIMAL(18,2), invoice_vat_amount DECIMAL(18,2), invoice_gross_amount DECIMAL(18,2),
-            invoice_net_amount_huf DECIMAL(18,2), invoice_vat_amount_huf DECIMAL(18,2), invoice_gross_amount_huf DECIMAL(18,2), currency_code VARCHAR,
-            exchange_rate DECIMAL(18,6), modification_index INTEGER, batch_index INTEGER, delivery_date DATE, payment_date DATE, payment_method VARCHAR,
-            invoice_appearance VARCHAR, transaction_id VARCHAR, supplier_postal_code VARCHAR, supplier_city VARCHAR, supplier_country_code VARCHAR,
-            customer_postal_code VARCHAR, customer_city VARCHAR, customer_country_code VARCHAR, supplier_bank_account_number VARCHAR, customer_vat_status VARCHAR,
-            detailed_download_status VARCHAR, detailed_download_attempted_at TIMESTAMP, detailed_download_completed_at TIMESTAMP, detailed_download_error VARCHAR,
-            line_count INTEGER, UNIQUE (invoice_number, invoice_direction, tax_number));
-        CREATE TABLE nav_invoice_lines (id BIGINT PRIMARY KEY DEFAULT nextval('seq_nav_invoice_lines'), nav_invoice_id BIGINT, line_number INTEGER,
-            line_description VARCHAR, quantity DECIMAL(18,6), unit_of_measure VARCHAR, unit_price DECIMAL(18,6), unit_price_huf DECIMAL(18,6),
-            line_net_amount DECIMAL(18,2), line_net_amount_huf DECIMAL(18,2), line_vat_amount DECIMAL(18,2), line_vat_amount_huf DECIMAL(18,2),
-            line_gross_amount DECIMAL(18,2), line_gross_amount_huf DECIMAL(18,2), line_amount_simplified INTEGER, vat_percentage DECIMAL(9,4),
-            vat_content DECIMAL(9,4), vat_exemption VARCHAR, vat_out_of_scope VARCHAR, vat_domestic_reverse_charge INTEGER, no_vat_charge INTEGER,
-            margin_scheme_indicator VARCHAR, line_expression_indicator INTEGER, intermediated_service INTEGER, advance_indicator INTEGER, product_codes VARCHAR);
-        """;
 }

@@ -89,7 +89,6 @@ public class SettingsTests
             foreach (var (dir, file) in new[] { (a, "a.awdb"), (b, "b.awdb") })
             {
                 AppSettings.Instance.DuckDbDirectory = dir;
-                TempRegistry(dir);
                 File.WriteAllText(Path.Combine(dir, file), "");
                 RegistryDbService.RegisterDatabase(Path.Combine(dir, file), "Teszt Kft.", "12345678-2-42", "2024");
             }
@@ -98,18 +97,5 @@ public class SettingsTests
             Assert.Equal(Path.Combine(a, "a.awdb"), RegistryDbService.GetRegisteredDatabasePaths().Single());
         }
         finally { AppSettings.Instance.DuckDbDirectory = before; }
-    }
-
-    /// <summary>TEMP until the registry migration (Data/Migrations/Registry/v1.0.sql) lands; then drop this and its call.</summary>
-    private static void TempRegistry(string dir)
-    {
-        using var conn = new DuckDBConnection($"Data Source={Path.Combine(dir, "registry.awdb")}");
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = """
-            CREATE SEQUENCE seq_registry_id;
-            CREATE TABLE registered_databases (id BIGINT, file_name VARCHAR, company_name VARCHAR, tax_number VARCHAR, company_year VARCHAR, last_access TIMESTAMP)
-            """;
-        cmd.ExecuteNonQuery();
     }
 }

@@ -14,7 +14,6 @@ public static class NavTechnicalUserService
         try
         {
             using var connection = DatabaseConnectionHelper.CreateReadOnlyConnection(connectionString);
-            connection.Open();
             using var command = connection.CreateCommand();
             command.CommandText = "SELECT login, password, signing_key, exchange_key, tax_number, environment, created_at, updated_at FROM nav_technical_user LIMIT 1";
             using var reader = command.ExecuteReader();
