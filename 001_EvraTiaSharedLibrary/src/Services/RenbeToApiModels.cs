@@ -100,9 +100,9 @@ public class CegjelzoCacheInfo
 
 public class RenbeToAiAnalysis
 {
-    public string? Text { get; set; }
+    public string? Analysis { get; set; }
     public string? Model { get; set; }
-    public string? CreatedAt { get; set; }
+    public string? GeneratedAt { get; set; }
 }
 
 public class CegjelzoSearchData

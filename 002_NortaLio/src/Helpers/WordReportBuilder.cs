@@ -477,7 +477,7 @@ namespace NortaLio.Helpers
             return para;
         }
 
-        private static List<Run> ParseInlineMarkdown(string text, int fontSize, bool baseBold = false, string baseColor = "374151", string? font = null)
+        internal static List<Run> ParseInlineMarkdown(string text, int fontSize, bool baseBold = false, string baseColor = "374151", string? font = null)
         {
             var runs = new List<Run>();
             int lastEnd = 0;

@@ -18,5 +18,9 @@ namespace NortaLio.Models
     {
         [JsonPropertyName("name")]
         public string? Name { get; set; }
+        public string? Title { get; set; }
+        public string? Type { get; set; }
+        public string? StartDate { get; set; }
+        public string? Address { get; set; }
     }
 }

@@ -14,5 +14,6 @@ namespace NortaLio.Models
         public string Year { get; set; } = string.Empty;
         public decimal? Value { get; set; }
         public decimal Multiplier { get; set; }
+        public string? Currency { get; set; }
     }
 }

@@ -13,7 +13,6 @@ namespace NortaLio.Views
 {
     public partial class CompanyInfoWindow : Window, IContextHelpProvider
 	{
-		private List<FinancialDataTable>? _financialsData;
 
         private static string? ResolveFoundedAt(CegjelzoResponse companyData)
         {

@@ -382,7 +382,7 @@ namespace NortaLio.Views
             if (sender is System.Windows.Controls.DataGrid grid)
             {
                 // Keresés a szülő ScrollViewer-ig
-                var scrollViewer = FindVisualParent<ScrollViewer>(grid);
+                var scrollViewer = DataGridNavigationHelper.FindVisualParent<ScrollViewer>(grid);
                 if (scrollViewer != null)
                 {
                     // Görgetés

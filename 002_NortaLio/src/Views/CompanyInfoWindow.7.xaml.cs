@@ -132,7 +132,7 @@ public partial class CompanyInfoWindow : Window, IContextHelpProvider
                 After = "60"
             }));
 
-        foreach (Run run in WordInlineRuns(text))
+        foreach (Run run in WordReportBuilder.ParseInlineMarkdown(text, 22))
         {
             paragraph.AppendChild(run);
         }
@@ -163,11 +163,24 @@ public partial class CompanyInfoWindow : Window, IContextHelpProvider
             Space = SpaceProcessingModeValues.Preserve
         }));
 
-        foreach (Run run in WordInlineRuns(text))
+        foreach (Run run in WordReportBuilder.ParseInlineMarkdown(text, 22))
         {
             paragraph.AppendChild(run);
         }
 
         return paragraph;
+    }
+
+    /// <summary>Markdown pipe table to Word table: the |---| line is dropped, the first row is bold.</summary>
+    private static Table? WordTable(List<string> lines)
+    {
+        var rows = lines.Where(l => !l.Trim().All(c => "|:- ".Contains(c)))
+            .Select(l => l.Trim().Trim('|').Split('|')).ToList();
+        if (rows.Count == 0) return null;
+        var table = new Table(WordReportBuilder.CreateTableProperties(4, "D1D5DB", WordReportBuilder.TableWidthPercent(100)));
+        for (int r = 0; r < rows.Count; r++)
+            table.AppendChild(new TableRow(rows[r].Select(c => new TableCell(
+                new Paragraph(WordReportBuilder.ParseInlineMarkdown(c.Trim(), 20, baseBold: r == 0))))));
+        return table;
     }
 }

@@ -77,7 +77,7 @@ public partial class CompanyInfoWindow : Window, Helpers.IContextHelpProvider
     {
         try
         {
-            var result = await CegjelzoDataHelper.GetCompanyDataAsync(_taxNumber, forceRefresh);
+            (CegjelzoResponse? Data, bool FromCache, string? ErrorMessage, CegjelzoCacheInfo? CacheInfo, string? CompanyRawJson, List<FinancialDataTable>? FinancialInfo, string? FinancialsRawJson, RenbeToAiAnalysis? AiAnalysis) result = await CegjelzoDataHelper.GetCompanyDataAsync(_taxNumber, forceRefresh);
 
             // A null Data is treated as failure and the window closes after the message; cache
             // info, raw JSON and AI analysis are stored only when data arrived. The three display
@@ -237,8 +237,8 @@ public partial class CompanyInfoWindow : Window, Helpers.IContextHelpProvider
                 {
                     Period = $"{x.StartDate} - {x.EndDate}",
                     ReportType = $"({x.ReportType ?? "N/A"})",
-                    NetRevenue = FormatCurrency(x.NetRevenue * x.Multiplier, x.Currency),
-                    NetIncome = FormatCurrency(x.NetIncome * x.Multiplier, x.Currency),
+                    NetRevenue = $"{x.NetRevenue * x.Multiplier:N0} {x.Currency ?? "HUF"}",
+                    NetIncome = $"{x.NetIncome * x.Multiplier:N0} {x.Currency ?? "HUF"}",
                     HeadCount = $"{x.HeadCountValue} fő"
                 });
             }

@@ -110,11 +110,11 @@ public partial class CutoffRiskView : UserControl, Helpers.IContextHelpProvider
         if (!vm.HasAiAnalysis && !vm.IsGeneratingAi)
         {
             var progressWin = new AiProgressWindow(
-                title: "AI elemzés",
-                mainTitle: "🤖 AI elemzés folyamatban...",
-                step: "Cutoff kockázat értékelése",
-                stepDetail: "Az AI kockázatértékelés generálása folyamatban van.",
-                hint: "Ez a lépés akár 1 percig is tarthat – kérem, várjon."
+                windowTitle: "AI elemzés",
+                headerText: "🤖 AI elemzés folyamatban...",
+                subtitleText: "Cutoff kockázat értékelése",
+                descriptionText: "Az AI kockázatértékelés generálása folyamatban van.",
+                hintText: "Ez a lépés akár 1 percig is tarthat – kérem, várjon."
             ) { Owner = Window.GetWindow(this) };
             // Show rather than ShowDialog keeps the await below running while the progress window
             // is open.
@@ -195,9 +195,9 @@ public partial class CutoffRiskView : UserControl, Helpers.IContextHelpProvider
         var columnNames = ColumnMapping;
         const string sheet = "Adatok";
 
-        ExcelExportService.ExportDataTable(window, table: table, path: dlg.FileName,
-            title: title, subtitle: subtitle, extraInfo: extraInfo, columnNames: columnNames,
-            sheet: sheet);
+        ExcelExportService.ExportDataTable(window, dataTable: table, filePath: dlg.FileName,
+            title: title, subtitle: subtitle, extraInfoLines: extraInfo, columnMapping: columnNames,
+            sheetName: sheet);
     }
 
     private void BtnExportCSV_Click(object sender, RoutedEventArgs e)

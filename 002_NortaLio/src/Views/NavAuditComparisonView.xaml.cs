@@ -52,8 +52,8 @@ public partial class NavAuditComparisonView : UserControl, IContextHelpProvider
                 var tag = item.Tag?.ToString();
                 // Any tag other than "OUTBOUND", including a missing tag, selects Inbound.
                 vm.SelectedDirection = tag == "OUTBOUND"
-                    ? ComparisonDirection.Outbound
-                    : ComparisonDirection.Inbound;
+                    ? ComparisonDirection.OUTBOUND
+                    : ComparisonDirection.INBOUND;
             }
         }
     }
@@ -68,7 +68,7 @@ public partial class NavAuditComparisonView : UserControl, IContextHelpProvider
                 // Any tag other than "Bizszam", including a missing tag, selects Puazo.
                 vm.SelectedMatchKey = tag == "Bizszam"
                     ? MatchKeyMode.Bizszam
-                    : MatchKeyMode.Puazo;
+                    : MatchKeyMode.PuazoToKey;
             }
         }
     }
