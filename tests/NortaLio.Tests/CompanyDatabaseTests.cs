@@ -1,0 +1,73 @@
+using System.Globalization;
+using System.Xml.Linq;
+using DuckDB.NET.Data;
+using NortaLio.Services;
+using NortaLio.ViewModels;
+
+namespace NortaLio.Tests;
+
+public class CompanyDatabaseTests
+{
+    [Fact]
+    public void AuditXmlImportFillsEveryTableAndTheFullEntryView()
+    {
+        var path = SampleCompany.CreateEmpty();
+        var stats = SampleCompany.Import(path, SampleCompany.XmlPath);
+
+        var root = XDocument.Load(SampleCompany.XmlPath).Root!;
+        int[] expected = [.. new[] { "Naplok", "Idoszakok", "Szamlaszamok", "Partnerek", "Rogzitok", "FkBizonylatok", "FkTetelek" }
+            .Select(block => root.Element(block)!.Elements().Count())];
+        Assert.Equal(expected, new[] { stats.Naplok, stats.Idoszakok, stats.Szamlaszamok, stats.Partnerek, stats.Rogzitok, stats.Bizonylatok, stats.Tetelek });
+
+        using var connection = new DuckDBConnection(SampleCompany.ConnectionString(path));
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT (SELECT count(*) FROM auditxml_naplok), (SELECT count(*) FROM auditxml_idoszakok),
+                   (SELECT count(*) FROM auditxml_szamlaszamok), (SELECT count(*) FROM auditxml_partnerek),
+                   (SELECT count(*) FROM auditxml_rogzitok), (SELECT count(*) FROM auditxml_bizonylatok),
+                   (SELECT count(*) FROM auditxml_tetelek), (SELECT count(*) FROM auditxml_cegadatok),
+                   (SELECT count(*) FROM auditxml_parameterek_szamlaszamok WHERE tipus = 'vevo' AND szamlaszam = '311%'),
+                   (SELECT count(*) FROM v_auditxml_teljes WHERE tszamla_nev IS NOT NULL AND kszamla_nev IS NOT NULL
+                        AND (partner_kod = '' OR partner_nev IS NOT NULL))
+            """;
+        using (var reader = command.ExecuteReader())
+        {
+            Assert.True(reader.Read());
+            Assert.Equal<int>([.. expected, 1, 1, expected[^1]], Enumerable.Range(0, 10).Select(i => Convert.ToInt32(reader.GetValue(i))));
+        }
+
+        command.CommandText = """
+            SELECT bizszam, naplo_nev, tszamla, tszamla_nev, partner_nev, osszeg, devosszeg, devarfolyam, szt, szttetid, rogzito_nev
+            FROM v_auditxml_teljes WHERE tetid IN (24, 34) ORDER BY tetid
+            """;
+        using var rows = command.ExecuteReader();
+        var read = () => { Assert.True(rows.Read()); return Enumerable.Range(0, 11).Select(i => rows.IsDBNull(i) ? null : Convert.ToString(rows.GetValue(i), CultureInfo.InvariantCulture)).ToArray(); };
+        Assert.Equal(["SZSZ-2024-107", "Szállító számlák", "529", "Egyéb igénybe vett szolgáltatások", "Pannon Irodaszer Kft.", "-250000.00", null, null, "8", "13", "Kovács Éva"], read());
+        Assert.Equal(["BANK-2024-12", "Bank", "385", "Devizaszámla EUR", "Alpine Handels GmbH", "1793700.00", "4500.00", "398.600000", null, null, "Kovács Éva"], read());
+    }
+
+    [Fact]
+    public async Task AuditXmlImportViewModelLogsEachLoadAsSuccessfulOrFailed()
+    {
+        Dialog.Current = new TestDialogs();
+        var path = SampleCompany.CreateEmpty();
+        var folder = Path.GetDirectoryName(path)!;
+        File.WriteAllText(Path.Combine(folder, "ures.xml"), "<AuditXML/>");
+        File.WriteAllText(Path.Combine(folder, "hibas.xml"), "<AuditXML><Naplok><Naplo><Kod>1</Kod></Naplok></AuditXML>");
+        var vm = new AuditXmlImportViewModel(new DuckDbDatabaseService(), path);
+
+        // Only a file without blocks succeeds here: each block reports progress through WPF's Dispatcher.
+        vm.SelectedFilePath = Path.Combine(folder, "ures.xml");
+        await vm.RunImportAsync();
+        vm.SelectedFilePath = Path.Combine(folder, "hibas.xml");
+        await vm.RunImportAsync();
+        vm.Cleanup();
+
+        Assert.Equal(["Sikertelen", "Sikeres"], vm.Betoltesek.Select(b => b.Statusz));
+        Assert.Equal(["hibas.xml", "ures.xml"], vm.Betoltesek.Select(b => b.Fajlnev));
+        Assert.Contains("'Naplo'", vm.Betoltesek[0].Uzenet);
+        Assert.StartsWith("Sikeres betöltés: 0 xml adat", vm.Betoltesek[1].Uzenet);
+        Assert.All(vm.Betoltesek, b => Assert.NotNull(b.BetoltesBefejezese));
+    }
+}
