@@ -90,17 +90,11 @@ public sealed class MnbTests : IDisposable
         Assert.Equal(new DateTime(2024, 1, 15), stored["USD"].Min(r => r.RateDate));
     }
 
-    /// <summary>The sample company of the AuditXML helper; the lead sets its path when it lands.</summary>
-    private static readonly string SampleAuditXml = Path.Combine(AppContext.BaseDirectory, "Data", "AuditXml", "minta.xml");
-
-    [Fact(Skip = "Needs the company schema (Data/Migrations/v1.0.sql) and the sample AuditXML; the lead enables it when they land.")]
+    [Fact]
     public async Task FxAnalysisSetsEachBookedRateAgainstTheMnbRateOfItsDate()
     {
-        var year = int.Parse(AuditXmlImportService.ExtractCompanyDataFromXml(SampleAuditXml)!.CegEv);
-        var db = Path.Combine(_dir, "minta.awdb");
-        Assert.True(new DuckDbDatabaseService().CreateDatabase(db, new DbInfo { Cegnev = "Minta Kft.", CegEv = $"{year}" }, out var err), err);
-        using (var conn = DatabaseConnectionHelper.CreateConnection(db))
-            await AuditXmlImportService.ImportAuditXmlAsync(conn, SampleAuditXml, null);
+        var db = SampleCompany.CreateImported();
+        var year = 2024;
         DateTime from = new(year - 1, 12, 1), to = new(year + 1, 1, 31);
         WriteRates(from, to);
         await _service.FetchAndSaveRatesAsync(db, from, to);
