@@ -151,7 +151,7 @@ public class ExcelExportService
     /// Több DataTable explicit sorban exportálva külön munkalapokként.
     /// </summary>
     /// <param name="ownerWindow">Dialógusok szülő ablaka (Excel ellenőrzés/hiba).</param>
-    public static void ExportWorkbook(Window? ownerWindow, string filePath, IReadOnlyList<ExcelExportSheetDefinition> sheets)
+    public static void ExportWorkbook(Window? ownerWindow, string filePath, params IReadOnlyList<ExcelExportSheetDefinition> sheets)
     {
         // An empty sheet list is rejected before any dialog or file access, and this throw reaches
         // the caller instead of the message box.

@@ -817,7 +817,7 @@ namespace NortaLio.Views
                     var hit = VisualTreeHelper.HitTest(grid, e.GetPosition(grid));
                     if (hit == null)
                         return;
-                    var cell = FindVisualParent<DataGridCell>(hit.VisualHit);
+                    var cell = DataGridNavigationHelper.FindVisualParent<DataGridCell>(hit.VisualHit);
                     if (cell == null)
                         return; // Double-clicked on header or empty area
 

@@ -855,7 +855,7 @@ namespace NortaLio.Views
                     return;
 
                 // DataGridCell megtalálása a click pozícióban
-                var dataGridCell = FindVisualParent<DataGridCell>(hitTestResult.VisualHit);
+                var dataGridCell = NortaLio.Helpers.DataGridNavigationHelper.FindVisualParent<DataGridCell>(hitTestResult.VisualHit);
                 if (dataGridCell == null)
                     return;
 

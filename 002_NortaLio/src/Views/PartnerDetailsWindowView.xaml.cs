@@ -745,7 +745,7 @@ namespace NortaLio.Views
                 // The hit element is usually a TextBlock or border inside the cell, so walk up the
                 // visual tree to the owning DataGridCell. Clicks on headers or empty space find no
                 // cell and are ignored.
-                var clickedCell = FindVisualParent<DataGridCell>(hitTestResult.VisualHit);
+                var clickedCell = NortaLio.Helpers.DataGridNavigationHelper.FindVisualParent<DataGridCell>(hitTestResult.VisualHit);
                 if (clickedCell == null) return;
 
                 // DisplayIndex is the column's on-screen position, not its declaration order. The
