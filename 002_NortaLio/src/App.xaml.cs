@@ -31,6 +31,19 @@ public partial class App : Application
         services.AddTransient<AltmanZAnalysisViewModel>();
         services.AddSingleton<ChangelogService>();
         services.AddTransient<NortaLio.ViewModels.ChangelogViewModel>();
+        services.AddTransient<BalanceMovementViewModel>();
+        services.AddTransient<BenfordAnalysisViewModel>();
+        services.AddTransient<CounterAccountTurnoverViewModel>();
+        services.AddTransient<CustomerSupplierTurnoverViewModel>();
+        services.AddTransient<DatabaseInfoViewModel>();
+        services.AddTransient<DuplicateEntriesViewModel>();
+        services.AddTransient<FxAnalysisViewModel>();
+        services.AddTransient<GeneralLedgerStatementViewModel>();
+        services.AddTransient<NavAuditComparisonViewModel>();
+        services.AddTransient<OppositeSignEntriesViewModel>();
+        services.AddTransient<RoundNumberAnalysisViewModel>();
+        services.AddTransient<ThresholdAnalysisViewModel>();
+        services.AddTransient<WeekendEntriesViewModel>();
         return services.BuildServiceProvider();
     }
 }

@@ -393,12 +393,12 @@ namespace NortaLio.Views
             var window = Window.GetWindow(this);
             var dataTable = BuildDataTable();
             ExcelExportService.ExportDataTable(
-                owner: window,
+                ownerWindow: window,
                 dataTable: dataTable,
                 filePath: saveDialog.FileName,
                 title: "Számlaforgalom összesítő",
                 subtitle: "Számlaosztályok forgalma és egyenlege",
-                extraInfo: BuildExtraInfo());
+                extraInfoLines: BuildExtraInfo());
         }
 
         /// <summary>

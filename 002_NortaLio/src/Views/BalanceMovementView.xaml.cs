@@ -57,7 +57,7 @@ public partial class BalanceMovementView : UserControl, NortaLio.Helpers.IContex
 
         // The hit visual is usually a text element inside the cell, so the tree is walked upward
         // to the cell.
-        var cell = FindVisualParent<DataGridCell>(hitResult.VisualHit);
+        var cell = DataGridNavigationHelper.FindVisualParent<DataGridCell>(hitResult.VisualHit);
         if (cell?.Column is not DataGridBoundColumn boundColumn) return;
         // Only bound columns with a plain Binding are recognised; any other column gives an empty
         // path and is ignored.

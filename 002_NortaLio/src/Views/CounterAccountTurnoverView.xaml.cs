@@ -298,16 +298,16 @@ public partial class CounterAccountTurnoverView : UserControl, IContextHelpProvi
 
         // Build chart data from the wide-format row
         var monthData = Vm.ResultMonths.Select(m => new MonthChartData(
-            m.year, m.month,
-            GetDecimal(rowView, CounterAccountTurnoverViewModel.FCol(m.year, m.month)),
-            GetDecimal(rowView, CounterAccountTurnoverViewModel.TCol(m.year, m.month)),
-            GetDecimal(rowView, CounterAccountTurnoverViewModel.KCol(m.year, m.month))
+            m.Year, m.Month,
+            GetDecimal(rowView, CounterAccountTurnoverViewModel.FCol(m.Year, m.Month)),
+            GetDecimal(rowView, CounterAccountTurnoverViewModel.TCol(m.Year, m.Month)),
+            GetDecimal(rowView, CounterAccountTurnoverViewModel.KCol(m.Year, m.Month))
         )).ToList();
 
         // The period label uses the first and last of ResultMonths, so it is right only when that
         // list is in date order.
         var periodLabel = Vm.ResultMonths.Count > 0
-            ? $"Időszak: {Vm.ResultMonths.First().year}.{Vm.ResultMonths.First().month:D2} – {Vm.ResultMonths.Last().year}.{Vm.ResultMonths.Last().month:D2}"
+            ? $"Időszak: {Vm.ResultMonths.First().Year}.{Vm.ResultMonths.First().Month:D2} – {Vm.ResultMonths.Last().Year}.{Vm.ResultMonths.Last().Month:D2}"
             : string.Empty;
 
         var chartWindow = new CounterAccountChartWindow(szamla, nev, monthData, periodLabel);

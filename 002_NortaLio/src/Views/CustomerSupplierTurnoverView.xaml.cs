@@ -74,17 +74,13 @@ public partial class CustomerSupplierTurnoverView : UserControl, IContextHelpPro
         var dataTable = BuildDataTable(rows);
 
         ExcelExportService.ExportDataTable(
-            owner: owner,
+            ownerWindow: owner,
             dataTable: dataTable,
             filePath: dialog.FileName,
-            groupTitle: "Vevő / szállító forgalom részletező",
-            reportDate: vm.ExportSubtitle,
-            totalLabel: null,
+            title: "Vevő / szállító forgalom részletező",
+            subtitle: vm.ExportSubtitle,
             columnMapping: ColumnMapping,
-            sheetName: "Vevő-szállító",
-            headerColors: null,
-            columnWidths: null,
-            autoOpen: true);
+            sheetName: "Vevő-szállító");
     }
 
     private void BtnExportCsv_Click(object sender, RoutedEventArgs e)

@@ -82,7 +82,7 @@ namespace NortaLio.Views;
             // part of the grid.
             if (hitTest == null) return;
 
-            var cell = FindVisualParent<DataGridCell>(hitTest.VisualHit);
+            var cell = DataGridNavigationHelper.FindVisualParent<DataGridCell>(hitTest.VisualHit);
             // Clicks on row headers or on the empty grid area find no bound cell and are ignored,
             // even though a row is still selected.
             if (cell?.Column is not DataGridBoundColumn boundColumn) return;
@@ -199,7 +199,7 @@ namespace NortaLio.Views;
                 wnd, dataTable, dlg.FileName,
                 title: "Duplikált tételek elemzés",
                 subtitle: "Azonos összeg, dátum, számla és partner kombinációk",
-                extraInfo: BuildExtraInfo(vm),
+                extraInfoLines: BuildExtraInfo(vm),
                 sheetName: "Adatok",
                 columnMapping: ColumnMapping);
         }

@@ -17,6 +17,7 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using SkiaSharp;
+using Colors = QuestPDF.Helpers.Colors;
 
 namespace NortaLio.Views;
 
@@ -245,8 +246,7 @@ public partial class FxAnalysisView : UserControl, IContextHelpProvider
                 : "AuditXML devizás tételek árfolyam-eltérése az MNB hivatalos árfolyamokhoz képest",
             extraInfoLines: BuildExtraInfo(vm),
             columnMapping: ColumnMapping,
-            sheetName: "Adatok",
-            chart: null
+            sheetName: "Adatok"
         );
     }
 
@@ -583,7 +583,7 @@ public partial class FxAnalysisView : UserControl, IContextHelpProvider
         var hit = VisualTreeHelper.HitTest(dataGrid, e.GetPosition(dataGrid));
         if (hit == null) return;
 
-        var cell = FindVisualParent<DataGridCell>(hit.VisualHit);
+        var cell = DataGridNavigationHelper.FindVisualParent<DataGridCell>(hit.VisualHit);
         var column = cell?.Column as DataGridBoundColumn;
         if (column == null) return;
 

@@ -118,7 +118,7 @@ namespace NortaLio.Views
             var originalSource = e.OriginalSource as DependencyObject;
             // A double-click on a header, the scrollbar or an empty area finds no cell and is
             // ignored.
-            var cell = FindParent<DataGridCell>(originalSource);
+            var cell = DataGridNavigationHelper.FindVisualParent<DataGridCell>(originalSource);
 
             var column = cell?.Column;
             if (column == null)
@@ -255,9 +255,9 @@ namespace NortaLio.Views
                 window,
                 dataTable,
                 dialog.FileName,
-                reportTitle: "Főkönyvi kivonat",
-                reportSubTitle: "Főkönyvi számlákon összegzett forgalom és egyenleg",
-                extraInfo: BuildExtraInfo(vm));
+                title: "Főkönyvi kivonat",
+                subtitle: "Főkönyvi számlákon összegzett forgalom és egyenleg",
+                extraInfoLines: BuildExtraInfo(vm));
         }
 
         private void BtnExportExcelThreeColumns_Click(object sender, RoutedEventArgs e)

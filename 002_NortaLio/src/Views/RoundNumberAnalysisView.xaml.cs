@@ -16,7 +16,6 @@ using System.Windows.Input;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using NortaLio.ViewModels.DialogViewModels;
 
 namespace NortaLio.Views;
 

@@ -254,14 +254,14 @@ public partial class RoundNumberDrillDownView : Window
         if (dialog.ShowDialog() != true) return;
 
         ExcelExportService.ExportDataTable(
-            parentWindow: this,
-            table:        table,
+            ownerWindow:  this,
+            dataTable:    table,
             filePath:     dialog.FileName,
-            reportTitle:  $"Kerek számok – {_divisorLabel} szint",
-            reportSubtitle: $"Adatforrás: {_dataSource.DisplayName}",
+            title:        $"Kerek számok – {_divisorLabel} szint",
+            subtitle:     $"Adatforrás: {_dataSource.DisplayName}",
             extraInfoLines: BuildExtraInfo(),
             columnMapping:  GetColumnMapping(),
-            worksheetName:  "Adatok");
+            sheetName:      "Adatok");
     }
 
     // ------------------------------------------------------------------ //
@@ -568,11 +568,11 @@ public partial class RoundNumberDrillDownView : Window
             var    svc       = new SavedQueryResultService();
             long   resultId  = svc.SaveQueryResult(
                 databasePath:       dbPath,
-                queryName:          dialog.QueryName,
+                name:               dialog.QueryName,
                 description:        dialog.Description,
-                sourceTable:        _dataSource.DataSourceType,
-                sqlQuery:           sqlQuery,
-                sourceConfig:       null,
+                dataSource:         _dataSource.DataSourceType,
+                querySql:           sqlQuery,
+                queryConditionsJson: null,
                 resultData:         saveable,
                 valueColumnName:    dialog.ValueColumnName,
                 groupByColumnName:  dialog.GroupByColumnName,

@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using NortaLio.ViewModels;
 
 using EvraTia.Shared.Library.Services;
-using EvraTia.Shared.Library.Models;
 using NortaLio.Models;
 
 namespace NortaLio.Views

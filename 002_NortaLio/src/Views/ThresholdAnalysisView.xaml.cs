@@ -93,7 +93,7 @@ public partial class ThresholdAnalysisView : UserControl, IContextHelpProvider
         if (hitTest == null)
             return;
 
-        var cell = FindVisualParent<DataGridCell>(hitTest.VisualHit);
+        var cell = DataGridNavigationHelper.FindVisualParent<DataGridCell>(hitTest.VisualHit);
         if (cell?.Column is not DataGridBoundColumn col)
             return;
 
@@ -191,8 +191,8 @@ public partial class ThresholdAnalysisView : UserControl, IContextHelpProvider
 
         // The partner is always looked up as supplier, through the supplier tax number column.
         var wnd = new Views.NavPartnerInvoicesWindowView(dbPath, adoszam, partnerNev,
-            partnerRole: "Szállító",
-            partnerTaxNumberColumn: "supplier_tax_number");
+            partnerRoleDisplay: "Szállító",
+            partnerTaxColumn: "supplier_tax_number");
         wnd.Show();
     }
 
@@ -233,7 +233,7 @@ public partial class ThresholdAnalysisView : UserControl, IContextHelpProvider
             dlg.FileName,
             title: "Küszöbérték közelségi elemzés",
             subtitle: "Jóváhagyási küszöb alá strukturalt tételek",
-            extraInfo: BuildExtraInfo(vm),
+            extraInfoLines: BuildExtraInfo(vm),
             columnMapping: ColumnMapping,
             sheetName: "Adatok");
     }

@@ -100,7 +100,7 @@ public partial class WeekendEntriesView : UserControl, IContextHelpProvider
         if (hitResult == null)
             return;
 
-        DataGridCell? cell = FindVisualParent<DataGridCell>(hitResult.VisualHit);
+        DataGridCell? cell = DataGridNavigationHelper.FindVisualParent<DataGridCell>(hitResult.VisualHit);
         if (cell?.Column is not DataGridBoundColumn column)
             return;
 
@@ -670,12 +670,12 @@ public partial class WeekendEntriesView : UserControl, IContextHelpProvider
             SavedQueryResultService savedService = new();
             long savedId = savedService.SaveQueryResult(
                 databasePath: dataSourceDb,
-                queryName: dialog.QueryName,
-                queryDescription: dialog.Description,
-                dataSourceType: dataSource.DataSourceType,
+                name: dialog.QueryName,
+                description: dialog.Description,
+                dataSource: dataSource.DataSourceType,
                 querySql: sourceSql,
-                queryParametersJson: null,
-                dataTable: dataTable,
+                queryConditionsJson: null,
+                resultData: dataTable,
                 valueColumnName: dialog.ValueColumnName,
                 groupByColumnName: dialog.GroupByColumnName,
                 tags: dialog.Tags);
