@@ -8,7 +8,6 @@ using NortaLio.Helpers;
 using NortaLio.Models;
 using NortaLio.Services;
 using NortaLio.ViewModels;
-using Dim.Shared;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 

@@ -178,12 +178,12 @@ namespace NortaLio.Views
             var dataTable = BuildDataTable(rows);
 
             ExcelExportService.ExportDataTable(
-                owner: ownerWindow,
+                ownerWindow: ownerWindow,
                 dataTable: dataTable,
                 filePath: dialog.FileName,
                 title: "NAV ÁFA összesítő",
                 subtitle: "Időszakos ÁFA kulcs szerinti összesítés NAV tételes számlaadatokból",
-                extraInfo: BuildExtraInfo(vm!),
+                extraInfoLines: BuildExtraInfo(vm!),
                 columnMapping: ColumnMapping);
         }
 

@@ -198,11 +198,11 @@ public partial class PartnerConcentrationView : UserControl, IContextHelpProvide
         if (vm != null && !vm.HasAiAnalysis && !vm.IsGeneratingAi)
         {
             var progressWindow = new AiProgressWindow(
-              title: "AI elemzés",
-              message: "🤖 AI elemzés folyamatban...",
-              heading: "Partner-koncentráció / Pareto kockázatértékelés",
-              subtitle: "Az AI partner-koncentráció elemzés generálása folyamatban van.",
-              hint: "Ez a lépés akár 1 percig is tarthat – kérem, várjon.")
+              windowTitle: "AI elemzés",
+              headerText: "🤖 AI elemzés folyamatban...",
+              subtitleText: "Partner-koncentráció / Pareto kockázatértékelés",
+              descriptionText: "Az AI partner-koncentráció elemzés generálása folyamatban van.",
+              hintText: "Ez a lépés akár 1 percig is tarthat – kérem, várjon.")
             {
                 Owner = Window.GetWindow(this)
             };

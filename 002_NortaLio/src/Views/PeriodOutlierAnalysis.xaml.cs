@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
-using NortaLio.Controls;
 using NortaLio.Helpers;
 using NortaLio.Models;
 using NortaLio.ViewModels;
@@ -209,12 +208,12 @@ public partial class PeriodOutlierAnalysis : UserControl, IContextHelpProvider
         var dataTable = BuildDataTable(rows);
 
         ExcelExportService.ExportDataTable(
-            owner: owner,
+            ownerWindow: owner,
             dataTable: dataTable,
             filePath: dialog.FileName,
             title: "Szokatlan időszaki kiugrások elemzése",
             subtitle: "AuditXML és NAV adatok havi forgalmi kiugrásainak összehasonlító vizsgálata",
-            extraInfo: BuildExtraInfo(vm),
+            extraInfoLines: BuildExtraInfo(vm),
             columnMapping: ColumnMapping);
     }
 
