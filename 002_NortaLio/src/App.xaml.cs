@@ -1,6 +1,7 @@
 using System.Windows;
 using EvraTia.Shared.Library.Services;
 using Microsoft.Extensions.DependencyInjection;
+using NortaLio.Models;
 using NortaLio.Services;
 using NortaLio.Services.Interfaces;
 using NortaLio.ViewModels;
@@ -16,9 +17,53 @@ public partial class App : Application
 
     public IServiceProvider Services { get; }
 
+    /// <summary>Where the updates are published; NORTALIO_UPDATE_URL points elsewhere.</summary>
+    private static readonly string UpdateUrl =
+        Environment.GetEnvironmentVariable("NORTALIO_UPDATE_URL") ?? "https://updates.vendor.example/nortalio/";
+
     public App()
     {
         Services = ConfigureServices();
+    }
+
+    /// <summary>
+    /// Asks the update source of the chosen channel for a newer version and records it in
+    /// AppSettings; when the user asked, it reports the outcome and offers to install it.
+    /// </summary>
+    public async Task CheckForVelopackUpdatesAsync(bool userInitiated)
+    {
+        try
+        {
+            var manager = new Velopack.UpdateManager(UpdateUrl,
+                new Velopack.UpdateOptions { ExplicitChannel = AppSettings.Instance.UpdateChannel });
+            if (!manager.IsInstalled)
+            {
+                if (userInitiated)
+                    Dialog.Info("A program nem a telepítővel lett telepítve, így frissítés nem alkalmazható.", "Frissítés");
+                return;
+            }
+
+            var update = await manager.CheckForUpdatesAsync();
+            AppSettings.Instance.IsUpdateAvailable = update != null;
+            AppSettings.Instance.AvailableUpdateVersion = update?.TargetFullRelease.Version.ToString() ?? string.Empty;
+            AppSettings.Instance.AvailableUpdateNotesMarkdown = update?.TargetFullRelease.NotesMarkdown ?? string.Empty;
+            if (!userInitiated)
+                return;
+            if (update == null)
+            {
+                Dialog.Info("A program naprakész, nincs elérhető frissítés.", "Frissítés");
+                return;
+            }
+            if (!Dialog.Confirm($"Elérhető az új verzió: {update.TargetFullRelease.Version}. Letölti és telepíti most? A program újraindul.", "Frissítés"))
+                return;
+            await manager.DownloadUpdatesAsync(update);
+            manager.ApplyUpdatesAndRestart(update);
+        }
+        catch (Exception ex)
+        {
+            if (userInitiated)
+                Dialog.Error($"A frissítés ellenőrzése nem sikerült:\n\n{ex.Message}", "Frissítés");
+        }
     }
 
     private static IServiceProvider ConfigureServices()
