@@ -27,6 +27,7 @@ public partial class App : Application
         services.AddSingleton<IDatabaseService, DuckDbDatabaseService>();
         services.AddSingleton(new RenbeToApiService(Environment.GetEnvironmentVariable("NORTALIO_RENBETO_URL") ?? "https://renbeto.vendor.example/"));
         services.AddTransient<DatabaseInfoService>();
+        services.AddTransient<CompanyManagementViewModel>();
         services.AddTransient<SupportCenterViewModel>();
         services.AddTransient<AltmanZAnalysisViewModel>();
         services.AddSingleton<ChangelogService>();

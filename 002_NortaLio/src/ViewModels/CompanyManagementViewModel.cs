@@ -87,7 +87,7 @@ public partial class CompanyManagementViewModel : ObservableObject
     [RelayCommand]
     private async Task NewCompanyAsync()
     {
-        var dialog = new CompanyEditDialog(null, isNewCompany: true)
+        var dialog = new CompanyEditDialog(null, isNewMode: true)
         {
             Owner = Application.Current.MainWindow
         };
@@ -174,7 +174,7 @@ public partial class CompanyManagementViewModel : ObservableObject
             return;
         }
 
-        var dialog = new CompanyEditDialog(SelectedCompany.DbInfo)
+        var dialog = new CompanyEditDialog(SelectedCompany.DbInfo, isNewMode: false)
         {
             Owner = Application.Current.MainWindow
         };

@@ -16,19 +16,12 @@ namespace NortaLio.Views
         }
 
         /// <summary>
-        /// async void is required by the event signature; an exception from either await is not
-        /// caught here.
+        /// async void is required by the event signature; an exception from the await is not caught
+        /// here.
         /// </summary>
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
-            await _viewModel.ImportAuditXmlAsync();
-
-            // The AI search runs only after the import has finished, and only when the user asked
-            // for it.
-            if (_viewModel.SearchAiAfterImport)
-            {
-                await _viewModel.SearchAiAfterImportAsync();
-            }
+            await _viewModel.RunImportAsync();
         }
 
         private void Close_Click(object sender, RoutedEventArgs e) => Close();

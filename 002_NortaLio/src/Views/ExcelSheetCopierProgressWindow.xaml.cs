@@ -23,7 +23,7 @@ public partial class ExcelSheetCopierProgressWindow : Window
     /// </summary>
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        await _viewModel.StartCopyCommand.ExecuteAsync(null);
+        await _viewModel.RunCopyAsync();
     }
 
     private void Close_Click(object sender, RoutedEventArgs e)
