@@ -29,6 +29,7 @@ public partial class App : Application
         services.AddTransient<DatabaseInfoService>();
         services.AddTransient<SupportCenterViewModel>();
         services.AddTransient<AltmanZAnalysisViewModel>();
+        services.AddTransient<GeneralLedgerStatementViewModel>();
         services.AddSingleton<ChangelogService>();
         services.AddTransient<NortaLio.ViewModels.ChangelogViewModel>();
         return services.BuildServiceProvider();

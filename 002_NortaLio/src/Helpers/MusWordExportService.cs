@@ -77,8 +77,8 @@ namespace NortaLio.Helpers
             // is given. Otherwise the row reads "nincs".
             paramRows.Add(("Csoportosítás", vm.UseGroupBy && !string.IsNullOrWhiteSpace(vm.GroupByColumnName) ? vm.GroupByColumnName : "nincs"));
             paramRows.Add(("Ellenőrzési lista csoportosítása", vm.UseReportingGroup && !string.IsNullOrWhiteSpace(vm.ReportingGroupColumnName) ? vm.ReportingGroupColumnName : "nincs"));
-            // Any mode other than Abs is reported as exclusion.
-            paramRows.Add(("Negatív értékek kezelése", vm.NegativeValueHandling == NegativeValueHandlingMode.Abs ? "Abszolút érték" : "Kizárás"));
+            // Any mode other than UseAbsolute is reported as exclusion.
+            paramRows.Add(("Negatív értékek kezelése", vm.NegativeValueHandling == NegativeValueHandling.UseAbsolute ? "Abszolút érték" : "Kizárás"));
             b.AddKeyValueTable(paramRows);
 
             // ── 3. Populáció és mintavétel ────────────────────────────────────
@@ -107,7 +107,8 @@ namespace NortaLio.Helpers
                 // Taint részletek
                 if (vm.UelTaintDetails.Any())
                 {
-                    b.AddParagraph("Hibás tételek részletezése:", bold: true, sizePt: 18, colorHex: "374151", spaceAfter: 120);
+                    b.AddParagraph("Hibás tételek részletezése:", bold: true, fontSize: 18, color: "374151");
+                    WordReportBuilder.SetParagraphSpacing((Paragraph)b.Body.LastChild!, after: 120);
                     AddTaintTable(b, vm.UelTaintDetails);
                 }
 
@@ -193,9 +194,9 @@ namespace NortaLio.Helpers
             var headerRow = new Wp.TableRow();
             foreach (string h in headers)
                 headerRow.AppendChild(new Wp.TableCell(
-                    WordReportBuilder.CellProperties(widthPct: 80, shadingHex: Theme.PrimaryColor),
+                    WordReportBuilder.CellProperties(80, Theme.PrimaryColor),
                     new Paragraph(new Run(
-                        WordReportBuilder.RunProperties(size: 16, bold: true, colorHex: "FFFFFF"),
+                        WordReportBuilder.RunProperties(16, bold: true, color: "FFFFFF"),
                         new Text(h)))));
             table.AppendChild(headerRow);
 
@@ -218,9 +219,9 @@ namespace NortaLio.Helpers
                 ];
                 foreach (string cell in cells)
                     row.AppendChild(new Wp.TableCell(
-                        WordReportBuilder.CellProperties(widthPct: 80, shadingHex: rowBg),
+                        WordReportBuilder.CellProperties(80, rowBg),
                         new Paragraph(new Run(
-                            WordReportBuilder.RunProperties(size: 16, colorHex: "374151"),
+                            WordReportBuilder.RunProperties(16, color: "374151"),
                             new Text(cell)))));
                 table.AppendChild(row);
             }
@@ -249,9 +250,9 @@ namespace NortaLio.Helpers
             var headerRow = new Wp.TableRow();
             foreach (string h in headers)
                 headerRow.AppendChild(new Wp.TableCell(
-                    WordReportBuilder.CellProperties(widthPct: 80, shadingHex: Theme.PrimaryColor),
+                    WordReportBuilder.CellProperties(80, Theme.PrimaryColor),
                     new Paragraph(new Run(
-                        WordReportBuilder.RunProperties(size: 16, bold: true, colorHex: "FFFFFF"),
+                        WordReportBuilder.RunProperties(16, bold: true, color: "FFFFFF"),
                         new Text(h)))));
             table.AppendChild(headerRow);
 
@@ -274,9 +275,9 @@ namespace NortaLio.Helpers
 
                 foreach (string cell in cells)
                     row.AppendChild(new Wp.TableCell(
-                        WordReportBuilder.CellProperties(widthPct: 80, shadingHex: rowBg),
+                        WordReportBuilder.CellProperties(80, rowBg),
                         new Paragraph(new Run(
-                            WordReportBuilder.RunProperties(size: 16, colorHex: "374151"),
+                            WordReportBuilder.RunProperties(16, color: "374151"),
                             new Text(cell ?? "")))));
                 table.AppendChild(row);
             }
@@ -302,7 +303,8 @@ namespace NortaLio.Helpers
             b.AddParagraph(
                 $"Az alábbi {uniqueKeys.Count:N0} egyedi {vm.ReportingGroupColumnName} tartalmaz kiválasztott mintaelemet. " +
                 $"Ezeket szükséges előkeresni és vizsgálatnak alávetni.",
-                colorHex: "374151", spaceAfter: 80);
+                color: "374151");
+            WordReportBuilder.SetParagraphSpacing((Paragraph)b.Body.LastChild!, after: 80);
 
             var table = new Wp.Table();
             table.AppendChild(WordReportBuilder.CreateTableProperties(1, "E5E7EB", b.DefaultTableWidth()));
@@ -311,9 +313,9 @@ namespace NortaLio.Helpers
             var headerRow = new Wp.TableRow();
             foreach (string h in headers)
                 headerRow.AppendChild(new Wp.TableCell(
-                    WordReportBuilder.CellProperties(widthPct: 80, shadingHex: Theme.PrimaryColor),
+                    WordReportBuilder.CellProperties(80, Theme.PrimaryColor),
                     new Paragraph(new Run(
-                        WordReportBuilder.RunProperties(size: 16, bold: true, colorHex: "FFFFFF"),
+                        WordReportBuilder.RunProperties(16, bold: true, color: "FFFFFF"),
                         new Text(h)))));
             table.AppendChild(headerRow);
 
@@ -326,12 +328,12 @@ namespace NortaLio.Helpers
                 row.AppendChild(new Wp.TableCell(
                     WordReportBuilder.CellProperties(80, bg),
                     new Paragraph(new Run(
-                        WordReportBuilder.RunProperties(size: 16, colorHex: "4B5563"),
+                        WordReportBuilder.RunProperties(16, color: "4B5563"),
                         new Text($"{i + 1}.")))));
                 row.AppendChild(new Wp.TableCell(
                     WordReportBuilder.CellProperties(80, bg),
                     new Paragraph(new Run(
-                        WordReportBuilder.RunProperties(size: 16, bold: true, colorHex: "374151", fontName: "Consolas"),
+                        WordReportBuilder.RunProperties(16, bold: true, color: "374151", font: "Consolas"),
                         new Text(uniqueKeys[i])))));
                 table.AppendChild(row);
             }
@@ -355,10 +357,10 @@ namespace NortaLio.Helpers
             var cell = new Wp.TableCell(
                 WordReportBuilder.CellProperties(160, color),
                 new Paragraph(new Run(
-                    WordReportBuilder.RunProperties(36, bold: true, colorHex: "FFFFFF"),
+                    WordReportBuilder.RunProperties(36, bold: true, color: "FFFFFF"),
                     new Text("Döntés: " + decision))),
                 new Paragraph(new Run(
-                    WordReportBuilder.RunProperties(18, colorHex: "FEF9FF"),
+                    WordReportBuilder.RunProperties(18, color: "FEF9FF"),
                     new Text(explanation))));
             row.AppendChild(cell);
             table.AppendChild(row);
@@ -381,13 +383,13 @@ namespace NortaLio.Helpers
                 var cell = new Wp.TableCell(
                     WordReportBuilder.CellProperties(120, "F3F4F6"),
                     new Paragraph(new Run(
-                        WordReportBuilder.RunProperties(18, bold: true, colorHex: "374151"),
+                        WordReportBuilder.RunProperties(18, bold: true, color: "374151"),
                         new Text(label))),
                     new Paragraph(new Run(
-                        WordReportBuilder.RunProperties(18, colorHex: "374151"),
+                        WordReportBuilder.RunProperties(18, color: "374151"),
                         new Text(" "))),
                     new Paragraph(new Run(
-                        WordReportBuilder.RunProperties(18, colorHex: "374151"),
+                        WordReportBuilder.RunProperties(18, color: "374151"),
                         new Text(" "))));
                 row.AppendChild(cell);
             }

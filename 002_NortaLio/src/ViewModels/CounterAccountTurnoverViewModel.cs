@@ -84,7 +84,7 @@ public partial class CounterAccountTurnoverViewModel : ObservableObject
             {
                 using var connection = DatabaseConnectionHelper.CreateReadOnlyConnection(dbPath);
                 using var command = connection.CreateCommand();
-                command.CommandText = @"SELECT kod, nev FROM auditxml_szamlaszamok ORDER BY kod";
+                command.CommandText = @"SELECT tkod, MIN(nev) FROM auditxml_szamlaszamok GROUP BY tkod ORDER BY tkod";
                 var rows = new List<AccountSuggestion>();
 
                 using var reader = command.ExecuteReader();
@@ -291,7 +291,7 @@ public partial class CounterAccountTurnoverViewModel : ObservableObject
             {
                 // The account name is only used in the title. If it is missing, the title shows
                 // the bare account code.
-                cmd.CommandText = "SELECT nev FROM auditxml_szamlaszamok WHERE kod = $account LIMIT 1";
+                cmd.CommandText = "SELECT nev FROM auditxml_szamlaszamok WHERE tkod = $account LIMIT 1";
                 cmd.Parameters.Add(new DuckDBParameter("account", account));
                 var scalar = cmd.ExecuteScalar();
                 if (scalar != null && scalar != DBNull.Value)
@@ -328,7 +328,7 @@ public partial class CounterAccountTurnoverViewModel : ObservableObject
                     WHERE t.kszamla = $account
                 ) sub
                 JOIN auditxml_bizonylatok b ON sub.bizid = b.bizid
-                LEFT JOIN auditxml_szamlaszamok s ON sub.ellenszamla = s.kod
+                LEFT JOIN (SELECT tkod, MIN(nev) AS nev FROM auditxml_szamlaszamok GROUP BY tkod) s ON sub.ellenszamla = s.tkod
                 WHERE CAST(sub.teljdatum AS DATE) >= CAST('{dateFrom:yyyy-MM-dd}' AS DATE)
                   AND CAST(sub.teljdatum AS DATE) <= CAST('{dateTo:yyyy-MM-dd}' AS DATE)
                   {naploFilter}

@@ -2109,7 +2109,7 @@ namespace NortaLio.ViewModels
             sb.AppendLine($"Megbízhatósági szint: {_lastSample.ConfidenceLevelPct:N0}% (konfidencia faktor: {_lastSample.ConfidenceFactor:N3})");
             sb.AppendLine($"Tűréshatár (TM): {_lastSample.TolerableMisstatement:N0} Ft");
             sb.AppendLine($"Várható hiba (EM): {_lastSample.ExpectedMisstatement:N0} Ft");
-            sb.AppendLine($"Negatív értékek kezelése: {(_lastSample.NegativeValueHandling == NegativeValueHandling.Exclude ? "Kizárás" : "Abszolút érték")}");
+            sb.AppendLine($"Negatív értékek kezelése: {(_lastSample.NegativeValueHandling == NegativeValueHandling.ExcludeNegative ? "Kizárás" : "Abszolút érték")}");
             sb.AppendLine();
 
             sb.AppendLine("=== POPULÁCIÓ ===");
