@@ -75,6 +75,7 @@ public partial class App : Application
         services.AddTransient<CompanyManagementViewModel>();
         services.AddTransient<SupportCenterViewModel>();
         services.AddTransient<AltmanZAnalysisViewModel>();
+        services.AddTransient<GeneralLedgerStatementViewModel>();
         services.AddSingleton<ChangelogService>();
         services.AddTransient<NortaLio.ViewModels.ChangelogViewModel>();
         return services.BuildServiceProvider();
