@@ -20,13 +20,22 @@ internal static class TestHome
     }
 }
 
-/// <summary>Változásnapló and Beállítások (Névjegy's AboutViewModel sits in a view file that is not in the build yet).</summary>
+/// <summary>Változásnapló, Névjegy and Beállítások.</summary>
 [Collection(nameof(AppSettings))]
 public class SettingsTests
 {
     private static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 500 && !done(); i++) await Task.Delay(10);
+    }
+
+    [Fact]
+    public void AboutShowsTheProgramVersionAndTheRuntime()
+    {
+        var vm = new NortaLio.Views.AboutViewModel();
+
+        Assert.Equal("v" + typeof(NortaLio.Views.AboutViewModel).Assembly.GetName().Version!.ToString(3), vm.AppVersion);
+        Assert.Equal(System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription, vm.DotNetVersion);
     }
 
     [Fact]
