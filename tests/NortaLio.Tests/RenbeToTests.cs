@@ -163,13 +163,17 @@ public class RenbeToTests : IDisposable
         await _api.CegjelzoSearchAsync("12345678");
         await _api.CegjelzoSearchAsync("12345678");
         var chat = await _api.ChatAsync([RenbeToChatMessage.User("Szia")], "r", null);
-        // LoadSnapshotAsync reads the version from typeof(App), which needs WPF, and the company
-        // file part needs the schema: the usage part under it is called directly.
+        // LoadSnapshotAsync reads the version from typeof(App), which needs WPF: the company file
+        // and usage parts under it are called directly.
         var load = typeof(DatabaseInfoService).GetMethod("LoadSubscriptionAllocationsAsync", Private)!;
         var allocations = await (Task<List<DatabaseInfoSubscriptionAllocationItem>>)load.Invoke(new DatabaseInfoService(_api), null)!;
+        using var connection = DatabaseConnectionHelper.CreateReadOnlyConnection(SampleCompany.CreateImported());
+        var tables = (List<DatabaseInfoTableStatisticItem>)typeof(DatabaseInfoService).GetMethod("LoadTableStatistics", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [connection])!;
 
         Assert.Equal(1, allocations.Single(a => a.Source == "Cégjelző").Used);
         Assert.Equal(chat!.Data!.Usage!.TotalTokens, allocations.Single(a => a.Source == "OpenAI").Used);
+        Assert.Equal(43, tables.Single(t => t.TableName == "auditxml_tetelek").RowCount);
+        Assert.Equal(22, tables.Single(t => t.TableName == "auditxml_bizonylatok").RowCount);
     }
 
     private sealed class RecordingDialog : IDialogService
