@@ -31,6 +31,18 @@ public partial class App : Application
         services.AddTransient<AltmanZAnalysisViewModel>();
         services.AddSingleton<ChangelogService>();
         services.AddTransient<NortaLio.ViewModels.ChangelogViewModel>();
+        services.AddSingleton<AuditXmlPeriodOutlierAnalysisService>();
+        services.AddSingleton<NavPeriodOutlierAnalysisService>();
+        services.AddTransient<PeriodOutlierAnalysisModel>();
+        services.AddTransient<CutoffRiskViewModel>();
+        services.AddTransient<PartnerConcentrationViewModel>();
+        services.AddTransient<ReversalAnalysisViewModel>();
+        services.AddTransient<BenfordAnalysisViewModel>();
+        services.AddTransient<RoundNumberAnalysisViewModel>();
+        services.AddTransient<DuplicateEntriesViewModel>();
+        services.AddTransient<WeekendEntriesViewModel>();
+        services.AddTransient<ThresholdAnalysisViewModel>();
+        services.AddTransient<OppositeSignEntriesViewModel>();
         return services.BuildServiceProvider();
     }
 }

@@ -116,7 +116,7 @@ public static class PartnerConcentrationWordExportService
             headerRow.AppendChild(new TableCell(
                 WordReportBuilder.CellProperties(80, Theme.PrimaryColor),
                 new Paragraph(new Run(
-                    WordReportBuilder.RunProperties(16, isBold: true, hexColor: "FFFFFF"),
+                    WordReportBuilder.RunProperties(16, bold: true, color: "FFFFFF"),
                     new Text(h)))));
         table.AppendChild(headerRow);
 
@@ -141,13 +141,13 @@ public static class PartnerConcentrationWordExportService
                 dataRow.AppendChild(new TableCell(
                     WordReportBuilder.CellProperties(80, bgColor),
                     new Paragraph(new Run(
-                        WordReportBuilder.RunProperties(16, hexColor: "374151"),
+                        WordReportBuilder.RunProperties(16, color: "374151"),
                         new Text(cell)))));
             table.AppendChild(dataRow);
         }
 
         b.Body.AppendChild(table);
-        b.AddParagraph("Kék háttér: az adott partner a Pareto 80%-os csoportba esik.", italic: true, sizeHalfPoints: 16, hexColor: "4B5563");
+        b.AddParagraph("Kék háttér: az adott partner a Pareto 80%-os csoportba esik.", italic: true, fontSize: 16, color: "4B5563");
     }
 
     private static void AddChartImage(WordReportBuilder b, MainDocumentPart mainPart, byte[] imageBytes)

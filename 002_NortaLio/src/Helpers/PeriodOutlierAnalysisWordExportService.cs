@@ -119,7 +119,7 @@ public static class PeriodOutlierAnalysisWordExportService
         var table = new Table();
         table.AppendChild(WordReportBuilder.CreateTableProperties(
             borderSize: 1, borderColor: "E5E7EB",
-            width: WordReportBuilder.TableWidthPercent(100), layoutFixed: true));
+            width: WordReportBuilder.TableWidthPercent(100), fixedLayout: true));
 
         var headers = new[]
         {

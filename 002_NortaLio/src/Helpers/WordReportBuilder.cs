@@ -88,7 +88,7 @@ namespace NortaLio.Helpers
         }
 
         /// <summary>Kulcs-érték párok táblázata szürke háttérrel.</summary>
-        public void AddKeyValueTable(IEnumerable<(string Key, string Value)> rows)
+        public void AddKeyValueTable(params IEnumerable<(string Key, string Value)> rows)
         {
             var fs = _theme.KeyValueFontSize;
             var table = new Table();
@@ -117,13 +117,12 @@ namespace NortaLio.Helpers
         }
 
         /// <summary>Normál szöveg bekezdés.</summary>
-        public void AddParagraph(string text, bool bold = false, bool italic = false, int fontSize = 18, string color = "374151", int spaceBefore = 0)
+        public void AddParagraph(string text, bool bold = false, bool italic = false, int fontSize = 18, string color = "374151", int spaceBefore = 0, int spacingAfter = 0)
         {
             var para = new Paragraph(new Run(RunProperties(fontSize, bold, italic, color), new Text(text) { Space = SpaceProcessingModeValues.Preserve }));
-            // With a non-positive spaceBefore no spacing element is added, and the style spacing
-            // applies.
-            if (spaceBefore > 0)
-                SetParagraphSpacing(para, before: spaceBefore, after: 0);
+            // With no positive spacing no spacing element is added, and the style spacing applies.
+            if (spaceBefore > 0 || spacingAfter > 0)
+                SetParagraphSpacing(para, before: spaceBefore, after: spacingAfter);
             _body.AppendChild(para);
         }
 

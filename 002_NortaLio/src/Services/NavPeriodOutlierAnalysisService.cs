@@ -118,7 +118,7 @@ public class NavPeriodOutlierAnalysisService
     // ---------------------------------------------------------------------------
     // Wrapping SQL – az aktuális CTE háttér + outlier stat számítás DuckDB-n belül
     // ---------------------------------------------------------------------------
-    private static string WrapGroupedSql(string groupedSql, PeriodOutlierAnalysisRequest request, string sourceLabel)
+    internal static string WrapGroupedSql(string groupedSql, PeriodOutlierAnalysisRequest request, string sourceLabel)
     {
         // Invariant culture keeps the decimal point a dot, so a Hungarian culture cannot write
         // "1,5" into the SQL.
@@ -256,7 +256,7 @@ public class NavPeriodOutlierAnalysisService
     /// go through Convert because DuckDB may return them as double, decimal or bigint depending on
     /// the aggregate; NULLs map to 0 or empty.
     /// </summary>
-    private static List<PeriodOutlierAnalysisRow> ReadRows(IDataReader reader, string analysisDisplayName)
+    internal static List<PeriodOutlierAnalysisRow> ReadRows(IDataReader reader, string analysisDisplayName)
     {
         var rows = new List<PeriodOutlierAnalysisRow>();
         while (reader.Read())
