@@ -73,10 +73,10 @@ public sealed class AnalysisTests : IDisposable
         var vm = new BenfordAnalysisViewModel();
         await vm.LoadDataSourcesCommand.ExecuteAsync(null);
         Assert.Equal([null, id, null], vm.DataSources.Select(s => s.SavedQueryId));
-        Assert.Equal([13, 8, 4, 4, 5, 4, 0, 5, 2], vm.Rows.Select(r => r.ActualCount));
-        Assert.Equal(5 * 100.0 / 45 - Math.Log10(1 + 1.0 / 8) * 100, vm.Rows[7].Deviation, 9);
-        Assert.Equal([7, 8], vm.Rows.Where(r => r.IsSuspicious).Select(r => r.Digit));
-        Assert.Equal(("45", "2"), (vm.TotalCountText, vm.SuspiciousCountText));
+        Assert.Equal([13, 8, 4, 2, 5, 4, 0, 5, 2], vm.Rows.Select(r => r.ActualCount));
+        Assert.Equal(5 * 100.0 / 43 - Math.Log10(1 + 1.0 / 8) * 100, vm.Rows[7].Deviation, 9);
+        Assert.Equal([4, 7, 8], vm.Rows.Where(r => r.IsSuspicious).Select(r => r.Digit));
+        Assert.Equal(("43", "3"), (vm.TotalCountText, vm.SuspiciousCountText));
 
         var saved = new BenfordAnalysisViewModel { SelectedDataSource = vm.DataSources[1] };
         saved.SelectedValueColumn = saved.AvailableValueColumns.Single(c => c.ColumnName == "afaalap");
@@ -102,8 +102,8 @@ public sealed class AnalysisTests : IDisposable
         var vm = new RoundNumberAnalysisViewModel();
         await vm.LoadDataSourcesCommand.ExecuteAsync(null);
 
-        Assert.Equal([41, 39, 24, 16, 6, 0], vm.Rows.Select(r => r.Count));
-        Assert.Equal(("45", $"{41:N0} ({41 * 100.0 / 45:N1}%)", "5"), (vm.TotalCountText, vm.RoundCountText, vm.SuspiciousCountText));
+        Assert.Equal([39, 37, 22, 16, 6, 0], vm.Rows.Select(r => r.Count));
+        Assert.Equal(("43", $"{39:N0} ({39 * 100.0 / 43:N1}%)", "5"), (vm.TotalCountText, vm.RoundCountText, vm.SuspiciousCountText));
     }
 
     [Fact]
@@ -267,19 +267,18 @@ public sealed class AnalysisTests : IDisposable
     }
 
     [Fact]
-    public async Task ReversalsAreFoundByNegativeAmountAndBySwappedAccountsAndReported()
+    public async Task TheSampleStornoIsFoundByItsNegativeAmountsAndReported()
     {
         Sample();
         var vm = new ReversalAnalysisViewModel();
         await vm.InitializeCommand.ExecuteAsync(null);
 
-        Assert.Equal([("VEGY-2024-012", "T/K pár: 691↔711", 45000m, 0), ("SZSZ-2024-107", "Negatív összeg", -250000m, 7),
-            ("SZSZ-2024-107", "Negatív összeg", -67500m, 7), ("VEGY-2024-013", "T/K pár: 711↔691", 45000m, 0)],
+        Assert.Equal([("SZSZ-2024-107", "Negatív összeg", -250000m, 7), ("SZSZ-2024-107", "Negatív összeg", -67500m, 7)],
             vm.Rows.Select(r => (r.Bizszam, r.DetektalasMod, r.Osszeg, r.KesesiNapok)));
-        Assert.Equal(("2", "0", "2", "4"), (vm.NegativeCountText, vm.KeywordCountText, vm.PairCountText, vm.TotalCountText));
+        Assert.Equal(("2", "0", "0", "2"), (vm.NegativeCountText, vm.KeywordCountText, vm.PairCountText, vm.TotalCountText));
 
         var texts = Docx(path => ReversalAnalysisWordExportService.Export(path, vm));
-        Assert.Contains("T/K pár: 711↔691", texts);
+        Assert.Contains("Sztornó: SZSZ-2024-106 téves könyvelés", texts);
         Assert.Contains($"{-250000m:N0}", texts);
         Assert.Contains("2 db", texts);
     }
