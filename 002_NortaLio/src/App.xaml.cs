@@ -90,6 +90,12 @@ public partial class App : Application
         services.AddTransient<RoundNumberAnalysisViewModel>();
         services.AddTransient<ThresholdAnalysisViewModel>();
         services.AddTransient<WeekendEntriesViewModel>();
+        services.AddSingleton<AuditXmlPeriodOutlierAnalysisService>();
+        services.AddSingleton<NavPeriodOutlierAnalysisService>();
+        services.AddTransient<PeriodOutlierAnalysisModel>();
+        services.AddTransient<CutoffRiskViewModel>();
+        services.AddTransient<PartnerConcentrationViewModel>();
+        services.AddTransient<ReversalAnalysisViewModel>();
         return services.BuildServiceProvider();
     }
 }
