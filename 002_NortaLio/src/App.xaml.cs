@@ -85,6 +85,7 @@ public partial class App : Application
         services.AddTransient<DatabaseInfoViewModel>();
         services.AddTransient<DuplicateEntriesViewModel>();
         services.AddTransient<FxAnalysisViewModel>();
+        services.AddTransient<MusSamplingViewModel>();
         services.AddTransient<NavAuditComparisonViewModel>();
         services.AddTransient<OppositeSignEntriesViewModel>();
         services.AddTransient<RoundNumberAnalysisViewModel>();

@@ -105,8 +105,8 @@ public partial class ImportedTablesManagerView : UserControl, IContextHelpProvid
             dlg.FileName,
             Vm.SelectedFile.DisplayName,
             $"Forrás: {Vm.SelectedFile.FajlNev} | Tábla: {Vm.SelectedFile.TablaNev} | {dt.Rows.Count:N0} sor",
-            headerMappings: headerMappings,
-            dataSheetName: "Adatok");
+            columnMapping: headerMappings,
+            sheetName: "Adatok");
     }
 
     private void BtnOpenQueryBuilder_Click(object sender, RoutedEventArgs e)
