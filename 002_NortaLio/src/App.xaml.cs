@@ -31,6 +31,9 @@ public partial class App : Application
         services.AddTransient<AltmanZAnalysisViewModel>();
         services.AddSingleton<ChangelogService>();
         services.AddTransient<NortaLio.ViewModels.ChangelogViewModel>();
+        services.AddTransient<NavAuditComparisonViewModel>();
+        services.AddTransient<NavVatSummaryService>();
+        services.AddTransient<NavVatSummaryViewModel>();
         return services.BuildServiceProvider();
     }
 }

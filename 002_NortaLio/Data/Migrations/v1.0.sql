@@ -291,3 +291,56 @@ SELECT l.szamlaszam, l.nev, 'O',
 FROM auditxml_osszesito_szintek l
 LEFT JOIN szamlak s ON s.tkod LIKE l.szamlaszam || '%'
 GROUP BY l.szamlaszam, l.nev;
+
+-- NAV vs. books (Data/Queries/NavAudit*.sql). nav_audit_norm: an invoice number without case, spaces, '-' and '/'.
+CREATE OR REPLACE MACRO nav_audit_norm(x) AS regexp_replace(upper(trim(x)), '[\s\-\/]', '', 'g');
+
+-- Book lines on the invoice side of the partner account: customer debit (OUTBOUND), supplier credit (INBOUND). Accounts
+-- from the Parameterek patterns, else 31% / 44%, 45% and VAT 46% (as PartnerAccountPatterns); afa: the counter account is VAT.
+CREATE OR REPLACE MACRO nav_audit_tetelek(irany) AS TABLE
+WITH minta AS (
+    SELECT CASE WHEN tipus IN ('beafa', 'viafa', 'koafa') THEN 'afa' ELSE tipus END AS tipus, szamlaszam AS minta
+    FROM auditxml_parameterek_szamlaszamok WHERE COALESCE(TRIM(szamlaszam), '') <> ''
+),
+minden_minta AS (
+    SELECT * FROM minta
+    UNION ALL SELECT * FROM (VALUES ('vevo', '31%'), ('szallito', '44%'), ('szallito', '45%')) v(tipus, minta)
+    WHERE NOT EXISTS (SELECT 1 FROM minta WHERE tipus IN ('vevo', 'szallito'))
+    UNION ALL SELECT 'afa', '46%' WHERE NOT EXISTS (SELECT 1 FROM minta WHERE tipus = 'afa')
+)
+SELECT t.bizid, t.tetid, b.bizszam, b.datum, b.naplo, nap.nev AS naplo_nev, t.partner, p.nev AS partner_nev, p.adoszam, p.euadoszam,
+       NULLIF(left(regexp_replace(COALESCE(p.adoszam, ''), '[^0-9]', '', 'g'), 8), '') AS adokulcs,
+       t.osszeg, t.devosszeg, NULLIF(upper(trim(t.devnem)), '') AS devnem, t.devarfolyam, t.teljdatum, t.puazo, t.szttetid,
+       CASE WHEN t.afahonap BETWEEN 1 AND 12 THEN make_date(t.afaev, t.afahonap, 1) END AS afaidoszak,
+       EXISTS (SELECT 1 FROM minden_minta m WHERE m.tipus = 'afa'
+               AND COALESCE(CASE WHEN irany = 'INBOUND' THEN t.tszamla ELSE t.kszamla END, '') LIKE m.minta) AS afa
+FROM auditxml_tetelek t
+JOIN auditxml_bizonylatok b ON b.bizid = t.bizid
+LEFT JOIN auditxml_naplok nap ON nap.kod = b.naplo
+LEFT JOIN auditxml_partnerek p ON p.kod = t.partner
+WHERE EXISTS (SELECT 1 FROM minden_minta m WHERE m.tipus = CASE WHEN irany = 'INBOUND' THEN 'szallito' ELSE 'vevo' END
+              AND COALESCE(CASE WHEN irany = 'INBOUND' THEN t.kszamla ELSE t.tszamla END, '') LIKE m.minta);
+
+-- NAV documents of a direction with their partner (supplier for INBOUND, customer for OUTBOUND); azon: the number has a digit
+-- and no other document of the direction has it.
+CREATE OR REPLACE MACRO nav_audit_szamlak(irany) AS TABLE
+SELECT n.*, CASE WHEN irany = 'INBOUND' THEN supplier_name ELSE customer_name END AS partner_nev,
+       CASE WHEN irany = 'INBOUND' THEN supplier_tax_number ELSE customer_tax_number END AS partner_ado,
+       CASE WHEN irany = 'INBOUND' THEN supplier_group_member_tax_number ELSE customer_group_member_tax_number END AS csoport,
+       nav_audit_norm(invoice_number) AS k, NULLIF(nav_audit_norm(original_invoice_number), '') AS ko,
+       regexp_matches(invoice_number, '[0-9]') AND count(*) OVER (PARTITION BY nav_audit_norm(invoice_number)) = 1 AS azon
+FROM nav_invoice n WHERE invoice_direction = irany;
+
+-- Book lines of the chosen journals (minden, or the codes "3,7") keyed by puazo or bizszam (kulcs), and the vouchers that
+-- pair with each NAV document: booked under its own number, else (STORNO/MODIFY) under the original's; of these the ones of
+-- the document's sign, but all own-number ones when none has its sign. A voucher pairs only with one key on its lines.
+CREATE OR REPLACE MACRO nav_audit_sorok(irany, kulcs, minden, kodok) AS TABLE
+SELECT *, NULLIF(nav_audit_norm(CASE WHEN kulcs = 'puazo' THEN puazo ELSE bizszam END), '') AS k
+FROM nav_audit_tetelek(irany) WHERE minden OR list_contains(string_split(kodok, ','), CAST(naplo AS VARCHAR));
+
+CREATE OR REPLACE MACRO nav_audit_parok(irany, kulcs, minden, kodok) AS TABLE
+WITH biz AS (SELECT bizid, min(k) AS k, sum(osszeg) AS brutto FROM nav_audit_sorok(irany, kulcs, minden, kodok) GROUP BY bizid HAVING count(DISTINCT k) = 1)
+SELECT id, bizid, direkt FROM (
+    SELECT n.id, b.bizid, b.k = n.k AS direkt, COALESCE(sign(b.brutto) = sign(n.invoice_gross_amount_huf), FALSE) AS elojel
+    FROM nav_audit_szamlak(irany) n JOIN biz b ON b.k = n.k OR b.k = n.ko AND NOT EXISTS (SELECT 1 FROM biz WHERE biz.k = n.k))
+QUALIFY elojel OR direkt AND NOT bool_or(elojel) OVER (PARTITION BY id);
