@@ -9,6 +9,8 @@ using NortaLio.ViewModels;
 
 namespace NortaLio.Tests;
 
+// NORTALIO_NAV_URL is process-wide: NavAuditTests sets it too, so the two never run at once.
+[Collection(nameof(AppSettings))]
 public class NavTests : IDisposable
 {
     private const string SigningKey = "ab-12cd-34ef-5678-9abc-def01234567";
