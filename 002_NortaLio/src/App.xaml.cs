@@ -97,6 +97,8 @@ public partial class App : Application
         services.AddTransient<CutoffRiskViewModel>();
         services.AddTransient<PartnerConcentrationViewModel>();
         services.AddTransient<ReversalAnalysisViewModel>();
+        services.AddTransient<NavVatSummaryService>();
+        services.AddTransient<NavVatSummaryViewModel>();
         return services.BuildServiceProvider();
     }
 }
