@@ -26,6 +26,18 @@ public partial class App : Application
         Services = ConfigureServices();
     }
 
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        Velopack.VelopackApp.Build().Run();
+        base.OnStartup(e);
+        // The splash is the first window, so WPF takes it for the main window; the real one
+        // takes its place when it loads, as dialogs use Application.Current.MainWindow as owner.
+        EventManager.RegisterClassHandler(typeof(MainWindow), FrameworkElement.LoadedEvent,
+            new RoutedEventHandler((sender, _) => MainWindow = (Window)sender));
+        new SplashScreen().Show();
+        _ = CheckForVelopackUpdatesAsync(userInitiated: false);
+    }
+
     /// <summary>
     /// Asks the update source of the chosen channel for a newer version and records it in
     /// AppSettings; when the user asked, it reports the outcome and offers to install it.
