@@ -1,7 +1,6 @@
 // Stand-in for the MNB exchange-rate SOAP service: answers GetCurrencies and GetExchangeRates from a rates file.
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
 using System.Security;
 using System.Text;
 using System.Xml.Linq;
@@ -19,50 +18,32 @@ public class MnbServer : IDisposable
 
     public string BaseAddress { get; private set; } = "";
 
-    public void Start(int port = 0)
-    {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        BaseAddress = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(BaseAddress);
-        _listener.Start();
-        _ = Task.Run(Serve);
-    }
+    public void Start(int port = 0) => BaseAddress = Loopback.Serve(_listener, port, Handle);
 
-    private async Task Serve()
+    private void Handle(HttpListenerContext ctx)
     {
-        while (_listener.IsListening)
+        try
         {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            try
+            var body = XDocument.Load(ctx.Request.InputStream).Descendants();
+            var op = body.FirstOrDefault(e => e.Name.Namespace == Ns);
+            var result = op?.Name.LocalName switch
             {
-                var body = XDocument.Load(ctx.Request.InputStream).Descendants();
-                var op = body.FirstOrDefault(e => e.Name.Namespace == Ns);
-                var result = op?.Name.LocalName switch
-                {
-                    "GetCurrencies" => Currencies(),
-                    "GetExchangeRates" => Rates(body),
-                    _ => null
-                };
-                ctx.Response.StatusCode = result == null ? 500 : 200;
-                if (result != null)
-                {
-                    var xml = $"<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
-                              $"<{op!.Name.LocalName}Response xmlns=\"{Ns}\"><{op.Name.LocalName}Result>{SecurityElement.Escape(result)}</{op.Name.LocalName}Result></{op.Name.LocalName}Response></soap:Body></soap:Envelope>";
-                    var bytes = Encoding.UTF8.GetBytes(xml);
-                    ctx.Response.ContentType = "text/xml; charset=utf-8";
-                    await ctx.Response.OutputStream.WriteAsync(bytes);
-                }
+                "GetCurrencies" => Currencies(),
+                "GetExchangeRates" => Rates(body),
+                _ => null
+            };
+            ctx.Response.StatusCode = result == null ? 500 : 200;
+            if (result != null)
+            {
+                var xml = $"<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+                          $"<{op!.Name.LocalName}Response xmlns=\"{Ns}\"><{op.Name.LocalName}Result>{SecurityElement.Escape(result)}</{op.Name.LocalName}Result></{op.Name.LocalName}Response></soap:Body></soap:Envelope>";
+                var bytes = Encoding.UTF8.GetBytes(xml);
+                ctx.Response.ContentType = "text/xml; charset=utf-8";
+                ctx.Response.OutputStream.Write(bytes);
             }
-            catch { ctx.Response.StatusCode = 400; }
-            ctx.Response.Close();
         }
+        catch { ctx.Response.StatusCode = 400; }
+        ctx.Response.Close();
     }
 
     private List<(string Curr, DateTime Date, int Unit, decimal Rate)> Load() =>

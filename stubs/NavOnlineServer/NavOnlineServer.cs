@@ -2,7 +2,6 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
@@ -21,28 +20,7 @@ public class NavOnlineServer(string dataPath, int pageSize = 100) : IDisposable
     private readonly HttpListener _listener = new();
     public string BaseAddress { get; private set; } = "";
 
-    public void Start(int port = 0)
-    {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        BaseAddress = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(BaseAddress);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); } catch { return; }
-                _ = Task.Run(() => Handle(context));
-            }
-        });
-    }
+    public void Start(int port = 0) => BaseAddress = Loopback.Serve(_listener, port, context => Task.Run(() => Handle(context)));
 
     public void Dispose() => _listener.Close();
 

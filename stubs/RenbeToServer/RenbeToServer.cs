@@ -1,7 +1,6 @@
 // Stand-in for the RenbeTo server (device activation, AI chat relay, Cégjelző, usage counters, support tickets), which can't be reached here.
 using System.Collections.Specialized;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -31,37 +30,13 @@ public sealed class RenbeToServer : IDisposable
 
     public string BaseAddress { get; private set; } = string.Empty;
 
-    /// <summary>
-    /// Port 0 picks a free port.
-    /// </summary>
-    public void Start(int port = 0)
+    public void Start(int port = 0) => BaseAddress = Loopback.Serve(_listener, port, context =>
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        BaseAddress = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(BaseAddress);
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
+        try { Handle(context); }
+        catch (Exception ex) { try { Reply(context, 500, Fail(ex.Message, "server_error")); } catch { } }
+    });
 
     public void Dispose() => _listener.Close();
-
-    private async Task ServeAsync()
-    {
-        while (true)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch { return; }
-            try { Handle(context); }
-            catch (Exception ex) { try { Reply(context, 500, Fail(ex.Message, "server_error")); } catch { } }
-        }
-    }
 
     private void Handle(HttpListenerContext context)
     {
