@@ -107,8 +107,7 @@ namespace NortaLio.Helpers
                 // Taint részletek
                 if (vm.UelTaintDetails.Any())
                 {
-                    b.AddParagraph("Hibás tételek részletezése:", bold: true, fontSize: 18, color: "374151");
-                    WordReportBuilder.SetParagraphSpacing((Paragraph)b.Body.LastChild!, after: 120);
+                    b.AddParagraph("Hibás tételek részletezése:", bold: true, fontSize: 18, color: "374151", spacingAfter: 120);
                     AddTaintTable(b, vm.UelTaintDetails);
                 }
 
@@ -303,8 +302,7 @@ namespace NortaLio.Helpers
             b.AddParagraph(
                 $"Az alábbi {uniqueKeys.Count:N0} egyedi {vm.ReportingGroupColumnName} tartalmaz kiválasztott mintaelemet. " +
                 $"Ezeket szükséges előkeresni és vizsgálatnak alávetni.",
-                color: "374151");
-            WordReportBuilder.SetParagraphSpacing((Paragraph)b.Body.LastChild!, after: 80);
+                color: "374151", spacingAfter: 80);
 
             var table = new Wp.Table();
             table.AppendChild(WordReportBuilder.CreateTableProperties(1, "E5E7EB", b.DefaultTableWidth()));
