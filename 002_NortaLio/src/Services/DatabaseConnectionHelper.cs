@@ -68,10 +68,10 @@ public static class DatabaseConnectionHelper
     /// <returns>Modified connection string</returns>
     private static string AddAccessModeParameter(string connectionString, string accessMode)
     {
-        // Remove existing access_mode parameter if present (case-insensitive)
         // A bare file path (no key=value pair) is taken as the Data Source.
         if (!connectionString.Contains('='))
             connectionString = $"Data Source={connectionString}";
+        // Remove existing access_mode parameter if present (case-insensitive)
         var cleanedConnectionString = RemoveAccessModeParameter(connectionString);
         
         // Add the new access_mode parameter

@@ -89,8 +89,8 @@ public class NavInvoiceDetailedDownloadService
                     throw new InvalidOperationException("A NAV válasz nem tartalmazott számla XML-t.");
                 var xml = InvoiceDataHelper.DecodeInvoiceData(result.InvoiceDataContent, result.CompressedContentIndicator);
                 var data = (InvoiceData)InvoiceSerializer.Deserialize(new StringReader(xml))!;
-                var lineCount = Save(connection, invoice.Id, data.InvoiceMain?.Invoice ?? data.InvoiceMain?.BatchInvoice?.Invoice);
-                InvoiceDownloaded?.Invoke(this, new InvoiceDownloadedEventArgs(invoice.Number, lineCount));
+                Save(connection, invoice.Id, data.InvoiceMain?.Invoice ?? data.InvoiceMain?.BatchInvoice?.Invoice);
+                InvoiceDownloaded?.Invoke(this, new InvoiceDownloadedEventArgs(invoice.Number));
             }
             catch (Exception ex)
             {
@@ -117,7 +117,7 @@ public class NavInvoiceDetailedDownloadService
     }
 
     /// <summary>Egy tranzakcióban cseréli a számla tételeit és tölti a fej kivonatban nem szereplő mezőit.</summary>
-    private static int Save(DuckDBConnection connection, long id, InvoiceType? invoice)
+    private static void Save(DuckDBConnection connection, long id, InvoiceType? invoice)
     {
         var lines = invoice?.InvoiceLines?.Lines ?? [];
         var supplier = invoice?.InvoiceHead?.SupplierInfo;
@@ -161,17 +161,11 @@ public class NavInvoiceDetailedDownloadService
                 update.ExecuteNonQuery();
             transaction.Commit();
         }
-        return lines.Count;
     }
 
     private static int? Flag(bool? value) => value.HasValue ? (value.Value ? 1 : 0) : null;
 
-    private DuckDBConnection Open()
-    {
-        var connection = new DuckDBConnection($"Data Source={_connectionString};");
-        connection.Open();
-        return connection;
-    }
+    private DuckDBConnection Open() => DatabaseConnectionHelper.CreateConnection(_connectionString);
 
     private static DuckDBCommand Command(DuckDBConnection connection, string sql, params object?[] values)
     {
@@ -184,7 +178,7 @@ public class NavInvoiceDetailedDownloadService
 
     public record DownloadStatistics(int TotalCount, int PendingCount, int CompletedCount, int FailedCount);
     public record DownloadProgressEventArgs(int CurrentIndex, int TotalCount, string InvoiceNumber, double ProgressPercentage, double DownloadSpeed, TimeSpan EstimatedTimeRemaining);
-    public record InvoiceDownloadedEventArgs(string InvoiceNumber, int LineCount);
+    public record InvoiceDownloadedEventArgs(string InvoiceNumber);
     public record InvoiceDownloadErrorEventArgs(string InvoiceNumber, string ErrorMessage);
     public record DownloadStatusEventArgs(string Message, int ActiveWorkerCount, int RemainingInvoiceCount, int QueueSize, bool PausePending);
 }
