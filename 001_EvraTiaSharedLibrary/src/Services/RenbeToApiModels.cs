@@ -163,8 +163,6 @@ public class OpenAiActivity
 public class OpenAiModelUsage
 {
     public string? Model { get; set; }
-    public long Requests { get; set; }
-    public long TotalTokens { get; set; }
 }
 
 public class RenbeToDownloadedFile

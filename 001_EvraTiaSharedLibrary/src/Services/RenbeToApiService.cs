@@ -13,7 +13,7 @@ namespace EvraTia.Shared.Library.Services;
 /// </summary>
 public class RenbeToApiService : IRenbeToDeviceActivationService
 {
-    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly HttpClient _http;
     private string? _deviceToken;

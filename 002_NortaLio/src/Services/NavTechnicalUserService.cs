@@ -15,16 +15,14 @@ public static class NavTechnicalUserService
         {
             using var connection = DatabaseConnectionHelper.CreateReadOnlyConnection(connectionString);
             using var command = connection.CreateCommand();
-            command.CommandText = "SELECT login, password, signing_key, exchange_key, tax_number, environment, created_at, updated_at FROM nav_technical_user LIMIT 1";
+            command.CommandText = "SELECT login, password, signing_key, exchange_key, tax_number, environment FROM nav_technical_user LIMIT 1";
             using var reader = command.ExecuteReader();
             if (!reader.Read()) return null;
             string Text(int i) => reader.IsDBNull(i) ? string.Empty : reader.GetString(i);
             return new NavTechnicalUser
             {
                 Login = Text(0), Password = Text(1), SigningKey = Text(2), ExchangeKey = Text(3), TaxNumber = Text(4),
-                Environment = reader.IsDBNull(5) ? "TEST" : reader.GetString(5),
-                CreatedAt = reader.IsDBNull(6) ? null : reader.GetDateTime(6),
-                UpdatedAt = reader.IsDBNull(7) ? null : reader.GetDateTime(7)
+                Environment = reader.IsDBNull(5) ? "TEST" : reader.GetString(5)
             };
         }
         catch (Exception)
