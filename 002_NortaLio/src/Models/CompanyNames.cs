@@ -20,6 +20,7 @@ namespace NortaLio.Models
         public string? Name { get; set; }
         public string? Title { get; set; }
         public string? Type { get; set; }
+        [JsonPropertyName("start_date")]
         public string? StartDate { get; set; }
         public string? Address { get; set; }
     }
