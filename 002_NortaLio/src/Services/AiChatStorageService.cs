@@ -21,7 +21,7 @@ public static class AiChatStorageService
 
     private static string ChatFile(string? companyPath, Guid id) => Path.Combine(ChatFolder(companyPath), id + ".json");
 
-    /// <summary>Unreadable files are skipped; a folder that cannot be read throws IOException.</summary>
+    /// <summary>Files that are not valid JSON are skipped; a file or folder that cannot be read throws IOException.</summary>
     public static List<AiChatConversationSummary> GetConversationSummaries(string? companyPath)
     {
         var folder = ChatFolder(companyPath);
@@ -33,8 +33,7 @@ public static class AiChatStorageService
                 CustomTitle = c.CustomTitle,
                 PreviewText = c.PreviewText,
                 LastModifiedAt = c.LastModifiedAt
-            })
-            .OrderByDescending(s => s.LastModifiedAt).ToList();
+            }).ToList();
     }
 
     /// <summary>Null when the conversation is missing or cannot be read.</summary>
