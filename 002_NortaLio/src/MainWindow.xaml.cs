@@ -976,7 +976,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     public void OpenWindow(string windowName)
     {
-        if (string.IsNullOrEmpty(windowName))
+        // Menu, tiles and shortcuts all come here, so no window opens without a valid access.
+        if (string.IsNullOrEmpty(windowName) || !AppSettings.Instance.HasValidAccess)
             return;
 
         // Special handling for Excel Importer (Dialog/Singleton window)
