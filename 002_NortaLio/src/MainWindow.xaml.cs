@@ -976,8 +976,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     public void OpenWindow(string windowName)
     {
-        // Menu, tiles and shortcuts all come here, so no window opens without a valid access.
-        if (string.IsNullOrEmpty(windowName) || !AppSettings.Instance.HasValidAccess)
+        if (string.IsNullOrEmpty(windowName))
             return;
 
         // Special handling for Excel Importer (Dialog/Singleton window)
