@@ -3,10 +3,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using EvraTia.Shared.Library.Services;
-using NortaLio.Models;
-using NortaLio.Services;
-using NortaLio.Stubs;
-using NortaLio.ViewModels;
 
 namespace NortaLio.Tests;
 
@@ -16,24 +12,23 @@ namespace NortaLio.Tests;
 /// the fields they read set as InitializeAssistant sets them.
 /// </summary>
 [Collection(nameof(AppSettings))]
-public class AiAssistantTests : IDisposable
+public class AiAssistantTests : CompanyTest
 {
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-    private readonly RenbeToServer _server = new(Path.Combine(AppContext.BaseDirectory, "Data", "RenbeTo", "cegjelzo.json"));
+    private readonly RenbeToStandIn _renbeTo = new();
     private readonly RenbeToApiService _api;
     private readonly string _company = SampleCompany.CreateImported();
 
     public AiAssistantTests()
     {
-        _server.Start();
-        _api = new RenbeToApiService(_server.BaseAddress);
+        _api = _renbeTo.Api;
         _api.LoadDeviceToken("teszt");
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        AppSettings.Instance.OpenCompanyFilePath = null;
-        _server.Dispose();
+        _renbeTo.Dispose();
+        base.Dispose();
     }
 
     private static object? Call(object? target, string method, params object?[] args)

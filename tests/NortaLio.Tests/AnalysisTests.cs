@@ -2,9 +2,6 @@ using System.Data;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using NortaLio.Helpers;
-using NortaLio.Models;
-using NortaLio.Services;
-using NortaLio.ViewModels;
 using SkiaSharp;
 using Extent = DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent;
 
@@ -12,44 +9,22 @@ namespace NortaLio.Tests;
 
 /// <summary>The audit analyses (jobs 28-32 and 34-38) and their Word exports on the sample company.</summary>
 [Collection(nameof(AppSettings))]
-public sealed class AnalysisTests : IDisposable
+public sealed class AnalysisTests : CompanyTest
 {
-    private readonly IDialogService _dialogs = Dialog.Current;
-    private readonly TestDialogs _messages = new();
     private string _db = "";
 
-    public AnalysisTests() => Dialog.Current = _messages;
-
-    public void Dispose() => Dialog.Current = _dialogs;
-
-    private void Open(string db)
-    {
-        AppSettings.Instance.OpenCompanyInfo = new DbInfo { Cegnev = "Tiszavirág Kereskedelmi Kft.", Adoszam = "25318744-2-03", CegEv = "2024" };
-        AppSettings.Instance.OpenCompanyFilePath = _db = db;
-        AppSettings.Instance.HasOpenCompany = true;
-    }
-
-    private void Sample() => Open(SampleCompany.CreateImported());
+    private void Sample() => _db = SampleCompany.Open();
 
     /// <summary>An empty company with only these entries, each "(bizid, tszamla, kszamla, osszeg, teljdatum, rogzitve, szoveg)"; document B{bizid} is dated at its first entry.</summary>
     private void Entries(params string[] rows)
     {
-        Open(SampleCompany.CreateEmpty());
-        Exec($"""
+        SampleCompany.Exec(_db = SampleCompany.Open(SampleCompany.CreateEmpty()), $"""
             INSERT INTO auditxml_tetelek (bizid, tszamla, kszamla, osszeg, teljdatum, rogzitve, szoveg) VALUES {string.Join(", ", rows)};
             INSERT INTO auditxml_bizonylatok (bizid, naplo, bizszam, datum) SELECT bizid, 1, 'B' || bizid, MIN(teljdatum) FROM auditxml_tetelek GROUP BY bizid;
             """);
     }
 
     private void Amounts(params string[] amounts) => Entries([.. amounts.Select(a => $"(1, '529', '454', {a}, '2024-06-03', NULL, '')")]);
-
-    private void Exec(string sql)
-    {
-        using var connection = DatabaseConnectionHelper.CreateConnection(_db);
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
 
     /// <summary>Writes a report next to the company file and reads its texts back with OpenXml.</summary>
     private List<string> Docx(Action<string> export, Action<MainDocumentPart>? check = null)
@@ -160,22 +135,14 @@ public sealed class AnalysisTests : IDisposable
     }
 
     [Fact]
-    public async Task ThresholdAnalysisFindsTheFeeJustUnderOneMillion()
+    public async Task ThresholdAnalysisFindsTheFeeJustUnderOneMillionWithinABandWithoutItsEdges()
     {
         Sample();
         var vm = new ThresholdAnalysisViewModel { ThresholdInput = "1 000 000" };
         await vm.LoadDataSourcesCommand.ExecuteAsync(null);
-
         var row = Assert.Single(vm.Rows);
         Assert.Equal(("SZSZ-2024-110", "Kovács és Társa Tanácsadó Bt.", 999000m), (row.Bizszam, row.PartnerNev, row.Osszeg));
-    }
 
-    [Fact]
-    public async Task ThresholdBandExcludesBothEdgesAndRejectsAWideBand()
-    {
-        Sample();
-        var vm = new ThresholdAnalysisViewModel();
-        await vm.LoadDataSourcesCommand.ExecuteAsync(null);
         async Task<decimal[]> Band(string threshold, string pct)
         {
             (vm.ThresholdInput, vm.ProximityPctInput) = (threshold, pct);
@@ -186,7 +153,7 @@ public sealed class AnalysisTests : IDisposable
         Assert.Equal([999000m, 850000m, 640000m], await Band("1.000.000", "50"));
         Assert.Empty(await Band("500000", "5"));
         Assert.Empty(await Band("999000", "60"));
-        Assert.Equal("A közelségi % értéke 0–50 közé essen!", _messages.Messages.Single());
+        Assert.Equal("A közelségi % értéke 0–50 közé essen!", Dialogs.Messages.Single());
     }
 
     [Fact]
@@ -218,7 +185,7 @@ public sealed class AnalysisTests : IDisposable
     public async Task PeriodOutliersFindDecemberOnAuditXmlAndNavDataAndWriteTheReport()
     {
         Sample();
-        Exec("""
+        SampleCompany.Exec(_db, """
             INSERT INTO nav_invoice (invoice_direction, invoice_number, tax_number, issue_date, supplier_tax_number, supplier_name, invoice_gross_amount_huf, currency_code) VALUES
             ('INBOUND', 'ML-24-0931', '25318744', '2024-11-15', '14672031-2-10', 'Mátra Logisztika Kft.', 228600, 'HUF'),
             ('INBOUND', 'ML-24-1088', '25318744', '2024-12-16', '14672031-2-10', 'Mátra Logisztika Kft.', 5905500, 'HUF')

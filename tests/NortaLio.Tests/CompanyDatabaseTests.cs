@@ -1,12 +1,11 @@
+using System.Data;
 using System.Globalization;
 using System.Xml.Linq;
-using DuckDB.NET.Data;
-using NortaLio.Services;
-using NortaLio.ViewModels;
 
 namespace NortaLio.Tests;
 
-public class CompanyDatabaseTests
+[Collection(nameof(AppSettings))]
+public class CompanyDatabaseTests : CompanyTest
 {
     [Fact]
     public void AuditXmlImportFillsEveryTableAndTheFullEntryView()
@@ -19,10 +18,7 @@ public class CompanyDatabaseTests
             .Select(block => root.Element(block)!.Elements().Count())];
         Assert.Equal(expected, new[] { stats.Naplok, stats.Idoszakok, stats.Szamlaszamok, stats.Partnerek, stats.Rogzitok, stats.Bizonylatok, stats.Tetelek });
 
-        using var connection = new DuckDBConnection(SampleCompany.ConnectionString(path));
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = """
+        var counts = SampleCompany.Query(path, """
             SELECT (SELECT count(*) FROM auditxml_naplok), (SELECT count(*) FROM auditxml_idoszakok),
                    (SELECT count(*) FROM auditxml_szamlaszamok), (SELECT count(*) FROM auditxml_partnerek),
                    (SELECT count(*) FROM auditxml_rogzitok), (SELECT count(*) FROM auditxml_bizonylatok),
@@ -30,27 +26,20 @@ public class CompanyDatabaseTests
                    (SELECT count(*) FROM auditxml_parameterek_szamlaszamok WHERE tipus = 'vevo' AND szamlaszam = '311%'),
                    (SELECT count(*) FROM v_auditxml_teljes WHERE tszamla_nev IS NOT NULL AND kszamla_nev IS NOT NULL
                         AND (partner_kod = '' OR partner_nev IS NOT NULL))
-            """;
-        using (var reader = command.ExecuteReader())
-        {
-            Assert.True(reader.Read());
-            Assert.Equal<int>([.. expected, 1, 1, expected[^1]], Enumerable.Range(0, 10).Select(i => Convert.ToInt32(reader.GetValue(i))));
-        }
+            """).Rows[0].ItemArray;
+        Assert.Equal<int>([.. expected, 1, 1, expected[^1]], counts.Select(Convert.ToInt32));
 
-        command.CommandText = """
+        var rows = SampleCompany.Query(path, """
             SELECT bizszam, naplo_nev, tszamla, tszamla_nev, partner_nev, osszeg, devosszeg, devarfolyam, szt, szttetid, rogzito_nev
             FROM v_auditxml_teljes WHERE tetid IN (24, 34) ORDER BY tetid
-            """;
-        using var rows = command.ExecuteReader();
-        var read = () => { Assert.True(rows.Read()); return Enumerable.Range(0, 11).Select(i => rows.IsDBNull(i) ? null : Convert.ToString(rows.GetValue(i), CultureInfo.InvariantCulture)).ToArray(); };
-        Assert.Equal(["SZSZ-2024-107", "Szállító számlák", "529", "Egyéb igénybe vett szolgáltatások", "Pannon Irodaszer Kft.", "-250000.00", null, null, "8", "13", "Kovács Éva"], read());
-        Assert.Equal(["BANK-2024-12", "Bank", "385", "Devizaszámla EUR", "Alpine Handels GmbH", "1793700.00", "4500.00", "398.600000", null, null, "Kovács Éva"], read());
+            """).Rows.Cast<DataRow>().Select(r => r.ItemArray.Select(v => v is DBNull ? null : Convert.ToString(v, CultureInfo.InvariantCulture))).ToList();
+        Assert.Equal(["SZSZ-2024-107", "Szállító számlák", "529", "Egyéb igénybe vett szolgáltatások", "Pannon Irodaszer Kft.", "-250000.00", null, null, "8", "13", "Kovács Éva"], rows[0]);
+        Assert.Equal(["BANK-2024-12", "Bank", "385", "Devizaszámla EUR", "Alpine Handels GmbH", "1793700.00", "4500.00", "398.600000", null, null, "Kovács Éva"], rows[1]);
     }
 
     [Fact]
     public async Task AuditXmlImportViewModelLogsEachLoadAsSuccessfulOrFailed()
     {
-        Dialog.Current = new TestDialogs();
         var path = SampleCompany.CreateEmpty();
         var folder = Path.GetDirectoryName(path)!;
         File.WriteAllText(Path.Combine(folder, "ures.xml"), "<AuditXML/>");

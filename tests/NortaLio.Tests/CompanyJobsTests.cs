@@ -1,46 +1,25 @@
+using System.Data;
 using System.Reflection;
 using ClosedXML.Excel;
-using DuckDB.NET.Data;
-using NortaLio.Models;
-using NortaLio.Services;
-using NortaLio.ViewModels;
 
 namespace NortaLio.Tests;
 
 /// <summary>Cégek kezelése, AuditXML → Excel, Excel importálás, importált táblák, Excel munkalap másoló.</summary>
 [Collection(nameof(AppSettings))]
-public class CompanyJobsTests : IDisposable
+public class CompanyJobsTests : CompanyTest
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("cegek").FullName;
     private readonly string _folderBefore = AppSettings.Instance.DuckDbDirectory;
-    private readonly IDialogService _dialogBefore = Dialog.Current;
-    private readonly TestDialogs _dialogs = new();
 
-    public CompanyJobsTests()
-    {
-        AppSettings.Instance.DuckDbDirectory = _dir;
-        Dialog.Current = _dialogs;
-    }
+    public CompanyJobsTests() => AppSettings.Instance.DuckDbDirectory = _dir;
 
-    public void Dispose()
+    public override void Dispose()
     {
-        AppSettings.Instance.HasOpenCompany = false;
-        AppSettings.Instance.OpenCompanyFilePath = null;
-        AppSettings.Instance.OpenCompanyInfo = null;
         AppSettings.Instance.DuckDbDirectory = _folderBefore;
-        Dialog.Current = _dialogBefore;
+        base.Dispose();
     }
 
-    private static List<object?[]> Query(string db, string sql)
-    {
-        using var c = DatabaseConnectionHelper.CreateReadOnlyConnection(db);
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        using var r = cmd.ExecuteReader();
-        var rows = new List<object?[]>();
-        while (r.Read()) rows.Add([.. Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? null : r.GetValue(i))]);
-        return rows;
-    }
+    private static List<object?[]> Query(string db, string sql) => [.. SampleCompany.Query(db, sql).Rows.Cast<DataRow>().Select(r => r.ItemArray)];
 
     [Fact]
     public async Task CompaniesAreCreatedListedEditedOpenedAndDeleted()
@@ -59,7 +38,7 @@ public class CompanyJobsTests : IDisposable
         Assert.False(db.CreateDatabase(path, info, out error));
         Assert.Equal($"Az adatbázis fájl már létezik: {path}", error);
         await vm.OpenCompanyCommand.ExecuteAsync(null);
-        Assert.Equal(["Kérem válasszon ki egy céget a megnyitáshoz!"], _dialogs.Messages);
+        Assert.Equal(["Kérem válasszon ki egy céget a megnyitáshoz!"], Dialogs.Messages);
 
         info.Cegnev = "Minta Zrt.";
         info.Szekhely = "1111 Budapest, Fő utca 1";
@@ -73,7 +52,7 @@ public class CompanyJobsTests : IDisposable
         Assert.True(opened);
         Assert.Equal(path, AppSettings.Instance.OpenCompanyFilePath);
         Assert.Equal("1111 Budapest, Fő utca 1", AppSettings.Instance.OpenCompanyInfo!.Szekhely);
-        Assert.Equal("A(z) 'Minta Zrt.' cég sikeresen megnyitva!", _dialogs.Messages[^1]);
+        Assert.Equal("A(z) 'Minta Zrt.' cég sikeresen megnyitva!", Dialogs.Messages[^1]);
 
         vm.SelectedCompany = vm.Companies[0];
         await vm.DeleteCompanyCommand.ExecuteAsync(null);
@@ -88,25 +67,13 @@ public class CompanyJobsTests : IDisposable
     public void MigrationsRunAgainOverAnExistingSchemaWhenTheVersionIsLost()
     {
         var path = SampleCompany.CreateImported();
-        var db = new DuckDbDatabaseService();
-        using (var c = db.OpenConnection(path))
-        using (var cmd = c.CreateCommand())
-        {
-            cmd.CommandText = "UPDATE db_info SET verzio = NULL";
-            cmd.ExecuteNonQuery();
-        }
-        db.OpenConnection(path).Dispose();
+        SampleCompany.Exec(path, "UPDATE db_info SET verzio = NULL");
+        new DuckDbDatabaseService().OpenConnection(path).Dispose();
         Assert.Equal<object?>(["1.0", 43L], Query(path, "SELECT verzio, (SELECT count(*) FROM auditxml_tetelek) FROM db_info").Single());
 
         RegistryDbService.InitializeRegistry();
         var registry = Path.Combine(_dir, "registry.awdb");
-        using (var c = new DuckDBConnection($"Data Source={registry}"))
-        {
-            c.Open();
-            using var cmd = c.CreateCommand();
-            cmd.CommandText = "DELETE FROM registry_version";
-            cmd.ExecuteNonQuery();
-        }
+        SampleCompany.Exec(registry, "DELETE FROM registry_version");
         RegistryDbService.RegisterDatabase(path, "Minta", "1", "2024");
         Assert.Equal("1.0", Query(registry, "SELECT string_agg(version) FROM registry_version").Single()[0]);
     }
@@ -114,9 +81,7 @@ public class CompanyJobsTests : IDisposable
     [Fact]
     public void AuditXmlExportWritesTheImportedDataIntoSheets()
     {
-        var path = SampleCompany.CreateImported();
-        AppSettings.Instance.HasOpenCompany = true;
-        AppSettings.Instance.OpenCompanyFilePath = path;
+        var path = SampleCompany.Open();
         var (rowsBefore, headerBefore) = (AppSettings.Instance.ExcelExportMaxRowsPerSheet, AppSettings.Instance.ExcelExportIncludeHeader);
         var xlsx = Path.Combine(_dir, "export.xlsx");
         try
@@ -213,7 +178,7 @@ public class CompanyJobsTests : IDisposable
         await vm.SelectFileAsync(vm.Files[0]);
         Assert.Equal("import_partnerek_2024: 4 oszlop, 3 sor", vm.StatusMessage);
         Assert.Equal(["kod", "nev", "egyenleg_ft", "utolso_szamla"], vm.Columns.Select(c => c.DbOszlopNev));
-        Assert.Equal(["Alfa Kft.", "Béta Bt.", "Gamma Zrt."], vm.PreviewData!.Rows.Cast<System.Data.DataRow>().Select(r => r["nev"]));
+        Assert.Equal(["Alfa Kft.", "Béta Bt.", "Gamma Zrt."], vm.PreviewData!.Rows.Cast<DataRow>().Select(r => r["nev"]));
 
         vm.EditDescription = "Vevők 2024";
         await vm.SaveDescriptionCommand.ExecuteAsync(null);

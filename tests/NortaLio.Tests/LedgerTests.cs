@@ -1,28 +1,12 @@
 using System.Data;
 using System.Xml.Linq;
-using DuckDB.NET.Data;
-using NortaLio.Models;
-using NortaLio.Services;
-using NortaLio.ViewModels;
 
 namespace NortaLio.Tests;
 
-/// <summary>Routes a test's dialogs to Dialogs and restores the previous dialog service afterwards.</summary>
-public abstract class SampleCompanyTest : IDisposable
-{
-    private readonly IDialogService _previous = Dialog.Current;
-    internal readonly TestDialogs Dialogs = new();
-
-    protected SampleCompanyTest() => Dialog.Current = Dialogs;
-
-    public void Dispose() => Dialog.Current = _previous;
-}
-
 /// <summary>Főkönyvi kivonat, összesítő szintek, számla paraméterek, ellenszámla / partner forgalom, egyenlegmozgás, mentett eredmények.</summary>
 [Collection(nameof(AppSettings))]
-public sealed class LedgerTests : SampleCompanyTest
+public sealed class LedgerTests : CompanyTest
 {
-
     /// <summary>The sample's entries as the import books them: accounts by TKod, with the document's number and date.</summary>
     internal static readonly (string Bizszam, DateTime Datum, DateTime Telj, string T, string K, decimal Osszeg, string Partner)[] Entries = LoadEntries();
 
@@ -37,42 +21,12 @@ public sealed class LedgerTests : SampleCompanyTest
             tkod[(string)t.Element("Tartozik")!], tkod[(string)t.Element("Kovetel")!], (decimal)t.Element("Osszeg")!, (string?)t.Element("Partner") ?? ""))];
     }
 
-    /// <summary>The sample company, imported and opened as the program opens it.</summary>
-    internal static string OpenSample()
-    {
-        var path = SampleCompany.CreateImported();
-        AppSettings.Instance.OpenCompanyInfo = new DbInfo { Cegnev = "Tiszavirág Kereskedelmi Kft.", CegEv = "2024" };
-        AppSettings.Instance.OpenCompanyFilePath = path;
-        AppSettings.Instance.HasOpenCompany = true;
-        return path;
-    }
-
-    /// <summary>Runs one statement the way the editors' code-behind does (positional parameters).</summary>
-    private static void Exec(string path, string sql, params object[] args)
-    {
-        using var connection = DatabaseConnectionHelper.CreateConnection(path);
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach (var arg in args) command.Parameters.Add(new DuckDBParameter(arg));
-        command.ExecuteNonQuery();
-    }
-
-    internal static DataTable Query(string path, string sql)
-    {
-        using var connection = DatabaseConnectionHelper.CreateReadOnlyConnection(path);
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        var table = new DataTable();
-        table.Load(command.ExecuteReader());
-        return table;
-    }
-
     [Fact]
     public async Task StatementSumsEachAccountAndTheSummaryLevelsTheEditorWrote()
     {
-        var path = OpenSample();
+        var path = SampleCompany.Open();
         foreach (var (kod, nev) in new[] { ("3", "Követelések, pénzeszközök"), ("45", "Szállítók") })
-            Exec(path, "INSERT INTO auditxml_osszesito_szintek (szamlaszam, nev, sorrend) VALUES (?, ?, ?)", kod, nev, DBNull.Value);
+            SampleCompany.Exec(path, "INSERT INTO auditxml_osszesito_szintek (szamlaszam, nev, sorrend) VALUES (?, ?, ?)", kod, nev, DBNull.Value);
 
         var vm = new GeneralLedgerStatementViewModel(new DuckDbDatabaseService());
         await vm.LoadDataCommand.ExecuteAsync(null);
@@ -106,7 +60,7 @@ public sealed class LedgerTests : SampleCompanyTest
     [Fact]
     public async Task PartnerTurnoverListsCustomerAndSupplierAccountsOfThePeriod()
     {
-        OpenSample();
+        SampleCompany.Open();
         var vm = new CustomerSupplierTurnoverViewModel();
         await vm.InitializeCommand.ExecuteAsync(null);
 
@@ -120,10 +74,10 @@ public sealed class LedgerTests : SampleCompanyTest
     [Fact]
     public async Task PartnerTurnoverReadsTheAccountParametersTheEditorWrote()
     {
-        var path = OpenSample();
-        Exec(path, "DELETE FROM auditxml_parameterek_szamlaszamok");
+        var path = SampleCompany.Open();
+        SampleCompany.Exec(path, "DELETE FROM auditxml_parameterek_szamlaszamok");
         foreach (var (tipus, szamla) in new[] { ("vevo", "311*"), ("szallito", "455*") })
-            Exec(path, "INSERT INTO auditxml_parameterek_szamlaszamok (tipus, szamlaszam) VALUES (?, ?)", tipus, szamla.Replace("*", "%"));
+            SampleCompany.Exec(path, "INSERT INTO auditxml_parameterek_szamlaszamok (tipus, szamlaszam) VALUES (?, ?)", tipus, szamla.Replace("*", "%"));
         var vm = new CustomerSupplierTurnoverViewModel { DateFrom = new(2024, 1, 1), DateTo = new(2024, 12, 31) };
 
         await vm.LoadDataCommand.ExecuteAsync(null);
@@ -133,7 +87,7 @@ public sealed class LedgerTests : SampleCompanyTest
         await vm.LoadDataCommand.ExecuteAsync(null);
         Assert.Equal(PartnerTurnover(a => a == "455"), Rows(vm));
 
-        Exec(path, "DELETE FROM auditxml_parameterek_szamlaszamok");
+        SampleCompany.Exec(path, "DELETE FROM auditxml_parameterek_szamlaszamok");
         await vm.LoadDataCommand.ExecuteAsync(null);
         Assert.Equal("alapértelmezett minták (44*, 45*)", vm.AccountPatternSourceText);
         Assert.Equal(PartnerTurnover(a => a[..2] is "44" or "45"), Rows(vm));
@@ -142,7 +96,7 @@ public sealed class LedgerTests : SampleCompanyTest
     [Fact]
     public async Task CounterAccountTurnoverPivotsAnAccountByCounterAccountAndJournal()
     {
-        OpenSample();
+        SampleCompany.Open();
         var vm = new CounterAccountTurnoverViewModel();
         await vm.InitializeAsync();
         Assert.Contains(new AccountSuggestion("385", "Devizaszámla EUR"), vm.AllAccounts);
@@ -165,7 +119,7 @@ public sealed class LedgerTests : SampleCompanyTest
     [Fact]
     public async Task BalanceMovementFlagsMonthsWhoseBalanceJumpReachesTheThreshold()
     {
-        OpenSample();
+        SampleCompany.Open();
         var vm = new BalanceMovementViewModel { AnomaliaKuszobInput = "100" };
         await vm.LoadDataCommand.ExecuteAsync(null);
 
@@ -186,10 +140,10 @@ public sealed class LedgerTests : SampleCompanyTest
     [Fact]
     public void SavedResultIsListedLoadedBackMarkedAndDeleted()
     {
-        var path = OpenSample();
+        var path = SampleCompany.Open();
         var svc = new SavedQueryResultService();
         const string sql = "SELECT * FROM v_auditxml_teljes WHERE naplo_kod = 2";
-        var data = Query(path, sql);
+        var data = SampleCompany.Query(path, sql);
         var id = svc.SaveQueryResult(path, "Szállítói számlák", "2024", DataSourceType.AuditXML, sql, null, data, "osszeg", "bizszam");
 
         var info = Assert.Single(svc.ListSavedQueryResults(path));
@@ -200,7 +154,7 @@ public sealed class LedgerTests : SampleCompanyTest
         Assert.Contains("tszamla_nev", svc.GetSavedQueryResultColumnNames(path, id));
 
         Assert.Equal(id, svc.SaveQueryResult(path, "Szállítói számlák", "csak december", DataSourceType.AuditXML, sql, null,
-            Query(path, sql + " AND biz_datum >= '2024-12-01'"), "osszeg", "bizszam"));
+            SampleCompany.Query(path, sql + " AND biz_datum >= '2024-12-01'"), "osszeg", "bizszam"));
         Assert.Equal(Entries.Count(e => e.Bizszam.StartsWith("SZSZ") && e.Datum.Month != 11), svc.LoadQueryResult(path, id).Rows.Count);
 
         svc.UpdateFavoriteStatus(path, id, true);

@@ -1,14 +1,10 @@
 using System.Globalization;
-using DuckDB.NET.Data;
-using NortaLio.Models;
-using NortaLio.Services;
-using NortaLio.ViewModels;
 
 namespace NortaLio.Tests;
 
 /// <summary>MNB rates through the MnbServer stand-in (NORTALIO_MNB_URL), stored in a company file.</summary>
 [Collection(nameof(AppSettings))]
-public sealed class MnbTests : IDisposable
+public sealed class MnbTests : CompanyTest
 {
     private static readonly Dictionary<string, decimal> Base = new() { ["EUR"] = 390, ["USD"] = 360, ["GBP"] = 450, ["CHF"] = 410, ["JPY"] = 245 };
     private static int Unit(string c) => c == "JPY" ? 100 : 1;
@@ -28,7 +24,11 @@ public sealed class MnbTests : IDisposable
         _service = new MnbExchangeRateService();
     }
 
-    public void Dispose() => _server.Dispose();
+    public override void Dispose()
+    {
+        _server.Dispose();
+        base.Dispose();
+    }
 
     /// <summary>Weekday rates (MNB quotes no weekends) of every currency in Base.</summary>
     private void WriteRates(DateTime from, DateTime to, decimal shift = 0) =>
@@ -37,29 +37,11 @@ public sealed class MnbTests : IDisposable
                 .Where(d => d.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday))
                 .Select(d => string.Create(CultureInfo.InvariantCulture, $"{c},{d:yyyy-MM-dd},{Unit(c)},{Rate(c, d, shift)}"))));
 
-    private string Company()
-    {
-        var path = Path.Combine(_dir, "ceg.awdb");
-        Assert.True(new DuckDbDatabaseService().CreateDatabase(path, new DbInfo { Cegnev = "Teszt Kft.", CegEv = "2024" }, out var err), err);
-        return path;
-    }
-
-    [Fact]
-    public async Task FetchRatesKeepsTheBoundsUnitsAndAskedCurrencies()
-    {
-        var rates = await _service.FetchRatesAsync(new DateTime(2024, 1, 9), new DateTime(2024, 1, 16), [" jpy ", "eur"]);
-
-        Assert.Equal(["2024-01-09", "2024-01-10", "2024-01-11", "2024-01-12", "2024-01-15", "2024-01-16"], rates.Keys);
-        Assert.All(rates.Values, day => Assert.Equal(["EUR", "JPY"], day.Keys.Order()));
-        Assert.Equal((100, 246.6), rates["2024-01-16"]["JPY"]);
-        Assert.Equal((1, 391.6), rates["2024-01-16"]["EUR"]);
-    }
-
     [Fact]
     public async Task RatesAreStoredOnceUpdatedOnForceAndChartedPerUnit()
     {
-        var db = Company();
-        Assert.Equal((8, 0, 0), await _service.FetchAndSaveRatesAsync(db, Jan8, new DateTime(2024, 1, 17), ["JPY"]));
+        var db = SampleCompany.CreateEmpty();
+        Assert.Equal((8, 0, 0), await _service.FetchAndSaveRatesAsync(db, Jan8, new DateTime(2024, 1, 17), [" jpy "]));
         Assert.Equal((0, 0, 8), await _service.FetchAndSaveRatesAsync(db, Jan8, new DateTime(2024, 1, 17), ["JPY"]));
         WriteRates(Jan8, Jan19, shift: 1);
         Assert.Equal((0, 8, 0), await _service.FetchAndSaveRatesAsync(db, Jan8, new DateTime(2024, 1, 17), ["JPY"], force: true));
@@ -79,7 +61,7 @@ public sealed class MnbTests : IDisposable
     [Fact]
     public async Task BackgroundSyncFetchesOnlyTheDaysAfterTheNewestStoredDay()
     {
-        var db = Company();
+        var db = SampleCompany.CreateEmpty();
         await _service.FetchAndSaveRatesAsync(db, Jan8, new DateTime(2024, 1, 12), ["EUR"]);
 
         await _service.StartBackgroundSyncAsync(db, Jan8, Jan19);
@@ -99,13 +81,11 @@ public sealed class MnbTests : IDisposable
         WriteRates(from, to);
         await _service.FetchAndSaveRatesAsync(db, from, to);
 
-        Dialog.Current = new FailingDialog();
-        AppSettings.Instance.OpenCompanyInfo = new DbInfo { CegEv = $"{year}" };
-        AppSettings.Instance.OpenCompanyFilePath = db;
-        AppSettings.Instance.HasOpenCompany = true;
+        SampleCompany.Open(db);
         var vm = new FxAnalysisViewModel();
         await vm.InitializeCommand.ExecuteAsync(null);
 
+        Assert.Empty(Dialogs.Messages);
         Assert.NotEmpty(vm.Rows);
         Assert.Equal($"{vm.Rows.Count(r => !r.HasMnbRate)}", vm.MissingRateCountText);
         foreach (var r in vm.Rows)
@@ -119,13 +99,5 @@ public sealed class MnbTests : IDisposable
             Assert.Equal((r.KonyveltArfolyam.Value - r.MnbArfolyam.Value) / r.MnbArfolyam.Value * 100, r.ElteresPct!.Value, 6);
             Assert.Equal(Math.Abs(r.ElteresPct.Value) >= vm.ThresholdPct, r.IsDeviant);
         }
-    }
-
-    private sealed class FailingDialog : IDialogService
-    {
-        public void Info(string message, string title) { }
-        public void Warning(string message, string title) => throw new InvalidOperationException(message);
-        public void Error(string message, string title) => throw new InvalidOperationException(message);
-        public bool Confirm(string message, string title) => throw new InvalidOperationException(message);
     }
 }

@@ -1,9 +1,6 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using NortaLio.Helpers;
-using NortaLio.Models;
-using NortaLio.Services;
-using NortaLio.ViewModels;
 
 namespace NortaLio.Tests;
 
@@ -12,17 +9,17 @@ namespace NortaLio.Tests;
 /// a WPF DispatcherTimer, so the run step (MusSamplingViewModel.RunMusAsync) is followed through its service calls.
 /// </summary>
 [Collection(nameof(AppSettings))]
-public sealed class MusTests : SampleCompanyTest
+public sealed class MusTests : CompanyTest
 {
     private readonly MusSamplingService _service = new();
-    private readonly string _path = LedgerTests.OpenSample();
+    private readonly string _path = SampleCompany.Open();
     private readonly long _queryId;
 
     public MusTests()
     {
         const string sql = "SELECT * FROM v_auditxml_teljes";
         _queryId = new SavedQueryResultService().SaveQueryResult(_path, "Főkönyvi tételek", "", DataSourceType.AuditXML, sql, null,
-            LedgerTests.Query(_path, sql), "osszeg", "bizszam");
+            SampleCompany.Query(_path, sql), "osszeg", "bizszam");
     }
 
     [Fact]

@@ -1,13 +1,8 @@
-using DuckDB.NET.Data;
-using NortaLio.Models;
-using NortaLio.Services;
-using NortaLio.ViewModels;
-
 namespace NortaLio.Tests;
 
 /// <summary>
-/// The sample company with the NAV invoices of Data/NavAudit downloaded from the NAV stand-in: digests stored as
-/// NavInvoiceDownloadViewModel.SavePeriodInvoicesToDatabaseAsync does, lines by NavInvoiceDetailedDownloadService.
+/// The sample company with the NAV invoices of Data/NavAudit downloaded from the NAV stand-in (NavTests.Download),
+/// lines by NavInvoiceDetailedDownloadService.
 /// </summary>
 public sealed class NavAuditCompany
 {
@@ -23,51 +18,18 @@ public sealed class NavAuditCompany
         {
             var copy = System.IO.Path.ChangeExtension(Path, ".cases.awdb");
             File.Copy(Path, copy);
-            Exec(copy, File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "NavAudit", "cases.sql")));
+            SampleCompany.Exec(copy, File.ReadAllText(SampleCompany.Data("NavAudit", "cases.sql")));
             return copy;
         });
-        Exec(Path, "INSERT INTO nav_technical_user (login, password, signing_key, exchange_key, tax_number, environment) VALUES (?, ?, ?, 'x', '25318744-2-03', 'TEST')",
+        SampleCompany.Exec(Path, "INSERT INTO nav_technical_user (login, password, signing_key, exchange_key, tax_number, environment) VALUES (?, ?, ?, 'x', '25318744-2-03', 'TEST')",
             "tiszavirag1", "Jelszo123!", "ts-12cd-34ef-5678-9abc-def01234567");
-        using var server = new NavOnlineServer(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "NavAudit"));
-        server.Start();
-        var user = NavTechnicalUserService.GetTechnicalUser(Path)!;
-        Environment.SetEnvironmentVariable("NORTALIO_NAV_URL", server.BaseAddress);
-        var nav = new NAVService(NAVConfiguration.CreateFromTechnicalUser(user), true);
+        using var server = NavTests.Serve(SampleCompany.Data("NavAudit"));
+        var nav = NavTests.Service(Path);
         foreach (var direction in new[] { "OUTBOUND", "INBOUND" })
         {
-            var response = nav.QueryInvoiceDigestAsync(new(2024, 11, 1), new(2025, 1, 31), direction, 1, false).GetAwaiter().GetResult();
-            Assert.Equal("OK", response.Result.FuncCode);
-            foreach (var d in response.InvoiceDigestResult.InvoiceDigests) Save(direction, d);
+            Assert.Null(NavTests.Download(nav, Path, direction, new(2024, 11, 1), new(2025, 1, 31)).GetAwaiter().GetResult());
             new NavInvoiceDetailedDownloadService(Path, nav).StartDownloadAsync(direction, CancellationToken.None).GetAwaiter().GetResult();
         }
-    }
-
-    /// <summary>The 29 columns of NavInvoiceDownloadViewModel.SavePeriodInvoicesToDatabaseAsync (whose UI update needs WPF).</summary>
-    private void Save(string direction, InvoiceDigestType d)
-    {
-        static object? Tax(string? t) => string.IsNullOrEmpty(t) ? null : t.Length > 8 ? t[..8] : t;
-        static object? Date(string? s) => DateTime.TryParse(s, out var v) ? v : null;
-        Exec(Path, """
-            INSERT INTO nav_invoice (invoice_direction, tax_number, invoice_number, original_invoice_number, issue_date, supplier_tax_number,
-                supplier_group_member_tax_number, supplier_name, customer_tax_number, customer_group_member_tax_number, customer_name, invoice_operation,
-                invoice_category, source, invoice_net_amount, invoice_vat_amount, invoice_gross_amount, invoice_net_amount_huf, invoice_vat_amount_huf,
-                invoice_gross_amount_huf, currency_code, exchange_rate, modification_index, batch_index, delivery_date, payment_date, payment_method,
-                invoice_appearance, transaction_id) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)
-            ON CONFLICT (invoice_number, invoice_direction, tax_number) DO NOTHING
-            """, direction, Tax(d.SupplierTaxNumber) ?? "", d.InvoiceNumber, d.OriginalInvoiceNumber, Date(d.InvoiceIssueDate) ?? DateTime.MinValue,
-            Tax(d.SupplierTaxNumber), Tax(d.SupplierGroupMemberTaxNumber), d.SupplierName, Tax(d.CustomerTaxNumber), Tax(d.CustomerGroupMemberTaxNumber), d.CustomerName,
-            d.InvoiceOperation, d.InvoiceCategory, d.Source, d.InvoiceNetAmount, d.InvoiceVatAmount, d.InvoiceGrossAmount, d.InvoiceNetAmountHUF, d.InvoiceVatAmountHUF,
-            d.InvoiceGrossAmountHUF, d.Currency, d.ExchangeRate, d.ModificationIndex, d.BatchIndex, Date(d.InvoiceDeliveryDate), Date(d.PaymentDate), d.PaymentMethod,
-            d.InvoiceAppearance, d.TransactionId);
-    }
-
-    private static void Exec(string db, string sql, params object?[] values)
-    {
-        using var c = DatabaseConnectionHelper.CreateConnection(db);
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        foreach (var v in values) cmd.Parameters.Add(new DuckDBParameter(v ?? DBNull.Value));
-        cmd.ExecuteNonQuery();
     }
 }
 
@@ -77,23 +39,15 @@ public sealed class NavAuditCompany
 /// and PI-24/5821 is booked twice. The books' supplier invoices without NAV data are the ones only in the books.
 /// </summary>
 [Collection(nameof(AppSettings))]
-public class NavAuditTests(NavAuditCompany company) : IClassFixture<NavAuditCompany>
+public class NavAuditTests(NavAuditCompany company) : CompanyTest, IClassFixture<NavAuditCompany>
 {
     private static readonly DateTime From = new(2024, 1, 1), To = new(2024, 12, 31);
     private readonly NavAuditComparisonService _service = new();
 
-    private void Open()
-    {
-        Dialog.Current = new TestDialogs();
-        AppSettings.Instance.OpenCompanyInfo = new DbInfo { CegEv = "2024" };
-        AppSettings.Instance.OpenCompanyFilePath = company.Path;
-        AppSettings.Instance.HasOpenCompany = true;
-    }
-
     [Fact]
     public async Task ComparisonRunsEveryAnalysisPerDirectionAndKeyAndFiltersItsTabs()
     {
-        Open();
+        SampleCompany.Open(company.Path);
         var vm = new NavAuditComparisonViewModel();
         await vm.LoadNaplokCommand.ExecuteAsync(null);
         Assert.Equal((4, From, To), (vm.Naplok.Count, vm.DateFrom, vm.DateTo));
@@ -103,7 +57,7 @@ public class NavAuditTests(NavAuditCompany company) : IClassFixture<NavAuditComp
             {
                 (vm.SelectedDirection, vm.SelectedMatchKey) = (dir, key);
                 await vm.RunAllAnalysesCommand.ExecuteAsync(null);
-                Assert.Empty(((TestDialogs)Dialog.Current).Messages);
+                Assert.Empty(Dialogs.Messages);
                 summaries.Add($"{dir} {key}: {vm.CompletenessRows.Count} {vm.ExistenceRows.Count} | {vm.AmountResultSummary} | {vm.TimingResultSummary} | {vm.PartnerResultSummary} | {vm.CurrencyResultSummary} | {vm.InvoiceGapDisplaySummary}");
                 if ((dir, key) == (ComparisonDirection.OUTBOUND, MatchKeyMode.PuazoToKey)) Outbound(vm);
             }
@@ -139,11 +93,11 @@ public class NavAuditTests(NavAuditCompany company) : IClassFixture<NavAuditComp
     [Fact]
     public async Task VatSummaryTotalsTheNavLinesByRateAndMonthOfThePeriod()
     {
-        Open();
+        SampleCompany.Open(company.Path);
         var vm = new NavVatSummaryViewModel(new NavVatSummaryService()) { SelectedInvoiceDirection = "Kimenő", BreakDownZeroVat = true };
         await vm.InitializeCommand.ExecuteAsync(null);
 
-        Assert.Empty(((TestDialogs)Dialog.Current).Messages);
+        Assert.Empty(Dialogs.Messages);
         // INV-2024-006 is delivered in January 2025, outside the company's year.
         Assert.Equal(["2024-11 27 2 950000 256500 1206500", "2024-12 KBAET 1 1847250 0 1847250", "2024-12 27 2 1450000 391500 1841500"],
             vm.Rows.Select(r => $"{r.Year}-{r.PeriodDisplay} {r.VatDisplay} {r.InvoiceCount} {r.NetAmount:0} {r.VatAmount:0} {r.GrossAmount:0}"));

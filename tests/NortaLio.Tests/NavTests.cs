@@ -1,11 +1,8 @@
+using System.Data;
 using System.Globalization;
 using System.IO.Compression;
 using System.Reflection;
-using DuckDB.NET.Data;
 using NortaLio.Helpers;
-using NortaLio.Models;
-using NortaLio.Services;
-using NortaLio.ViewModels;
 
 namespace NortaLio.Tests;
 
@@ -14,6 +11,7 @@ namespace NortaLio.Tests;
 public class NavTests : IDisposable
 {
     private const string SigningKey = "ab-12cd-34ef-5678-9abc-def01234567";
+    private static readonly DateTime Jan1 = new(2024, 1, 1), Jan31 = new(2024, 1, 31);
     private readonly string _dir = Directory.CreateTempSubdirectory("nav").FullName;
     private readonly string _data;
     private readonly NavOnlineServer _server;
@@ -21,15 +19,13 @@ public class NavTests : IDisposable
     public NavTests()
     {
         _data = Path.Combine(_dir, "data");
-        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Data", "Nav"), "*", SearchOption.AllDirectories))
+        foreach (var file in Directory.GetFiles(SampleCompany.Data("Nav"), "*", SearchOption.AllDirectories))
         {
-            var target = Path.Combine(_data, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "Data", "Nav"), file));
+            var target = Path.Combine(_data, Path.GetRelativePath(SampleCompany.Data("Nav"), file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);
         }
-        _server = new NavOnlineServer(_data, pageSize: 2);
-        _server.Start();
-        Environment.SetEnvironmentVariable("NORTALIO_NAV_URL", _server.BaseAddress);
+        _server = Serve(_data, pageSize: 2);
     }
 
     public void Dispose()
@@ -48,7 +44,7 @@ public class NavTests : IDisposable
         var nav = (NAVService)typeof(NavInvoiceDownloadViewModel).GetField("_navService", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(vm)!;
         for (var run = 0; run < 2; run++)
             foreach (var direction in new[] { "OUTBOUND", "INBOUND" })
-                Assert.Null(await Download(nav, company, direction));
+                Assert.Null(await Download(nav, company, direction, Jan1, Jan31));
 
         Assert.Equal(["INBOUND B-001 CREATE  33333333 HUF 1", "OUTBOUND K-001 CREATE  11111111 HUF 1", "OUTBOUND K-002 CREATE  11111111 EUR 390",
             "OUTBOUND K-003 MODIFY K-001 11111111 HUF 1"],
@@ -59,7 +55,7 @@ public class NavTests : IDisposable
     public async Task WrongSigningKeyGetsTheApiErrorAndNoRows()
     {
         var company = Company("rossz-kulcs");
-        Assert.Equal("Helytelen kérés aláírás!", await Download(Service(company), company, "OUTBOUND"));
+        Assert.Equal("Helytelen kérés aláírás!", await Download(Service(company), company, "OUTBOUND", Jan1, Jan31));
         Assert.Equal(["0"], Sql(company, "SELECT COUNT(*) FROM nav_invoice"));
     }
 
@@ -68,8 +64,8 @@ public class NavTests : IDisposable
     {
         var company = Company(SigningKey);
         var nav = Service(company);
-        await Download(nav, company, "OUTBOUND");
-        await Download(nav, company, "INBOUND");
+        await Download(nav, company, "OUTBOUND", Jan1, Jan31);
+        await Download(nav, company, "INBOUND", Jan1, Jan31);
         var k002 = Path.Combine(_data, "invoices", "K-002.xml");
         using (var gz = new GZipStream(File.Create(k002 + ".gz"), CompressionLevel.Optimal)) gz.Write(File.ReadAllBytes(k002));
         File.Delete(k002);
@@ -102,7 +98,7 @@ public class NavTests : IDisposable
     }
 
     [Fact]
-    public async Task TaxpayerLookupAndSingleInvoiceQueryReturnTheStandInsData()
+    public async Task TaxpayerLookupReadsTheNameTaxNumberAndSeatOfAValidTaxpayer()
     {
         var nav = new NAVService(new NAVConfiguration { Login = "tesztlogin1", Password = "Jelszo123!", TaxNumber = "11111111", SignKey = SigningKey }, false);
 
@@ -112,10 +108,6 @@ public class NavTests : IDisposable
         Assert.Equal("22222222-2-13", $"{taxpayer.TaxpayerData.TaxNumberDetail.TaxpayerId}-{taxpayer.TaxpayerData.TaxNumberDetail.VatCode}-{taxpayer.TaxpayerData.TaxNumberDetail.CountyCode}");
         Assert.Equal("SZENTENDRE", taxpayer.TaxpayerData.TaxpayerAddressList.TaxpayerAddressItems.Single(a => a.TaxpayerAddressType == "HQ").TaxpayerAddress.City);
         Assert.False((await nav.QueryTaxpayerAsync("99999999")).TaxpayerValidity);
-
-        var invoice = await nav.QueryInvoiceDataAsync("B-001", "INBOUND", null, "33333333");
-        Assert.Equal("OK", invoice.Result.FuncCode);
-        Assert.Contains("<invoiceNumber>B-001</invoiceNumber>", InvoiceDataHelper.DecodeInvoiceData(invoice.InvoiceDataResult.InvoiceDataContent, invoice.InvoiceDataResult.CompressedContentIndicator));
     }
 
     [Fact]
@@ -129,57 +121,60 @@ public class NavTests : IDisposable
         Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{3}Z$", CryptoHelper.GetTimestamp());
     }
 
-    /// <summary>
-    /// The digest pages of January 2024 stored as NavInvoiceDownloadViewModel.SavePeriodInvoicesToDatabaseAsync does
-    /// (the columns the detailed download reads); the API's message when it answers with an error.
-    /// </summary>
-    private static async Task<string?> Download(NAVService nav, string company, string direction)
+    /// <summary>The NAV stand-in on 127.0.0.1 serving the folder; NAVService finds it through NORTALIO_NAV_URL.</summary>
+    internal static NavOnlineServer Serve(string data, int pageSize = 100)
     {
-        var digests = new List<InvoiceDigestType>();
+        var server = new NavOnlineServer(data, pageSize);
+        server.Start();
+        Environment.SetEnvironmentVariable("NORTALIO_NAV_URL", server.BaseAddress);
+        return server;
+    }
+
+    /// <summary>
+    /// The digest pages of the period stored as NavInvoiceDownloadViewModel.SavePeriodInvoicesToDatabaseAsync does (its 29 columns;
+    /// the method ends in WPF's Dispatcher); the API's message when it answers with an error.
+    /// </summary>
+    internal static async Task<string?> Download(NAVService nav, string company, string direction, DateTime from, DateTime to)
+    {
+        static object? Tax(string? t) => string.IsNullOrEmpty(t) ? null : t.Length > 8 ? t[..8] : t;
+        static object? Date(string? s) => DateTime.TryParse(s, out var v) ? v : null;
         for (int page = 1, pages = 1; page <= pages; page++)
         {
-            var response = await nav.QueryInvoiceDigestAsync(new DateTime(2024, 1, 1), new DateTime(2024, 1, 31), direction, page, false);
+            var response = await nav.QueryInvoiceDigestAsync(from, to, direction, page, false);
             if (response.Result.FuncCode != "OK") return response.Result.Message;
             pages = response.InvoiceDigestResult.AvailablePage;
-            digests.AddRange(response.InvoiceDigestResult.InvoiceDigests);
+            foreach (var d in response.InvoiceDigestResult.InvoiceDigests)
+                SampleCompany.Exec(company, """
+                    INSERT INTO nav_invoice (invoice_direction, tax_number, invoice_number, original_invoice_number, issue_date, supplier_tax_number,
+                        supplier_group_member_tax_number, supplier_name, customer_tax_number, customer_group_member_tax_number, customer_name, invoice_operation,
+                        invoice_category, source, invoice_net_amount, invoice_vat_amount, invoice_gross_amount, invoice_net_amount_huf, invoice_vat_amount_huf,
+                        invoice_gross_amount_huf, currency_code, exchange_rate, modification_index, batch_index, delivery_date, payment_date, payment_method,
+                        invoice_appearance, transaction_id) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)
+                    ON CONFLICT (invoice_number, invoice_direction, tax_number) DO NOTHING
+                    """, direction, Tax(d.SupplierTaxNumber) ?? "", d.InvoiceNumber, d.OriginalInvoiceNumber, Date(d.InvoiceIssueDate) ?? DateTime.MinValue,
+                    Tax(d.SupplierTaxNumber), Tax(d.SupplierGroupMemberTaxNumber), d.SupplierName, Tax(d.CustomerTaxNumber), Tax(d.CustomerGroupMemberTaxNumber),
+                    d.CustomerName, d.InvoiceOperation, d.InvoiceCategory, d.Source, d.InvoiceNetAmount, d.InvoiceVatAmount, d.InvoiceGrossAmount,
+                    d.InvoiceNetAmountHUF, d.InvoiceVatAmountHUF, d.InvoiceGrossAmountHUF, d.Currency, d.ExchangeRate, d.ModificationIndex, d.BatchIndex,
+                    Date(d.InvoiceDeliveryDate), Date(d.PaymentDate), d.PaymentMethod, d.InvoiceAppearance, d.TransactionId);
         }
-        foreach (var d in digests)
-            Sql(company, """
-                INSERT INTO nav_invoice (invoice_direction, tax_number, invoice_number, supplier_tax_number, invoice_operation, original_invoice_number,
-                    currency_code, exchange_rate, issue_date) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)
-                ON CONFLICT (invoice_number, invoice_direction, tax_number) DO NOTHING
-                """, direction, d.SupplierTaxNumber[..8], d.InvoiceNumber, d.SupplierTaxNumber[..8], d.InvoiceOperation,
-                (object?)d.OriginalInvoiceNumber ?? DBNull.Value, d.Currency, d.ExchangeRate, DateTime.Parse(d.InvoiceIssueDate, CultureInfo.InvariantCulture));
         return null;
     }
 
-    private static NAVService Service(string company)
+    internal static NAVService Service(string company)
     {
         var user = NavTechnicalUserService.GetTechnicalUser(company)!;
         return new NAVService(NAVConfiguration.CreateFromTechnicalUser(user), user.Environment == "TEST");
     }
 
-    private string Company(string signingKey)
+    private static string Company(string signingKey)
     {
-        var path = Path.Combine(_dir, "ceg.awdb");
-        Assert.True(new DuckDbDatabaseService().CreateDatabase(path, new DbInfo { Cegnev = "Teszt Kft.", Adoszam = "11111111-2-41", CegEv = "2024" }, out var error), error);
-        Sql(path, "INSERT INTO nav_technical_user (login, password, signing_key, exchange_key, tax_number, environment, created_at) VALUES (?, ?, ?, ?, ?, 'TEST', CURRENT_TIMESTAMP)",
+        var path = SampleCompany.CreateEmpty();
+        SampleCompany.Exec(path, "INSERT INTO nav_technical_user (login, password, signing_key, exchange_key, tax_number, environment) VALUES (?, ?, ?, ?, ?, 'TEST')",
             "tesztlogin1", "Jelszo123!", signingKey, "cserekulcs", "11111111-2-41");
         return path;
     }
 
     /// <summary>Rows as their values joined by spaces (decimals without trailing zeros, NULL as empty).</summary>
-    private static List<string> Sql(string path, string sql, params object[] values)
-    {
-        using var connection = new DuckDBConnection($"Data Source={path};");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach (var value in values) command.Parameters.Add(new DuckDBParameter(value));
-        using var reader = command.ExecuteReader();
-        var rows = new List<string>();
-        while (reader.Read())
-            rows.Add(string.Join(" ", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) is decimal d ? d.ToString("0.##", CultureInfo.InvariantCulture) : reader.GetValue(i))));
-        return rows;
-    }
+    private static List<string> Sql(string path, string sql) => [.. SampleCompany.Query(path, sql).Rows.Cast<DataRow>()
+        .Select(r => string.Join(" ", r.ItemArray.Select(v => v is decimal d ? d.ToString("0.##", CultureInfo.InvariantCulture) : v)))];
 }

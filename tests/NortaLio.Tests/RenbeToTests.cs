@@ -1,44 +1,39 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using EvraTia.Shared.Library.Services;
-using NortaLio.Models;
-using NortaLio.Services;
 using NortaLio.Stubs;
-using NortaLio.ViewModels;
 
 namespace NortaLio.Tests;
 
-/// <summary>
-/// The RenbeTo client and the callers that can run without a WPF Application, against the
-/// RenbeTo stand-in started on 127.0.0.1 for each test.
-/// </summary>
-public class RenbeToTests : IDisposable
+/// <summary>The RenbeTo stand-in on 127.0.0.1 with the Cégjelző data of Data/RenbeTo, and a client of it.</summary>
+internal sealed class RenbeToStandIn : IDisposable
 {
-    private readonly RenbeToServer _server = new(Path.Combine(AppContext.BaseDirectory, "Data", "RenbeTo", "cegjelzo.json"));
-    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-    private readonly RenbeToApiService _api;
+    private readonly RenbeToServer _server = new(SampleCompany.Data("RenbeTo", "cegjelzo.json"));
+    internal RenbeToApiService Api { get; }
 
-    public RenbeToTests()
+    internal RenbeToStandIn()
     {
         _server.Start();
-        _api = new RenbeToApiService(_server.BaseAddress);
+        Api = new RenbeToApiService(_server.BaseAddress);
     }
 
     public void Dispose() => _server.Dispose();
+}
 
-    /// <summary>
-    /// SettingsFileService keeps the settings under the user's home (XDG config dir): the test
-    /// process gets a scratch home before any test touches it.
-    /// </summary>
-    [ModuleInitializer]
-    internal static void UseScratchHome()
+/// <summary>The RenbeTo client and the callers that can run without a WPF Application, against the RenbeTo stand-in.</summary>
+[Collection(nameof(AppSettings))]
+public class RenbeToTests : CompanyTest
+{
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+    private readonly RenbeToStandIn _renbeTo = new();
+    private readonly RenbeToApiService _api;
+
+    public RenbeToTests() => _api = _renbeTo.Api;
+
+    public override void Dispose()
     {
-        var home = Directory.CreateTempSubdirectory("nortalio-home").FullName;
-        Environment.SetEnvironmentVariable("HOME", home);
-        // GetFolderPath gives "" for a config dir that does not exist, and the file would land in
-        // the working directory.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
+        _renbeTo.Dispose();
+        base.Dispose();
     }
 
     [Fact]
@@ -53,6 +48,7 @@ public class RenbeToTests : IDisposable
         Assert.StartsWith("Az aktiváló kód nem érvényes", vm.ErrorMessage);
         Assert.False(vm.ActivationSucceeded);
         Assert.Null(_api.GetDeviceToken());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _api.ChatAsync([RenbeToChatMessage.User("x")], "r", null));
         var settings = SettingsFileService.LoadSettings();
         Assert.Null(settings.RenbeToDeviceToken);
 
@@ -66,24 +62,6 @@ public class RenbeToTests : IDisposable
         var offline = new DeviceActivationViewModel(new RenbeToApiService("http://127.0.0.1:1/")) { ActivationCode = "ABCD" };
         await offline.ActivateAsync();
         Assert.Equal("Nem sikerült kapcsolódni a szerverhez. Kérjük, ellenőrizze az internetkapcsolatát.", offline.ErrorMessage);
-    }
-
-    [Fact]
-    public async Task ChatRelaysTheMessagesAndCountsTheirTokens()
-    {
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _api.ChatAsync([RenbeToChatMessage.User("x")], "r", null));
-        _api.LoadDeviceToken("teszt");
-        Assert.Null(await _api.ChatAsync(() => null, "r", CancellationToken.None));
-
-        var response = await _api.ChatAsync([RenbeToChatMessage.User("Előzmény"), RenbeToChatMessage.User("Mennyi a forgalom?")], "Légy tömör.", null);
-
-        Assert.Equal("A helyi RenbeTo szerver 2 üzenetet kapott. Az utolsó kérdés: „Mennyi a forgalom?”", response!.Data!.OpenAi!.Message);
-        var usage = response.Data.Usage!;
-        Assert.Equal(6, usage.PromptTokens);
-        Assert.Equal(usage.PromptTokens + usage.CompletionTokens, usage.TotalTokens);
-        var counted = (await _api.GetOpenAiUsageAsync()).Data!;
-        Assert.Equal(1, counted.Activity!.TotalRequests);
-        Assert.Equal(usage.TotalTokens, counted.Quota!.Used);
     }
 
     [Fact]
@@ -134,8 +112,6 @@ public class RenbeToTests : IDisposable
         // created through the client call under it.
         await _api.CreateSupportItemAsync(new() { Type = "bug", Subject = "Hibás export", Metadata = new { hardware_id = "hw-1" } },
             [new() { FileName = "elso.bin", Content = [1, 2] }]);
-        var dialogs = new RecordingDialog();
-        Dialog.Current = dialogs;
         var vm = new SupportCenterViewModel(_api) { SearchText = "export" };
 
         await vm.LoadSupportItemsAsync();
@@ -146,7 +122,7 @@ public class RenbeToTests : IDisposable
         vm.NewMessageText = "Még egy részlet";
         vm.AddMessageAttachments([file]);
         await vm.SendMessageAsync();
-        Assert.Empty(dialogs.Messages);
+        Assert.Empty(Dialogs.Messages);
 
         var message = (await _api.GetSupportItemAsync(item.Id)).Data.GetProperty("messages")[0];
         Assert.Equal("Még egy részlet", message.GetProperty("message").GetString());
@@ -174,14 +150,5 @@ public class RenbeToTests : IDisposable
         Assert.Equal(chat!.Data!.Usage!.TotalTokens, allocations.Single(a => a.Source == "OpenAI").Used);
         Assert.Equal(43, tables.Single(t => t.TableName == "auditxml_tetelek").RowCount);
         Assert.Equal(22, tables.Single(t => t.TableName == "auditxml_bizonylatok").RowCount);
-    }
-
-    private sealed class RecordingDialog : IDialogService
-    {
-        public List<string> Messages { get; } = [];
-        public void Info(string message, string title = "") => Messages.Add(message);
-        public void Warning(string message, string title = "") => Messages.Add(message);
-        public void Error(string message, string title = "") => Messages.Add(message);
-        public bool Confirm(string message, string title = "") => true;
     }
 }

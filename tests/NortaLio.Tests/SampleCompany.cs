@@ -1,6 +1,5 @@
+using System.Data;
 using DuckDB.NET.Data;
-using NortaLio.Models;
-using NortaLio.Services;
 
 namespace NortaLio.Tests;
 
@@ -10,17 +9,18 @@ namespace NortaLio.Tests;
 /// </summary>
 internal static class SampleCompany
 {
-    internal static string XmlPath => Path.Combine(AppContext.BaseDirectory, "Data", "Sample", "sample-auditxml.xml");
+    /// <summary>A file or folder of the test data (Data/...).</summary>
+    internal static string Data(params string[] parts) => Path.Combine([AppContext.BaseDirectory, "Data", .. parts]);
 
-    /// <summary>The connection string DuckDbDatabaseService builds from a file path.</summary>
-    internal static string ConnectionString(string path) => $"Data Source={path};";
+    internal static string XmlPath => Data("Sample", "sample-auditxml.xml");
+
+    private static DbInfo Info => new() { Cegnev = "Tiszavirág Kereskedelmi Kft.", Adoszam = "25318744-2-03", CegEv = "2024" };
 
     /// <summary>A new company file with db_info filled and no AuditXML data; returns its path.</summary>
     internal static string CreateEmpty()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("nortalio-").FullName, "minta.awdb");
-        var info = new DbInfo { Cegnev = "Tiszavirág Kereskedelmi Kft.", Adoszam = "25318744-2-03", CegEv = "2024" };
-        Assert.True(new DuckDbDatabaseService().CreateDatabase(path, info, out var error), error);
+        Assert.True(new DuckDbDatabaseService().CreateDatabase(path, Info, out var error), error);
         return path;
     }
 
@@ -42,6 +42,55 @@ internal static class SampleCompany
         using var connection = (DuckDBConnection)db.OpenConnection(path);
         Assert.True(db.ClearAuditXmlData(connection));
         return AuditXmlImportService.ImportAuditXmlAsync(connection, xmlPath, null).GetAwaiter().GetResult();
+    }
+
+    /// <summary>Opens the company (a new imported sample if none is given) as the program does; returns its path.</summary>
+    internal static string Open(string? path = null)
+    {
+        AppSettings.Instance.OpenCompanyInfo = Info;
+        AppSettings.Instance.OpenCompanyFilePath = path ??= CreateImported();
+        AppSettings.Instance.HasOpenCompany = true;
+        return path;
+    }
+
+    /// <summary>Runs statements with positional parameters, as the program's editors do.</summary>
+    internal static void Exec(string path, string sql, params object?[] values)
+    {
+        using var connection = DatabaseConnectionHelper.CreateConnection(path);
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        foreach (var value in values) command.Parameters.Add(new DuckDBParameter(value ?? DBNull.Value));
+        command.ExecuteNonQuery();
+    }
+
+    internal static DataTable Query(string path, string sql)
+    {
+        using var connection = DatabaseConnectionHelper.CreateReadOnlyConnection(path);
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        var table = new DataTable();
+        table.Load(command.ExecuteReader());
+        return table;
+    }
+}
+
+/// <summary>
+/// A test that opens companies and meets dialogs (collection AppSettings): the dialogs go to Dialogs; afterwards
+/// no company is open and the dialog service is the one before.
+/// </summary>
+public abstract class CompanyTest : IDisposable
+{
+    private readonly IDialogService _previous = Dialog.Current;
+    internal readonly TestDialogs Dialogs = new();
+
+    protected CompanyTest() => Dialog.Current = Dialogs;
+
+    public virtual void Dispose()
+    {
+        AppSettings.Instance.HasOpenCompany = false;
+        AppSettings.Instance.OpenCompanyFilePath = null;
+        AppSettings.Instance.OpenCompanyInfo = null;
+        Dialog.Current = _previous;
     }
 }
 
