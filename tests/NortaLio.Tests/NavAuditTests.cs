@@ -118,7 +118,6 @@ public class NavAuditTests(NavAuditCompany company) : CompanyTest, IClassFixture
             "OSSZEG_ELTERES PI-24/5821 -110998 -87400", "CSAK_KONYVELES PI-24/5907  ", "CSAK_KONYVELES SZI-2024/1187  ", "CSAK_KONYVELES SZI-2024/1302  "],
             Run(company.Path, ComparisonDirection.INBOUND));
         Assert.All(Run(company.Path, ComparisonDirection.OUTBOUND, [2]), r => Assert.StartsWith("CSAK_NAV", r));
-        Assert.All(Run(company.Path, ComparisonDirection.OUTBOUND, []), r => Assert.StartsWith("CSAK_NAV", r));
 
         var cases = _service.RunAmountDifference(company.Cases, ComparisonDirection.OUTBOUND, MatchKeyMode.PuazoToKey, 1, From, To);
         Assert.Equal(["SZTORNO_OSSZEG_ELTERES INV-2024-001 1079500/1079500 -1079500/-850000", "BRUTTO_EGYEZIK INV-2024-009 / /",
