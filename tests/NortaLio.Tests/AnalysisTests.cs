@@ -231,6 +231,11 @@ public sealed class AnalysisTests : CompanyTest
         Assert.Empty(Run("audit_journal", []));
         Assert.Empty(Run("audit_journal", toMonth: 11));
         Assert.Throws<InvalidOperationException>(() => Run("nav_partner"));
+
+        // Two sub-accounts of 539, 100,000 each a month and 300,000 each in December, make one row of the ledger account.
+        SampleCompany.Exec(_db, "INSERT INTO auditxml_szamlaszamok (kod, nev, tkod) VALUES ('5391', 'Alvállalkozó A', '539'), ('5392', 'Alvállalkozó B', '539'); INSERT INTO auditxml_tetelek (bizid, tartozik, tszamla, kszamla, osszeg, teljdatum) SELECT 1, s, '539', '', IF(m = 12, 300000, 100000), MAKE_DATE(2024, m, 10) FROM range(1, 13) r(m), (VALUES ('5391'), ('5392')) v(s)");
+        var account = Assert.Single(Run("audit_account"), r => r.DimensionKey == "539");
+        Assert.Equal(("2024-12", 600000m, 200000d, 11), (account.PeriodLabel, account.CurrentAmount, account.HistoricalAverageAmount, account.HistoricalPeriods));
     }
 
     [Fact]

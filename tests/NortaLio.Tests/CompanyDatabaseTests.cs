@@ -58,5 +58,11 @@ public class CompanyDatabaseTests : CompanyTest
         Assert.Contains("'Naplo'", vm.Betoltesek[0].Uzenet);
         Assert.StartsWith("Sikeres betöltés: 0 xml adat", vm.Betoltesek[1].Uzenet);
         Assert.All(vm.Betoltesek, b => Assert.NotNull(b.BetoltesBefejezese));
+
+        // Copying the XML's company data into the open company keeps its year.
+        var copy = new AuditXmlImportViewModel(new DuckDbDatabaseService(), SampleCompany.Open());
+        copy.CopyXmlCegadatokToDbInfoCommand.Execute(null);
+        copy.Cleanup();
+        Assert.Equal(("6000 Kecskemét, Petőfi Sándor utca 12, 2. emelet", "2024"), (AppSettings.Instance.OpenCompanyInfo!.Szekhely, AppSettings.Instance.OpenCompanyInfo.CegEv));
     }
 }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Data;
 using System.Reflection;
 using ClosedXML.Excel;
@@ -48,7 +49,12 @@ public class CompanyJobsTests : CompanyTest
         Assert.Equal(["Minta Zrt."], vm.Companies.Select(c => c.DbInfo!.Cegnev));
 
         vm.SelectedCompany = vm.Companies[0];
+        (string?, string?) atOpen = default;   // what MainWindow's HasOpenCompany handler hands the statistics and the MNB sync
+        PropertyChangedEventHandler seen = (_, e) => atOpen = e.PropertyName == nameof(AppSettings.HasOpenCompany) ? (AppSettings.Instance.OpenCompanyFilePath, AppSettings.Instance.OpenCompanyInfo?.CegEv) : atOpen;
+        AppSettings.Instance.PropertyChanged += seen;
         await vm.OpenCompanyCommand.ExecuteAsync(null);
+        AppSettings.Instance.PropertyChanged -= seen;
+        Assert.Equal((path, "2024"), atOpen);
         Assert.True(opened);
         Assert.Equal(path, AppSettings.Instance.OpenCompanyFilePath);
         Assert.Equal("1111 Budapest, Fő utca 1", AppSettings.Instance.OpenCompanyInfo!.Szekhely);

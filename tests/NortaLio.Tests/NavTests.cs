@@ -42,6 +42,9 @@ public class NavTests : IDisposable
         Assert.Equal("TEST", vm.NavEnvironment);
         // The view model's own page loop and insert end in Application.Current.Dispatcher (WPF), so its service drives the same calls here.
         var nav = (NAVService)typeof(NavInvoiceDownloadViewModel).GetField("_navService", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(vm)!;
+        // The periods the view model's loop queries: the end day belongs to the range, even where it starts a period of its own.
+        var split = typeof(NavInvoiceDownloadViewModel).GetMethod("SplitDateRangeInto30DayPeriods", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.Equal([(Jan1, Jan31), (Jan31.AddDays(1), Jan31.AddDays(1))], (List<(DateTime, DateTime)>)split.Invoke(vm, [Jan1, Jan31.AddDays(1)])!);
         for (var run = 0; run < 2; run++)
             foreach (var direction in new[] { "OUTBOUND", "INBOUND" })
                 Assert.Null(await Download(nav, company, direction, Jan1, Jan31));

@@ -23,6 +23,7 @@ namespace NortaLio.Models
 
     public enum AggregateMode
     {
+        None,
         Sum
     }
 

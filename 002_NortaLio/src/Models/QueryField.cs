@@ -60,7 +60,7 @@ namespace NortaLio.Models
         /// <summary>
         /// Összecsukott nézetben a mező hozzáadásakor hogyan aggregálódjon
         /// </summary>
-        public AggregateMode AggregateMode { get; set; } = AggregateMode.Sum;
+        public AggregateMode AggregateMode { get; set; } = AggregateMode.None;
 
         /// <summary>
         /// Támogatja-e a mező a relációs operátorokat (=, <>, ≥, >, ≤, <).

@@ -39,7 +39,7 @@ public class AuditXmlPeriodOutlierAnalysisService
             SELECT
                 DATE_TRUNC('month', teljdatum) AS period_start,
                 {key} AS dimension_key,
-                {label} AS dimension_label,
+                MIN({label}) AS dimension_label,
                 SUM(ABS(osszeg)) AS total_amount,
                 COUNT(*) AS entry_count
             FROM {source} t
@@ -47,7 +47,7 @@ public class AuditXmlPeriodOutlierAnalysisService
               AND ABS(COALESCE(osszeg, 0)) > 0
               AND COALESCE({key}, '') <> ''
             {filters}
-            GROUP BY 1, 2, 3
+            GROUP BY 1, 2
             """;
         command.CommandText = NavPeriodOutlierAnalysisService.WrapGroupedSql(groupedSql, request, "AuditXML");
         using var reader = command.ExecuteReader();

@@ -206,6 +206,7 @@ namespace NortaLio.ViewModels
                     Kapcsolattarto = reader["kapcsolattarto"]?.ToString() ?? string.Empty,
                     Email = reader["email"]?.ToString() ?? string.Empty,
                     Telefonszam = reader["telefonszam"]?.ToString() ?? string.Empty,
+                    CegEv = reader["ceg_ev"]?.ToString() ?? string.Empty,
                     Verzio = reader["verzio"]?.ToString() ?? string.Empty
                 };
             }

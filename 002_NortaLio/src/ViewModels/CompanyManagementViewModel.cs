@@ -375,9 +375,9 @@ public partial class CompanyManagementViewModel : ObservableObject
                 }
 
                 // Beállítjuk az AppSettings-ben
-                AppSettings.Instance.HasOpenCompany = true;
                 AppSettings.Instance.OpenCompanyInfo = SelectedCompany.DbInfo;
                 AppSettings.Instance.OpenCompanyFilePath = SelectedCompany.FilePath;
+                AppSettings.Instance.HasOpenCompany = true;
 
                 Dialog.Info(
                     $"A(z) '{(SelectedCompany.DbInfo?.Cegnev)}' cég sikeresen megnyitva!",

@@ -204,9 +204,9 @@ public partial class NavInvoiceDownloadViewModel : ObservableObject
 
         // Each period spans up to 31 calendar days, inclusive, and the next one starts the day
         // after, so no day is queried twice. Example: 2024-01-01 to 2024-03-15 gives 01-01..01-31,
-        // 02-01..03-02 and 03-03..03-15. A start equal to the end yields no periods, so a one-day
-        // range downloads nothing.
-        while (currentStart < end)
+        // 02-01..03-02 and 03-03..03-15. The end day belongs to the range, so a one-day range
+        // gives one period.
+        while (currentStart <= end)
         {
             var currentEnd = currentStart.AddDays(30);
             if (currentEnd > end)
