@@ -25,6 +25,10 @@ namespace NortaLio.Models
     {
         [JsonPropertyName("category")]
         public string? Category { get; set; }
+        [JsonPropertyName("title")]
+        public string? Title { get; set; }
+        [JsonPropertyName("description")]
+        public string? Description { get; set; }
         [JsonPropertyName("impact")]
         public ChangelogImpact? Impact { get; set; }
     }
