@@ -37,6 +37,7 @@ namespace NortaLio.Views
                 viewModel.Messages.CollectionChanged += Messages_CollectionChanged;
                 foreach (var message in viewModel.Messages)
                     ObserveMessage(message);
+                UsageBanner.ApiService = viewModel.QuotaApiService;
             }
 
             this.Loaded += View_Loaded;
