@@ -291,8 +291,7 @@ namespace NortaLio.Helpers
                 while (reader.Read())
                 {
                     // A new sheet is opened lazily on the first row and then each time the cap is
-                    // reached. An empty result set therefore creates no sheet at all, not even a
-                    // header-only one.
+                    // reached. An empty result set gets a header-only sheet after the loop.
                     if (stream == null || currentDataRows >= effectiveMaxRows)
                     {
                         // The previous part must be closed first, because its writer still holds
@@ -349,6 +348,20 @@ namespace NortaLio.Helpers
 
                     stream.WriteRow(cells);
                     currentDataRows++;
+                }
+
+                if (stream == null)
+                {
+                    stream = CreateSheetStream(
+                        workbookPart,
+                        sheets,
+                        ref nextSheetId,
+                        BuildSheetName(baseSheetName, 1),
+                        headers,
+                        headers.Length,
+                        includeHeaderBlock ? GetHeaderBlockRowCount(companyName) + 1 : 1);
+
+                    WriteStandardSheetHeader(stream, title, companyName, headers, includeHeaderBlock);
                 }
             }
             finally
