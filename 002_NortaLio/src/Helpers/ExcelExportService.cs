@@ -869,6 +869,14 @@ public class ExcelExportService
             // 6. Mentés mint Excel Open XML format (.xlsx)
             workbook.SaveAs(filePath, 51); // 51 = xlOpenXMLWorkbook (.xlsx)
 
+            // The hidden instance is shut down before the dialog, so the file can be opened freely.
+            workbook.Close(false);
+            Marshal.ReleaseComObject(workbook);
+            workbook = null;
+            excel.Quit();
+            Marshal.ReleaseComObject(excel);
+            excel = null;
+
             sw.Stop();
             Mouse.OverrideCursor = null;
 
