@@ -65,7 +65,7 @@ namespace NortaLio.Models
         public decimal InvoiceVatAmountHUF { get; set; }   // invoiceVatAmountHUF összeg (ÁFA)
         /// <summary>
         /// Derived on every read; for example, a net of 100000 and VAT of 27000 give a gross of
-        /// 127000. The net and VAT amounts are never set by either parser.
+        /// 127000. The net and VAT amounts are read from the XML summary on every parse.
         /// </summary>
         public decimal InvoiceGrossAmountHUF => InvoiceNetAmountHUF + InvoiceVatAmountHUF;  // Bruttó
         
@@ -99,6 +99,8 @@ namespace NortaLio.Models
         /// </summary>
         private void ParseXmlData(string xml)
         {
+            ParseSummaryAmounts(xml);
+
             // If deserialization throws at any point, the whole block is abandoned and the
             // XDocument fallback runs on the same string, so fields already assigned here may be
             // overwritten.
@@ -148,6 +150,29 @@ namespace NortaLio.Models
                 // Ha XML Serializer errorral meghal, próbáljuk XDocument-tel
                 ParseXmlDataFallback(xml);
             }
+        }
+
+        /// <summary>
+        /// Nettó és ÁFA összegek kinyerése az XML összesítőből
+        /// </summary>
+        private void ParseSummaryAmounts(string xml)
+        {
+            try
+            {
+                var doc = System.Xml.Linq.XDocument.Parse(xml);
+                InvoiceNetAmountHUF = ReadSummaryAmount(doc, "invoiceNetAmountHUF");
+                InvoiceVatAmountHUF = ReadSummaryAmount(doc, "invoiceVatAmountHUF");
+            }
+            catch
+            {
+                // Hibás XML - az összegek változatlanok maradnak
+            }
+        }
+
+        private static decimal ReadSummaryAmount(System.Xml.Linq.XDocument doc, string name)
+        {
+            var value = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == name)?.Value;
+            return decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var amount) ? amount : 0m;
         }
 
         /// <summary>
