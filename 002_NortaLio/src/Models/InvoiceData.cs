@@ -246,6 +246,9 @@ namespace NortaLio.Models
             if (!string.IsNullOrEmpty(Building))
                 streetParts.Add(Building);
             
+            if (!string.IsNullOrEmpty(Staircase))
+                streetParts.Add(Staircase);
+            
             if (!string.IsNullOrEmpty(Floor))
                 streetParts.Add(Floor);
             
