@@ -12,7 +12,8 @@ using Org.BouncyCastle.Crypto.Digests;
 /// taxNumber/&gt; elements), taxpayers.xml (taxpayerData elements as the API returns them) and
 /// invoices/*.xml or *.xml.gz (InvoiceData documents; gzipped ones are served compressed). An invoice
 /// is OUTBOUND for the user whose tax number is its supplier's, INBOUND for its customer's; its file
-/// time is its insDate. Wrong login, password hash or signature gets a GeneralErrorResponse.
+/// time is its insDate. Wrong login, password hash or signature gets a GeneralErrorResponse, as do user
+/// and invoiceNumberQuery elements out of the schema's order.
 /// </summary>
 public class NavOnlineServer(string dataPath, int pageSize = 100) : IDisposable
 {
@@ -46,6 +47,15 @@ public class NavOnlineServer(string dataPath, int pageSize = 100) : IDisposable
     {
         var user = request.Element(Common + "user")!;
         string U(string name) => (string?)user.Element(Common + name) ?? "";
+        // The API checks each request against its schema, whose sequences fix the order of the elements.
+        static bool InSequence(XElement? parent, params string[] order)
+        {
+            var positions = parent?.Elements().Select(e => Array.IndexOf(order, e.Name.LocalName)).ToList() ?? [];
+            return positions.Zip(positions.Skip(1)).All(p => p.First < p.Second);
+        }
+        if (!InSequence(user, "login", "passwordHash", "taxNumber", "requestSignature")
+            || !InSequence(request.Element(Api + "invoiceNumberQuery"), "invoiceNumber", "invoiceDirection", "batchIndex", "supplierTaxNumber"))
+            return (400, Error(request, "SCHEMA_VIOLATION", "A kérés nem felel meg a sémának."));
         var account = XDocument.Load(Path.Combine(dataPath, "users.xml")).Root!.Elements("user")
             .FirstOrDefault(a => (string?)a.Attribute("login") == U("login") && (string?)a.Attribute("taxNumber") == U("taxNumber"));
         if (account == null || U("passwordHash") != Convert.ToHexString(SHA512.HashData(Encoding.UTF8.GetBytes((string)account.Attribute("password")!))))

@@ -74,6 +74,7 @@ public class NavTests : IDisposable
         File.Delete(k002);
         var b001 = Path.Combine(_data, "invoices", "B-001.xml");
         File.Move(b001, Path.Combine(_dir, "B-001.xml"));
+        Assert.Equal("OK", (await nav.QueryInvoiceDataAsync("K-001", "OUTBOUND", 1, null)).Result.FuncCode);
         var service = new NavInvoiceDetailedDownloadService(company, nav);
         var errors = new List<string>();
         service.InvoiceDownloadError += (_, e) => errors.Add(e.InvoiceNumber + ": " + e.ErrorMessage);

@@ -87,16 +87,16 @@ public class ResponseHeader
 
 public class UserHeaderType
 {
-    [XmlElement("passwordHash", Namespace = "http://schemas.nav.gov.hu/NTCA/1.0/common")]
+    [XmlElement("passwordHash", Namespace = "http://schemas.nav.gov.hu/NTCA/1.0/common", Order = 2)]
     public PasswordHashType PasswordHash { get; set; }
 
-    [XmlElement("requestSignature", Namespace = "http://schemas.nav.gov.hu/NTCA/1.0/common")]
+    [XmlElement("requestSignature", Namespace = "http://schemas.nav.gov.hu/NTCA/1.0/common", Order = 4)]
     public RequestSignatureType RequestSignature { get; set; }
 
-    [XmlElement("login", Namespace = "http://schemas.nav.gov.hu/NTCA/1.0/common")]
+    [XmlElement("login", Namespace = "http://schemas.nav.gov.hu/NTCA/1.0/common", Order = 1)]
     public string Login { get; set; } = string.Empty;
 
-    [XmlElement("taxNumber", Namespace = "http://schemas.nav.gov.hu/NTCA/1.0/common")]
+    [XmlElement("taxNumber", Namespace = "http://schemas.nav.gov.hu/NTCA/1.0/common", Order = 3)]
     public string TaxNumber { get; set; } = string.Empty;
 }
 
@@ -520,7 +520,7 @@ public class InvoiceNumberQueryType
     /// A non-nullable int would otherwise always be written. BatchIndexSpecified decides whether it
     /// appears.
     /// </summary>
-    [XmlElement("batchIndex")]
+    [XmlElement("batchIndex", Order = 3)]
     public int BatchIndex{ get; set; }
 
     /// <summary>
@@ -539,13 +539,13 @@ public class InvoiceNumberQueryType
     [XmlIgnore]
     public bool SupplierTaxNumberSpecified { get; set; }
 
-    [XmlElement("invoiceNumber")]
+    [XmlElement("invoiceNumber", Order = 1)]
     public string InvoiceNumber { get; set; } = string.Empty;
 
-    [XmlElement("invoiceDirection")]
+    [XmlElement("invoiceDirection", Order = 2)]
     public string InvoiceDirection { get; set; } = string.Empty;
 
-    [XmlElement("supplierTaxNumber")]
+    [XmlElement("supplierTaxNumber", Order = 4)]
     public string SupplierTaxNumber { get; set; } = string.Empty;
 }
 
