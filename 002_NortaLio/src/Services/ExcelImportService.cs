@@ -14,7 +14,7 @@ namespace NortaLio.Services
 {
     /// <summary>
     /// Excel fájlból adatok betöltése DuckDB-be.
-    /// - Oszlop-szintű típus-felismerés (INTEGER / DECIMAL / DATE / BOOLEAN / VARCHAR)
+    /// - Oszlop-szintű típus-felismerés (INTEGER / BIGINT / DECIMAL / DATE / BOOLEAN / VARCHAR)
     /// - Dinamikus tábla létrehozás minden oszlophoz külön típussal
     /// - Tranzakciós INSERT, 500 soronkénti előrehaladás-jelzéssel
     /// </summary>
@@ -94,8 +94,12 @@ namespace NortaLio.Services
                 return "BOOLEAN";
 
             // INTEGER
-            if (nonEmpty.All(v => long.TryParse(v, out _)))
+            if (nonEmpty.All(v => int.TryParse(v, out _)))
                 return "INTEGER";
+
+            // BIGINT – 32 biten túli egész értékek
+            if (nonEmpty.All(v => long.TryParse(v, out _)))
+                return "BIGINT";
 
             // DECIMAL — a vesszőt pontra cseréljük
             if (nonEmpty.All(v => decimal.TryParse(
@@ -376,7 +380,8 @@ namespace NortaLio.Services
 
             try
             {
-                if (sqlType.StartsWith("INTEGER", StringComparison.OrdinalIgnoreCase))
+                if (sqlType.StartsWith("INTEGER", StringComparison.OrdinalIgnoreCase) ||
+                    sqlType.StartsWith("BIGINT", StringComparison.OrdinalIgnoreCase))
                     return long.Parse(raw);
 
                 if (sqlType.StartsWith("DECIMAL", StringComparison.OrdinalIgnoreCase))
@@ -586,6 +591,7 @@ namespace NortaLio.Services
             var s = sqlType.ToUpperInvariant();
             // Prefix matching maps "DECIMAL(18,2)" to Decimal regardless of precision.
             if (s.StartsWith("INTEGER"))   return FieldDataType.Integer;
+            if (s.StartsWith("BIGINT"))    return FieldDataType.Integer;
             if (s.StartsWith("DECIMAL"))   return FieldDataType.Decimal;
             return s switch
             {
