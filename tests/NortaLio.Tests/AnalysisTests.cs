@@ -211,6 +211,16 @@ public sealed class AnalysisTests : CompanyTest
         var nav = Assert.Single(vm.Rows);
         Assert.Equal(("NAV", "2024-12", "Bejövő – Mátra Logisztika Kft. (14672031-2-10)", 2483.33),
             (nav.SourceLabel, nav.PeriodLabel, nav.DimensionLabel, nav.AmountDeviationPct));
+
+        // A second name in December and a sale to the same tax number in October leave one December row of the supplier, with November alone before it.
+        SampleCompany.Exec(_db, """
+            INSERT INTO nav_invoice (invoice_direction, invoice_number, tax_number, issue_date, supplier_tax_number, supplier_name, invoice_gross_amount_huf, currency_code) VALUES
+            ('INBOUND', 'ML-24-1090', '25318744', '2024-12-20', '14672031-2-10', 'Mátra Logisztika', 100000, 'HUF');
+            INSERT INTO nav_invoice (invoice_direction, invoice_number, tax_number, issue_date, customer_tax_number, customer_name, invoice_gross_amount_huf, currency_code) VALUES
+            ('OUTBOUND', 'TV-24-0500', '25318744', '2024-10-05', '14672031-2-10', 'Mátra Logisztika Kft.', 50000, 'HUF')
+            """);
+        var partner = Assert.Single(new NavPeriodOutlierAnalysisService().Analyze(new() { DatabasePath = _db, AnalysisKey = "nav_partner", MinHistoryPeriods = 1 }, "x"));
+        Assert.Equal(("2024-12", 6005500m, 228600d, 1), (partner.PeriodLabel, partner.CurrentAmount, partner.HistoricalAverageAmount, partner.HistoricalPeriods));
     }
 
     [Fact]

@@ -49,18 +49,18 @@ public class NavPeriodOutlierAnalysisService
             SELECT
                 DATE_TRUNC('month', CAST(issue_date AS DATE)) AS period_start,
                 CASE
-                    WHEN invoice_direction = 'INBOUND' THEN
+                    WHEN invoice_direction = 'INBOUND' THEN 'S:' ||
                         CASE
                             WHEN TRIM(COALESCE(supplier_tax_number, '')) <> '' THEN TRIM(supplier_tax_number)
                             ELSE TRIM(COALESCE(supplier_name, ''))
                         END
-                    ELSE
+                    ELSE 'C:' ||
                         CASE
                             WHEN TRIM(COALESCE(customer_tax_number, '')) <> '' THEN TRIM(customer_tax_number)
                             ELSE TRIM(COALESCE(customer_name, ''))
                         END
                 END AS dimension_key,
-                CASE
+                MAX(CASE
                     WHEN invoice_direction = 'INBOUND' THEN
                         CASE
                             WHEN TRIM(COALESCE(supplier_name, '')) <> '' AND TRIM(COALESCE(supplier_tax_number, '')) <> ''
@@ -77,7 +77,7 @@ public class NavPeriodOutlierAnalysisService
                                 THEN 'Kimenő – ' || TRIM(customer_name)
                             ELSE 'Kimenő – ' || TRIM(COALESCE(customer_tax_number, ''))
                         END
-                END AS dimension_label,
+                END) AS dimension_label,
                 SUM(ABS(COALESCE(invoice_gross_amount_huf, 0))) AS total_amount,
                 COUNT(*) AS entry_count
             FROM nav_invoice
@@ -88,7 +88,7 @@ public class NavPeriodOutlierAnalysisService
                  OR (invoice_direction <> 'INBOUND' AND (TRIM(COALESCE(customer_name, '')) <> '' OR TRIM(COALESCE(customer_tax_number, '')) <> ''))
               )
             {dateFilter}{directionFilter}
-            GROUP BY 1, 2, 3
+            GROUP BY 1, 2
             """;
     }
 
