@@ -215,6 +215,8 @@ KÖTELEZŐ SZABÁLYOK:
                 if (response?.Success != true || response.Data == null)
                 {
                     var message = response?.Message ?? "A Cégjelző lekérdezés nem adott vissza értelmezhető adatot.";
+                    _financialsData = null;
+                    AvailableYears = new ObservableCollection<int>();
                     ResetCalculatedState();
                     StatusText = message;
                     Dialog.Warning(message, "Cégjelző hiba");
@@ -281,6 +283,8 @@ KÖTELEZŐ SZABÁLYOK:
             }
             catch (Exception ex)
             {
+                _financialsData = null;
+                AvailableYears = new ObservableCollection<int>();
                 ResetCalculatedState();
                 StatusText = ex.Message;
                 Dialog.Error(
