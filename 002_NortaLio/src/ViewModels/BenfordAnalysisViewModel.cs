@@ -363,6 +363,7 @@ public partial class BenfordAnalysisViewModel : ObservableObject
 
         var preferredColumn = SelectedValueColumn?.ColumnName ?? dataSource.ValueColumnName;
         SelectedValueColumn = columns.FirstOrDefault(option => option.ColumnName == preferredColumn)
+                              ?? columns.FirstOrDefault(option => option.ColumnName == dataSource.ValueColumnName)
                               ?? columns.FirstOrDefault();
     }
 
