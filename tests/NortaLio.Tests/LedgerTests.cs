@@ -114,6 +114,10 @@ public sealed class LedgerTests : CompanyTest
         vm.Naplok.Single(n => n.Nev == "Bank").IsSelected = false;
         await vm.LoadDataCommand.ExecuteAsync(null);
         Assert.Equal(["931", ""], vm.ResultTable!.Rows.Cast<DataRow>().Select(r => (string)r["szamla"]));
+
+        foreach (var naplo in vm.Naplok) naplo.IsSelected = false;
+        await vm.LoadDataCommand.ExecuteAsync(null);
+        Assert.Contains("Nem található tétel", vm.QueryStatistics);
     }
 
     [Fact]

@@ -502,7 +502,8 @@ public partial class CounterAccountTurnoverViewModel : ObservableObject
 
     private static string BuildJournalFilter(string alias, List<int>? codes)
     {
-        if (codes == null || codes.Count == 0) return string.Empty;
+        if (codes == null) return string.Empty;
+        if (codes.Count == 0) return "AND FALSE";
         // The codes are ints, so the joined text holds only digits, commas and spaces.
         return $"AND {alias}.naplo IN ({string.Join(", ", codes)})";
     }
