@@ -31,6 +31,11 @@ namespace NortaLio.ViewModels
         /// LoadDataAsync call.
         /// </summary>
         private bool _suppressAutoLoad = true;
+        /// <summary>
+        /// Incremented by every LoadDataAsync call. A load whose number is no longer current does
+        /// not publish its result.
+        /// </summary>
+        private int _loadVersion;
 
         [ObservableProperty]
         private bool _isLoading;
@@ -233,7 +238,7 @@ namespace NortaLio.ViewModels
 
         /// <summary>
         /// Loads started here are fire-and-forget, and a quick series of edits can run several
-        /// loads at once. Each completed load overwrites _allRows, so the last one to finish wins.
+        /// loads at once. Only the most recently started load overwrites _allRows when it completes.
         /// </summary>
         partial void OnFromDateChanged(DateTime? value)
         {
@@ -257,6 +262,7 @@ namespace NortaLio.ViewModels
                 return;
 
             IsLoading = true;
+            var version = ++_loadVersion;
             try
             {
                 var sw = Stopwatch.StartNew();
@@ -283,6 +289,8 @@ namespace NortaLio.ViewModels
                 var rows = SelectedDataSource == DataSourceType.NAVHeader
                     ? await Task.Run(() => LoadNavFxRows(dbPath, fromDate, toDate, SelectedInvoiceDirection))
                     : await Task.Run(() => LoadFxRows(dbPath, naploCodes, fromDate, toDate));
+                if (version != _loadVersion)
+                    return;
                 // The new row set replaces the old one completely before filtering.
                 _allRows = rows;
 
@@ -318,7 +326,8 @@ namespace NortaLio.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (version == _loadVersion)
+                    IsLoading = false;
             }
         }
 
