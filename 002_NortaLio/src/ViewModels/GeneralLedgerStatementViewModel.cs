@@ -433,11 +433,10 @@ public partial class GeneralLedgerStatementViewModel : ObservableObject
                                 // Összesen sor
                                 table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).Text("").FontColor(Colors.White);
                                 table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).Text("ÖSSZESEN:").FontSize(9).Bold().FontColor(Colors.White);
-                                // This parses the N0 string set by ApplyFilters, so the exported
-                                // total is rounded to whole units even though it is shown with two
-                                // decimals.
-                                table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).AlignRight().Text(decimal.Parse(OsszTartozik.Replace(" ", "")).ToString("N2")).FontSize(9).Bold().FontColor(Colors.White);
-                                table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).AlignRight().Text(decimal.Parse(OsszKovetel.Replace(" ", "")).ToString("N2")).FontSize(9).Bold().FontColor(Colors.White);
+                                // The totals are summed from the visible non-summary rows, so the
+                                // exported totals keep their decimals.
+                                table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).AlignRight().Text(visibleStatements.Where(s => s.Tipus != "O").Sum(s => s.Tartozik).ToString("N2")).FontSize(9).Bold().FontColor(Colors.White);
+                                table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).AlignRight().Text(visibleStatements.Where(s => s.Tipus != "O").Sum(s => s.Kovetel).ToString("N2")).FontSize(9).Bold().FontColor(Colors.White);
 
                                 // The total row also needs exactly 20 or 9 cells. The empty cells
                                 // fill the max and min columns, which have no total.
@@ -455,7 +454,7 @@ public partial class GeneralLedgerStatementViewModel : ObservableObject
                                 }
                                 else
                                 {
-                                    table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).AlignRight().Text(decimal.Parse(OsszEgyenleg.Replace(" ", "")).ToString("N2")).FontSize(9).Bold().FontColor(Colors.White);
+                                    table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).AlignRight().Text(visibleStatements.Where(s => s.Tipus != "O").Sum(s => s.Egyenleg).ToString("N2")).FontSize(9).Bold().FontColor(Colors.White);
                                     table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).AlignRight().Text(OsszTetelek.ToString("N0")).FontSize(9).Bold().FontColor(Colors.White);
                                     table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).Text("");
                                     table.Cell().Element(x => x.Background("#7C3AED").PaddingVertical(10).PaddingHorizontal(4)).Text("");
@@ -558,8 +557,8 @@ public partial class GeneralLedgerStatementViewModel : ObservableObject
         }
 
         // The totals are stored as grouped strings with no decimals, e.g. 1234567.89 becomes "1
-        // 234 568" in a space-grouping culture. The PDF export removes the spaces and parses these
-        // strings back, so the two formats must stay in step.
+        // 234 568" in a space-grouping culture. The PDF export sums the visible rows itself and
+        // does not read these strings.
         OsszTartozik = totalTartozik.ToString("N0");
         OsszKovetel = totalKovetel.ToString("N0");
         OsszEgyenleg = totalEgyenleg.ToString("N0");
