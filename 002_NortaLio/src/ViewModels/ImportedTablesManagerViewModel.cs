@@ -104,12 +104,16 @@ public partial class ImportedTablesManagerViewModel : ObservableObject
         try
         {
             var cols = await _service.GetImportedColumnsAsync(file.Id, ConnectionString);
+            if (SelectedFile != file)
+                return;
             foreach (var col in cols)
                 Columns.Add(col);
 
             // The preview is capped at 50 rows; the row count in the status comes from the stored
             // file info, not from the preview.
             var preview = await _service.GetTablePreviewAsync(file.TablaNev, 50, ConnectionString);
+            if (SelectedFile != file)
+                return;
             PreviewData = preview;
 
             StatusMessage = $"{file.TablaNev}: {Columns.Count} oszlop, {file.SorokSzama:N0} sor";
@@ -147,17 +151,21 @@ public partial class ImportedTablesManagerViewModel : ObservableObject
 
         try
         {
-            var success = await _service.DeleteImportedFileAsync(SelectedFile.Id, SelectedFile.TablaNev, ConnectionString);
+            var file = SelectedFile;
+            var success = await _service.DeleteImportedFileAsync(file.Id, file.TablaNev, ConnectionString);
             
             if (success)
             {
                 // Local state is cleared only when the service reports success; on failure the
                 // list and selection stay as they were.
-                Files.Remove(SelectedFile);
-                SelectedFile = null;
-                Columns.Clear();
-                PreviewData = null;
-                EditDescription = string.Empty;
+                Files.Remove(file);
+                if (SelectedFile == file)
+                {
+                    SelectedFile = null;
+                    Columns.Clear();
+                    PreviewData = null;
+                    EditDescription = string.Empty;
+                }
                 StatusMessage = "Tábla sikeresen törölve.";
             }
             else
@@ -181,13 +189,15 @@ public partial class ImportedTablesManagerViewModel : ObservableObject
 
         try
         {
-            var success = await _service.UpdateDescriptionAsync(SelectedFile.Id, EditDescription, ConnectionString);
+            var file = SelectedFile;
+            var description = EditDescription;
+            var success = await _service.UpdateDescriptionAsync(file.Id, description, ConnectionString);
             
             if (success)
             {
                 // The in-memory record is updated only after the database write succeeds, keeping
                 // the two in step.
-                SelectedFile.Leiras = EditDescription;
+                file.Leiras = description;
                 StatusMessage = "Leírás sikeresen mentve.";
             }
             else
