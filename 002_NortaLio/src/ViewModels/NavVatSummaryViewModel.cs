@@ -26,6 +26,7 @@ public class NavVatSummaryViewModel : ObservableObject
     private bool _breakDownZeroVat;
     private bool _isLoading;
     private bool _hasResults;
+    private int _loadVersion;
     /// <summary>
     /// Starts true so bindings that push initial values before InitializeAsync runs do not trigger
     /// loads; InitializeAsync clears it.
@@ -301,6 +302,7 @@ public class NavVatSummaryViewModel : ObservableObject
         if (!ValidateDateRanges()) return;
 
         IsLoading = true;
+        var version = ++_loadVersion;
 
         try
         {
@@ -326,6 +328,8 @@ public class NavVatSummaryViewModel : ObservableObject
             });
 
             stopwatch.Stop();
+
+            if (version != _loadVersion) return;
             
             // Header and line flags are set first because BuildMissingDetailedDataStatusMessage
             // reads them.
@@ -366,7 +370,8 @@ public class NavVatSummaryViewModel : ObservableObject
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
     
