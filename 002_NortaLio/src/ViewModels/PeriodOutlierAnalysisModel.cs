@@ -89,6 +89,7 @@ public class PeriodOutlierAnalysisModel : AiAnalysisViewModelBase
     private decimal _minimumAmount = 100_000m;
     private int _topN = 100;
     private bool _isLoading;
+    private int _loadVersion;
     private ObservableCollection<PeriodOutlierAnalysisRow> _rows = new();
     private string _queryStatistics = string.Empty;
     private string _outlierCountText = "–";
@@ -409,6 +410,8 @@ public class PeriodOutlierAnalysisModel : AiAnalysisViewModelBase
             return;
         }
 
+        // Each load takes a new version; only the latest one may publish results or clear IsLoading.
+        var version = ++_loadVersion;
         IsLoading = true;
         try
         {
@@ -447,6 +450,11 @@ public class PeriodOutlierAnalysisModel : AiAnalysisViewModelBase
                 rows = await Task.Run(() => _navService.Analyze(request, SelectedAnalysis.DisplayName));
             }
 
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             sw.Stop();
 
             Rows = new ObservableCollection<PeriodOutlierAnalysisRow>(rows);
@@ -468,7 +476,10 @@ public class PeriodOutlierAnalysisModel : AiAnalysisViewModelBase
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+            {
+                IsLoading = false;
+            }
         }
     }
 
