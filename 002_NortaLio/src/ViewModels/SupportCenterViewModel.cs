@@ -353,6 +353,8 @@ public partial class SupportCenterViewModel : ObservableObject
         try
         {
             var response = await _apiService.GetSupportItemAsync(itemId);
+            if (SelectedSupportItem?.Id != itemId)
+                return;
             if (response?.Success != true || response.Data.ValueKind == JsonValueKind.Undefined)
                 return;
 
