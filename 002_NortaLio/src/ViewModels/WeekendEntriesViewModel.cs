@@ -37,6 +37,11 @@ public partial class WeekendEntriesViewModel : ObservableObject
     /// </summary>
     private bool _suppressAutoLoad = true;
 
+    /// <summary>
+    /// Incremented on every load so only the most recent load applies its results.
+    /// </summary>
+    private int _loadVersion;
+
     [RelayCommand]
     private async Task LoadDataSourcesAsync()
     {
@@ -140,6 +145,7 @@ public partial class WeekendEntriesViewModel : ObservableObject
         if (SelectedDataSource == null)
             return;
 
+        var version = ++_loadVersion;
         IsLoading = true;
         try
         {
@@ -152,6 +158,9 @@ public partial class WeekendEntriesViewModel : ObservableObject
             var (rows, dayCounts) = await Task.Run(() => LoadWeekendEntries(dbPath, dataSource));
 
             sw.Stop();
+
+            if (version != _loadVersion)
+                return;
 
             // A new collection replaces the bound one instead of mutating it, since this line runs
             // after the await rather than inside the background task.
@@ -184,7 +193,8 @@ public partial class WeekendEntriesViewModel : ObservableObject
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 
