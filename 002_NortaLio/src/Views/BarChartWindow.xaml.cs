@@ -236,7 +236,7 @@ namespace NortaLio.Views
                 {
                     // No RenderTransformOrigin is set, so the label turns around its top-left
                     // corner, and that corner sits at the group centre.
-                    categoryLabel.RenderTransform = new RotateTransform(-40);
+                    categoryLabel.RenderTransform = new RotateTransform(40);
                     Canvas.SetLeft(categoryLabel, categoryCenterX);
                     Canvas.SetTop(categoryLabel, 16 + chartH + 5);
                 }
