@@ -13,6 +13,7 @@ public partial class ExcelImportView : Window, IContextHelpProvider
     /// </summary>
     public string DocumentationPath => "fajl/excel_import/";
     private ExcelImportViewModel Vm => (ExcelImportViewModel)DataContext;
+    private Models.ImportColumnConfig? _pkColumn;
 
     public ExcelImportView(string connectionString)
     {
@@ -70,17 +71,24 @@ public partial class ExcelImportView : Window, IContextHelpProvider
     }
 
     /// <summary>
-    /// Unchecking the current key clears it; checking another column replaces it through
+    /// Clicking the current key again clears it; checking another column replaces it through
     /// SetPrimaryKey.
     /// </summary>
     private void PkRadioButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is RadioButton rb && rb.DataContext is Models.ImportColumnConfig col)
         {
-            if (rb.IsChecked == true)
+            if (rb.IsChecked == true && !ReferenceEquals(col, _pkColumn))
+            {
                 Vm.SetPrimaryKey(col);
+                _pkColumn = col;
+            }
             else
+            {
                 Vm.ClearPrimaryKey();
+                _pkColumn = null;
+                rb.SetCurrentValue(RadioButton.IsCheckedProperty, false);
+            }
         }
     }
 
