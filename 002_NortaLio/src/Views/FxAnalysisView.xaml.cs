@@ -338,21 +338,20 @@ public partial class FxAnalysisView : UserControl, IContextHelpProvider
                                 cols.RelativeColumn(1.2f); // MNB arf.
                                 cols.RelativeColumn(0.9f); // Eltérés %
                                 cols.RelativeColumn(2.0f); // Partner
-                                // This tenth column sits in the "T.számla" header slot, since the
-                                // header takes the first ten mapping values while the cells write
-                                // Status here; reordering the mapping moves headers without moving
-                                // cells.
+                                // This tenth column takes the "Státusz" header looked up by key,
+                                // matching the Status cells written here; reordering the mapping
+                                // moves the first nine headers without moving cells.
                                 cols.RelativeColumn(1.1f); // Státusz
                             });
 
                             table.Header(header =>
                             {
-                                // Only the first ten mapped names go into the PDF header, which
-                                // works only because the PDF shows the first ten columns in
-                                // mapping order; the two account columns and the rate date are
-                                // left out, so the header count, the ten column definitions and
-                                // the cells written per row must stay equal.
-                                foreach (var headerName in ColumnMapping.Values.Take(10))
+                                // The first nine mapped names plus the status name go into the
+                                // PDF header, which works only because the PDF shows the first
+                                // nine columns in mapping order; the two account columns and the
+                                // rate date are left out, so the header count, the ten column
+                                // definitions and the cells written per row must stay equal.
+                                foreach (var headerName in ColumnMapping.Values.Take(9).Append(ColumnMapping["Status"]))
                                 {
                                     header.Cell().BorderBottom(2).BorderColor("#4F46E5")
                                         .PaddingVertical(4).PaddingHorizontal(3)
