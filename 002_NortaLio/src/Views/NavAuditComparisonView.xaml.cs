@@ -237,10 +237,6 @@ public partial class NavAuditComparisonView : UserControl, IContextHelpProvider
                 // selected tab instead of the table name, because both gap builders name their
                 // table "Sorszám lyukak".
                 bool needsDateFormat = table.TableName == "Időbeli eltérés" || table.TableName == "Partner eltérés" || table.TableName == "Deviza árfolyam" || vm.SelectedTabIndex == InvoiceGapTabIndex;
-                // Only the amount table and the date-formatted tables double their embedded
-                // quotes. Other tables wrap values in quotes without escaping them.
-                bool forceText = table.TableName == "Összeg eltérés" || needsDateFormat;
-                
                 var header = new List<string>();
                 // Column names are quoted but their embedded quotes are not escaped.
                 foreach (DataColumn c in table.Columns) header.Add($"\"{c.ColumnName}\"");
@@ -257,8 +253,8 @@ public partial class NavAuditComparisonView : UserControl, IContextHelpProvider
                         else
                             val = item?.ToString() ?? string.Empty;
                             
-                        if (forceText)
-                            val = val.Replace("\"", "\"\"");
+                        // Embedded quotes in values are doubled in every table.
+                        val = val.Replace("\"", "\"\"");
                             
                         // Every value is quoted, whatever its type. A DBNull or null value becomes
                         // an empty quoted field ("").
