@@ -153,9 +153,9 @@ namespace NortaLio.Views
                 {
                     MessageBox.Show($"Nem található számla ezzel a számlaszámmal: {_invoiceNumber}", 
                         "Nincs találat", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    // Close is called from within the constructor's call chain, before the window
-                    // has been shown.
-                    Close();
+                    // Close is deferred until the window has loaded, because this runs from within
+                    // the constructor's call chain, before the window has been shown.
+                    Loaded += (s, e) => Close();
                 }
             }
             catch (Exception ex)
