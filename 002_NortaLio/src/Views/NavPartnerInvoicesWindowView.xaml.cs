@@ -55,9 +55,9 @@ namespace NortaLio.Views
 						MessageBoxButton.OK,
 						MessageBoxImage.Warning);
 
-					// Close runs inside the constructor here; the finally block still resets the
-					// cursor.
-					Close();
+					// This runs inside the constructor, so the window closes once it has loaded;
+					// the finally block still resets the cursor.
+					Loaded += (_, _) => Close();
 					return;
 				}
 
@@ -170,7 +170,7 @@ namespace NortaLio.Views
 					MessageBoxButton.OK,
 					MessageBoxImage.Error);
 
-				Close();
+				Loaded += (_, _) => Close();
 			}
 			finally
 			{
