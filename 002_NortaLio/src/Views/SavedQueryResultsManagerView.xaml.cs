@@ -179,13 +179,21 @@ namespace NortaLio.Views
                 return;
             }
 
-            // Query teljes adatainak lekérése
-            var queryInfo = _service.GetQueryResultInfo(_databasePath, selectedItem.Id);
-            // If the service returns no details, nothing happens and no message is shown.
-            if (queryInfo == null)
-                return;
+            try
+            {
+                // Query teljes adatainak lekérése
+                var queryInfo = _service.GetQueryResultInfo(_databasePath, selectedItem.Id);
+                // If the service returns no details, nothing happens and no message is shown.
+                if (queryInfo == null)
+                    return;
 
-            QueryConditionLoader.OpenWithConditions(queryInfo, _databasePath, this);
+                QueryConditionLoader.OpenWithConditions(queryInfo, _databasePath, this);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Hiba az újrafuttatás során:\n\n{ex.Message}",
+                    "Hiba", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void BtnOpen_Click(object sender, RoutedEventArgs e)
