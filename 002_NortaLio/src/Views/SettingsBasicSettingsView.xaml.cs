@@ -16,8 +16,8 @@ namespace NortaLio.Views
 
         /// <summary>
         /// Set only while Loaded copies stored settings into the controls, so the digit filter does
-        /// not rewrite the stored row limit as it is shown. The checkbox and date handlers do not
-        /// check this flag.
+        /// not rewrite the stored row limit as it is shown and the date handlers neither store
+        /// dates nor start a sync. The checkbox handlers do not check this flag.
         /// </summary>
         private bool _isLoading = false;
         /// <summary>
@@ -80,6 +80,7 @@ namespace NortaLio.Views
         }
 
         private void DtpMnbFrom_SelectedDateChanged(object sender, SelectionChangedEventArgs e) {
+            if (_isLoading) return;
             if (dtpMnbFrom.SelectedDate.HasValue) {
                 AppSettings.Instance.MnbSyncFromDate = dtpMnbFrom.SelectedDate.Value;
                 TriggerMnbSync();
@@ -87,6 +88,7 @@ namespace NortaLio.Views
         }
 
         private void DtpMnbTo_SelectedDateChanged(object sender, SelectionChangedEventArgs e) {
+            if (_isLoading) return;
             if (dtpMnbTo.SelectedDate.HasValue) {
                 AppSettings.Instance.MnbSyncToDate = dtpMnbTo.SelectedDate.Value;
                 TriggerMnbSync();
