@@ -275,7 +275,12 @@ namespace NortaLio.Views
                 foreach (var db in allDbs)
                 {
                     // Csak azokat frissítjük amelyek az aktuális könyvtárban vannak
-                    if (db.FilePath.StartsWith(oldBasePath, StringComparison.OrdinalIgnoreCase))
+                    if (db.FilePath.StartsWith(oldBasePath, StringComparison.OrdinalIgnoreCase)
+                        && (db.FilePath.Length == oldBasePath.Length
+                            || oldBasePath.EndsWith(Path.DirectorySeparatorChar.ToString())
+                            || oldBasePath.EndsWith(Path.AltDirectorySeparatorChar.ToString())
+                            || db.FilePath[oldBasePath.Length] == Path.DirectorySeparatorChar
+                            || db.FilePath[oldBasePath.Length] == Path.AltDirectorySeparatorChar))
                     {
                         // Új útvonal meghatározása
                         string relativePath = db.FilePath.Substring(oldBasePath.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
