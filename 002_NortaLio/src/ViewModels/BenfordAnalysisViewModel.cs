@@ -27,6 +27,11 @@ public partial class BenfordAnalysisViewModel : ObservableObject
     /// and made its own explicit load.
     /// </summary>
     private bool _suppressAutoLoad = true;
+
+    /// <summary>
+    /// Incremented on every load so only the most recent load applies its results.
+    /// </summary>
+    private int _loadVersion;
     
     /// <summary>
     /// Elérhető adatforrások (mentett lekérdezések)
@@ -278,6 +283,7 @@ public partial class BenfordAnalysisViewModel : ObservableObject
         if (SelectedDataSource == null)
             return;
             
+        var version = ++_loadVersion;
         IsLoading = true;
         
         try
@@ -294,6 +300,9 @@ public partial class BenfordAnalysisViewModel : ObservableObject
             
             sw.Stop();
             
+            if (version != _loadVersion)
+                return;
+
             var totalCount = analysisData.TotalCount;
             TotalCountText = $"{totalCount:N0}";
             
@@ -348,7 +357,8 @@ public partial class BenfordAnalysisViewModel : ObservableObject
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 

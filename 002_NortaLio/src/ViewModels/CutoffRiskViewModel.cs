@@ -16,6 +16,9 @@ namespace NortaLio.ViewModels
         // InitializeAsync(), breaking the guard. The partial On%PropName%Changed() methods below check this flag.
         private bool _suppressAutoLoad = true;
 
+        // Incremented on every load so only the most recent load applies its results.
+        private int _loadVersion;
+
         [ObservableProperty]
         private bool _isLoading;
 
@@ -109,8 +112,8 @@ namespace NortaLio.ViewModels
 
         partial void OnFordulonapElottiNapokChanged(int value)
         {
-            // Fire-and-forget: several quick changes can start overlapping loads, and the one that
-            // finishes last decides what Rows and the counters show.
+            // Fire-and-forget: several quick changes can start overlapping loads; only the one
+            // started last publishes Rows and the counters.
             if (!_suppressAutoLoad) LoadDataAsync();
         }
 
@@ -212,6 +215,8 @@ namespace NortaLio.ViewModels
             // AC25 – require at least one detection method to be ON
             if (!IncludeElotte && !IncludeUtana && !IncludeMasIdoszak)
             {
+                ++_loadVersion;
+                IsLoading = false;
                 Rows = new ObservableCollection<CutoffRiskRow>();
                 ElotteTotalText = "0";
                 UtanaTotalText = "0";
@@ -229,6 +234,7 @@ namespace NortaLio.ViewModels
                 return;
             }
 
+            var version = ++_loadVersion;
             IsLoading = true;
             try
             {
@@ -252,6 +258,8 @@ namespace NortaLio.ViewModels
                 });
 
                 sw.Stop();
+                if (version != _loadVersion)
+                    return;
                 Rows = new ObservableCollection<CutoffRiskRow>(rows);
 
                 // These category labels must match exactly the strings passed to ReadRow in
@@ -280,7 +288,8 @@ namespace NortaLio.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (version == _loadVersion)
+                    IsLoading = false;
             }
         }
 

@@ -22,6 +22,9 @@ public partial class DuplicateEntriesViewModel : ObservableObject
     /// <summary>When true, auto-load is suppressed (during initial LoadDataSourcesAsync sequence).</summary>
     private bool _suppressAutoLoad = true;
 
+    /// <summary>Incremented on every load so only the most recent load applies its results.</summary>
+    private int _loadVersion;
+
     /// <summary>
     /// Any new selection reloads immediately once the initial setup has finished; a null selection
     /// is ignored.
@@ -115,6 +118,7 @@ public partial class DuplicateEntriesViewModel : ObservableObject
         if (!CompanyGuard.RequireOpen()) return;
         if (SelectedDataSource == null) return;
 
+        var version = ++_loadVersion;
         IsLoading = true;
         try
         {
@@ -129,6 +133,9 @@ public partial class DuplicateEntriesViewModel : ObservableObject
                 LoadDuplicates(dbPath, dataSource, onlyWithPartner));
 
             sw.Stop();
+
+            if (version != _loadVersion)
+                return;
 
             Rows = new ObservableCollection<DuplicateEntryRow>(list);
 
@@ -155,7 +162,8 @@ public partial class DuplicateEntriesViewModel : ObservableObject
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 

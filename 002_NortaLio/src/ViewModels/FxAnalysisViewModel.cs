@@ -253,7 +253,7 @@ namespace NortaLio.ViewModels
         /// <summary>
         /// Runs the query for the selected source on a worker thread. It then rebuilds the currency
         /// list, updates the statistics line and applies the in-memory filters. Errors are shown in
-        /// a dialog, and IsLoading is always reset.
+        /// a dialog, and the latest load resets IsLoading.
         /// </summary>
         [RelayCommand]
         private async Task LoadDataAsync()

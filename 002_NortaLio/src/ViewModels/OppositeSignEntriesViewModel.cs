@@ -15,6 +15,11 @@ public partial class OppositeSignEntriesViewModel : ObservableObject
     /// </summary>
     private bool _suppressAutoLoad = true;
 
+    /// <summary>
+    /// Incremented on every load so only the most recent load applies its results.
+    /// </summary>
+    private int _loadVersion;
+
     [ObservableProperty]
     private bool _isLoading;
 
@@ -189,6 +194,7 @@ public partial class OppositeSignEntriesViewModel : ObservableObject
             return;
         }
 
+        var version = ++_loadVersion;
         IsLoading = true;
 
         try
@@ -204,6 +210,11 @@ public partial class OppositeSignEntriesViewModel : ObservableObject
                 LoadInvalidEntries(dbPath, naploCodes, fromDate, toDate));
             
             sw.Stop();
+
+            if (version != _loadVersion)
+            {
+                return;
+            }
 
             Rows = new ObservableCollection<OppositeSignEntryRow>(entries);
 
@@ -242,7 +253,10 @@ public partial class OppositeSignEntriesViewModel : ObservableObject
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+            {
+                IsLoading = false;
+            }
         }
     }
 

@@ -27,6 +27,11 @@ public partial class PartnerConcentrationViewModel : AiAnalysisViewModelBase
     /// </summary>
     private bool _suppressAutoLoad = true;
 
+    /// <summary>
+    /// Incremented on every load so only the most recent load applies its results.
+    /// </summary>
+    private int _loadVersion;
+
     [ObservableProperty] private ObservableCollection<BenfordDataSource> _dataSources = [];
     [ObservableProperty] private BenfordDataSource? _selectedDataSource;
     [ObservableProperty] private int _topN = 20;
@@ -194,6 +199,7 @@ public partial class PartnerConcentrationViewModel : AiAnalysisViewModelBase
         AiAnalysisMetaText = string.Empty;
         HasAiAnalysis = false;
 
+        var version = ++_loadVersion;
         IsLoading = true;
         var sw = Stopwatch.StartNew();
 
@@ -208,6 +214,9 @@ public partial class PartnerConcentrationViewModel : AiAnalysisViewModelBase
             var rows = await Task.Run(() => LoadPartners(dbPath, dataSource, journalFilter));
 
             sw.Stop();
+
+            if (version != _loadVersion)
+                return;
 
             // ── Calculate Pareto ──────────────────────────────────────────
             decimal totalAmount = rows.Sum(r => r.TotalAmount);
@@ -270,7 +279,8 @@ public partial class PartnerConcentrationViewModel : AiAnalysisViewModelBase
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 

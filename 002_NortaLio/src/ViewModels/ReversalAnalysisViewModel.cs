@@ -99,6 +99,9 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
     /// <summary>Minden keresési feltételre reagáló property indítja az auto-reload-ot.</summary>
     private bool _suppressAutoLoad = true;
 
+    /// <summary>Minden betöltés növeli; csak a legutóbbi betöltés teszi közzé az eredményét.</summary>
+    private int _loadVersion;
+
     /// <summary>
     /// Each handler starts the load without awaiting it. LoadDataAsync catches its own exceptions,
     /// so nothing from it is left unobserved.
@@ -193,6 +196,8 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
         // so stale rows from the previous run are not left on screen.
         if (!IncludeNegativeAmount && !IncludeKeywordSearch && !IncludePairSearch)
         {
+            ++_loadVersion;
+            IsLoading = false;
             Rows = new ObservableCollection<ReversalEntryRow>();
             NegativeCountText = "0";
             KeywordCountText = "0";
@@ -203,6 +208,7 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
             return;
         }
 
+        var version = ++_loadVersion;
         IsLoading = true;
 
         try
@@ -221,6 +227,9 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
             var rows = await Task.Run(() =>
                 LoadReversals(dbPath, includeNeg, includeKw, includePair, naploCodes, fromDate, toDate));
             sw.Stop();
+
+            if (version != _loadVersion)
+                return;
 
             Rows = new ObservableCollection<ReversalEntryRow>(rows);
 
@@ -259,7 +268,8 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 

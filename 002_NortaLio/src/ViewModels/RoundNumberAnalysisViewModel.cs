@@ -36,6 +36,7 @@ public partial class RoundNumberAnalysisViewModel : ObservableObject
     public RoundNumberAnalysisViewModel() { }
 
     private bool _suppressAutoLoad = true;
+    private int _loadVersion;
 
     [ObservableProperty]
     private ObservableCollection<BenfordDataSource> _dataSources = [];
@@ -173,6 +174,7 @@ public partial class RoundNumberAnalysisViewModel : ObservableObject
         if (SelectedDataSource == null)
             return;
 
+        var version = ++_loadVersion;
         IsLoading = true;
         try
         {
@@ -184,6 +186,9 @@ public partial class RoundNumberAnalysisViewModel : ObservableObject
 
             var (counts, total) = await Task.Run(() => LoadRoundCounts(dbPath, dataSource));
             sw.Stop();
+
+            if (version != _loadVersion)
+                return;
 
             TotalCountText = $"{total:N0}";
 
@@ -232,8 +237,9 @@ public partial class RoundNumberAnalysisViewModel : ObservableObject
         }
         finally
         {
-            // Runs on success and failure alike, so the busy indicator is always cleared.
-            IsLoading = false;
+            // Runs on success and failure alike; only the latest load clears the busy indicator.
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 

@@ -23,6 +23,11 @@ public partial class ThresholdAnalysisViewModel : ObservableObject
     /// </summary>
     private bool _suppressAutoLoad = true;
 
+    /// <summary>
+    /// Incremented on every load so only the most recent load applies its results.
+    /// </summary>
+    private int _loadVersion;
+
     #region Properties
 
     [ObservableProperty]
@@ -189,6 +194,7 @@ public partial class ThresholdAnalysisViewModel : ObservableObject
             return;
         }
 
+        var version = ++_loadVersion;
         IsLoading = true;
 
         try
@@ -204,6 +210,9 @@ public partial class ThresholdAnalysisViewModel : ObservableObject
                 () => LoadThresholdEntries(dbPath, dataSource, threshold, proximityPct));
 
             sw.Stop();
+
+            if (version != _loadVersion)
+                return;
 
             // The whole collection is replaced rather than mutated, so bindings see a single
             // change.
@@ -230,7 +239,8 @@ public partial class ThresholdAnalysisViewModel : ObservableObject
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 
