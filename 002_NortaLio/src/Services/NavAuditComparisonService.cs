@@ -69,9 +69,11 @@ public class NavAuditComparisonService
     /// </summary>
     private static string NaploFilter(List<int> naploCodes)
     {
-        // A null or empty list adds no condition, so every journal is included rather than none.
-        if (naploCodes == null || naploCodes.Count == 0)
+        // A null list adds no condition (every journal); an empty list matches nothing.
+        if (naploCodes == null)
             return string.Empty;
+        if (naploCodes.Count == 0)
+            return " AND FALSE";
         // The codes are ints, so they join as bare numeric literals, e.g. [3, 7] gives " AND
         // b.naplo IN (3, 7)". The leading space and AND mean this must follow an existing WHERE
         // condition.

@@ -94,12 +94,12 @@ namespace NortaLio.ViewModels
             SelectedNaplokText = $"{selectedCount} / {Naplok.Count} napló";
         }
 
-        /// <summary>Return the selected napló codes, or null if "all" (or nothing) is selected.</summary>
+        /// <summary>Return the selected napló codes, or null if "all" is selected or no journal is loaded.</summary>
         public List<int>? GetSelectedNaploCodes()
         {
             // Returning null when every journal is ticked lets the query skip the IN filter
-            // entirely. With none ticked the list is empty, and BuildJournalFilterClause also
-            // treats that as no filter, so "Nincs kiválasztva" still queries all journals.
+            // entirely. With none ticked the list is empty, and BuildJournalFilterClause turns
+            // that into a clause that matches nothing, so "Nincs kiválasztva" gives no rows.
             if (Naplok.Count == 0 || Naplok.All(n => n.IsSelected))
                 return null;
 
@@ -466,8 +466,12 @@ namespace NortaLio.ViewModels
 
         private static string BuildJournalFilterClause(string alias, List<int>? naploCodes)
         {
-            if (naploCodes == null || naploCodes.Count == 0)
+            if (naploCodes == null)
                 return string.Empty;
+
+            // No journal selected: no row may match.
+            if (naploCodes.Count == 0)
+                return " AND FALSE";
 
             // The codes are ints, so joining them straight into SQL yields only digits, commas and
             // minus signs. Example: alias "b" and codes [3, 7] give " AND b.naplo IN (3, 7)".

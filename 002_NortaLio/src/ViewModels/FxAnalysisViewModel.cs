@@ -124,8 +124,8 @@ namespace NortaLio.ViewModels
         /// <summary>
         /// A null result means "no journal filter", and BuildJournalFilterClause then adds no IN
         /// clause. Ticking every journal also returns null, so the SQL stays unfiltered. With none
-        /// ticked, an empty list comes back, which BuildJournalFilterClause also treats as
-        /// unfiltered.
+        /// ticked, an empty list comes back, which BuildJournalFilterClause turns into a clause
+        /// that matches nothing.
         /// </summary>
         public List<int> GetSelectedNaploCodes()
         {
@@ -727,13 +727,15 @@ namespace NortaLio.ViewModels
         }
 
         /// <summary>
-        /// A null or empty list yields no clause, so an empty selection behaves the same as "all
-        /// journals".
+        /// A null list yields no clause ("all journals"); an empty list yields a clause that
+        /// matches nothing, so an empty selection gives no rows.
         /// </summary>
         private static string BuildJournalFilterClause(List<int> naploCodes)
         {
-            if (naploCodes == null || naploCodes.Count == 0)
+            if (naploCodes == null)
                 return string.Empty;
+            if (naploCodes.Count == 0)
+                return " AND FALSE";
 
             var codes = string.Join(", ", naploCodes);
             return $@" AND b.naplo IN ({codes})";

@@ -83,8 +83,8 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
         // query does not restrict by journal at all.
         if (Naplok.Count == 0 || Naplok.All(n => n.IsSelected))
             return null;
-        // If none are selected this returns an empty list. BuildJournalFilterClause treats an
-        // empty list like null, so the result is unfiltered rather than empty.
+        // If none are selected this returns an empty list. BuildJournalFilterClause turns an
+        // empty list into a clause that matches nothing, so the result is empty.
         return Naplok.Where(n => n.IsSelected).Select(n => n.Kod).ToList();
     }
 
@@ -458,9 +458,10 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
 
     private static string BuildJournalFilterClause(string alias, List<int>? naploCodes)
     {
-        // An empty list adds no condition, which means deselecting every journal still returns
-        // every journal.
-        if (naploCodes is null || naploCodes.Count == 0) return string.Empty;
+        // An empty list adds a condition that matches nothing, so deselecting every journal
+        // returns no rows.
+        if (naploCodes is null) return string.Empty;
+        if (naploCodes.Count == 0) return " AND FALSE";
         // The codes are ints, so they can be placed straight into the SQL text.
         return $" AND {alias}.naplo IN ({string.Join(", ", naploCodes)})";
     }
