@@ -43,18 +43,18 @@ namespace NortaLio.Helpers
                     return (null, false, response?.Message ?? "Cégjelző lekérdezés sikertelen.", null, null, null, null, null);
                 }
 
-                var telepulesstatData = response.Data;
+                var searchData = response.Data;
                 
-                var rawDataForAi = telepulesstatData.CompanyData.GetRawText();
+                var rawDataForAi = searchData.CompanyData.GetRawText();
                 var results = JsonSerializer.Deserialize<List<CegjelzoResponse>>(rawDataForAi, JsonOptions);
                 var firstResult = results?.FirstOrDefault();
 
                 List<FinancialDataTable>? financialTables = null;
                 string? rawFinancialData = null;
 
-                if (telepulesstatData.FinancialsData.HasValue)
+                if (searchData.FinancialsData.HasValue)
                 {
-                    rawFinancialData = telepulesstatData.FinancialsData.Value.GetRawText();
+                    rawFinancialData = searchData.FinancialsData.Value.GetRawText();
                     try
                     {
                         financialTables = JsonSerializer.Deserialize<List<FinancialDataTable>>(rawFinancialData, JsonOptions);
@@ -65,8 +65,8 @@ namespace NortaLio.Helpers
                     }
                 }
 
-                var fromCache = telepulesstatData.Cache?.Hit == true;
-                return (firstResult, fromCache, null, telepulesstatData.Cache, rawDataForAi, financialTables, rawFinancialData, telepulesstatData.AiAnalysis);
+                var fromCache = searchData.Cache?.Hit == true;
+                return (firstResult, fromCache, null, searchData.Cache, rawDataForAi, financialTables, rawFinancialData, searchData.AiAnalysis);
             }
             catch (Exception ex)
             {

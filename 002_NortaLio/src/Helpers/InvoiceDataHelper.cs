@@ -28,11 +28,11 @@ public static class InvoiceDataHelper
         try
         {
             // The payload must be valid base64 whether or not it is compressed.
-            var compressedBytes = Convert.FromBase64String(base64InvoiceData);
+            var decodedBytes = Convert.FromBase64String(base64InvoiceData);
 
             if (isCompressed)
             {
-                using var memoryStream = new MemoryStream(compressedBytes);
+                using var memoryStream = new MemoryStream(decodedBytes);
                 using var gzipStream = new GZipStream(memoryStream, CompressionMode.Decompress);
                 using var resultStream = new MemoryStream();
 
@@ -45,7 +45,7 @@ public static class InvoiceDataHelper
             }
 
             // When the payload is not compressed, the base64-decoded bytes are already the text.
-            return Encoding.UTF8.GetString(compressedBytes);
+            return Encoding.UTF8.GetString(decodedBytes);
         }
         catch (Exception ex)
         {

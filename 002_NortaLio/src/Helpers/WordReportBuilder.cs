@@ -80,8 +80,8 @@ namespace NortaLio.Helpers
             SetParagraphSpacing(titlePara, 120, 60);
             // The same properties element already holds the spacing from SetParagraphSpacing, so
             // the border joins it.
-            var titlePprot = titlePara.GetOrCreateParagraphProperties();
-            titlePprot.AppendChild(new ParagraphBorders(
+            var titleProps = titlePara.GetOrCreateParagraphProperties();
+            titleProps.AppendChild(new ParagraphBorders(
                 new BottomBorder { Val = BorderValues.Single, Color = _theme.PrimaryColor, Size = 6, Space = 4 }
             ));
             _body.AppendChild(titlePara);

@@ -706,7 +706,7 @@ public static class AuditXmlImportService
                 var bizszam = bizElement.Element("BizSzam")?.Value ?? "";
                 // A missing or unparseable date is stored as DateTime.MinValue rather than null,
                 // so that value marks an unknown date in this table.
-                var datum = DateTime.TryParse(bizElement.Element("Datum")?.Value, out var dattime) ? dattime : DateTime.MinValue;
+                var datum = DateTime.TryParse(bizElement.Element("Datum")?.Value, out var parsedDatum) ? parsedDatum : DateTime.MinValue;
                 var idoszak = TryParseInt(bizElement.Element("Idoszak")?.Value ?? "", 0);
                 var megrSzam = bizElement.Element("MegrSzam")?.Value ?? "";
 
@@ -765,14 +765,14 @@ public static class AuditXmlImportService
                 var kovetel2_TKod = "";
 
                 // Gyors lookup a Dictionary-ből (adatbázis-lekérdezés nélkül)
-                if (!string.IsNullOrEmpty(tartozik) && szamlaszamMap.TryGetValue(tartozik, out var tartoTKod))
+                if (!string.IsNullOrEmpty(tartozik) && szamlaszamMap.TryGetValue(tartozik, out var tartozikTKod))
                 {
-                    tartozik_TKod = tartoTKod;
+                    tartozik_TKod = tartozikTKod;
                 }
 
-                if (!string.IsNullOrEmpty(kovetel) && szamlaszamMap.TryGetValue(kovetel, out var kovetkoTKod))
+                if (!string.IsNullOrEmpty(kovetel) && szamlaszamMap.TryGetValue(kovetel, out var kovetelTKod))
                 {
-                    kovetel_TKod = kovetkoTKod;
+                    kovetel_TKod = kovetelTKod;
                 }
 
                 if (!string.IsNullOrEmpty(tartozik2) && szamlaszamMap.TryGetValue(tartozik2, out var tartozik2TKod))
@@ -807,9 +807,9 @@ public static class AuditXmlImportService
 
                 // Whitespace-only values become null, and other values are trimmed.
                 var rogzito = NormalizeOptionalString(tetElement.Element("Rogzito")?.Value);
-                var rogzitve = DateTime.TryParse(tetElement.Element("Rogzitve")?.Value, out var rogziv) ? rogziv : (DateTime?)null;
+                var rogzitve = DateTime.TryParse(tetElement.Element("Rogzitve")?.Value, out var parsedRogzitve) ? parsedRogzitve : (DateTime?)null;
                 var afaEv = int.TryParse(tetElement.Element("AfaEv")?.Value, out var afaev) ? afaev : (int?)null;
-                var afaHonap = int.TryParse(tetElement.Element("AfaHonap")?.Value, out var afacho) ? afacho : (int?)null;
+                var afaHonap = int.TryParse(tetElement.Element("AfaHonap")?.Value, out var parsedAfaHonap) ? parsedAfaHonap : (int?)null;
 
                 var munkaszam = (tetElement.Element("Munkaszam")?.Value ?? "").Trim();
                 var ktsgHely = (tetElement.Element("KtsgHely")?.Value ?? "").Trim();

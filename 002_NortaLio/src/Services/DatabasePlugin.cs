@@ -71,16 +71,16 @@ namespace NortaLio.Services
                     var forgalom = reader.GetDecimal(3);
                     var elso = reader.IsDBNull(4) ? "" : reader.GetDateTime(4).ToString("yyyy-MM-dd");
                     var utolso = reader.IsDBNull(5) ? "" : reader.GetDateTime(5).ToString("yyyy-MM-dd");
-                    var akticvHónapok = reader.GetInt32(6);
+                    var aktivHonapok = reader.GetInt32(6);
                     
                     // Only counts of 1 and 2 are tagged. A partner passing the filter with 3 or
                     // more lines is listed without a marker.
-                    var novo = "";
-                    if (transzCount == 1) novo = " ⚠️ EGYSZERI";
-                    else if (transzCount == 2) novo = " ⚠️ RITKA";
+                    var ritkasagJelzes = "";
+                    if (transzCount == 1) ritkasagJelzes = " ⚠️ EGYSZERI";
+                    else if (transzCount == 2) ritkasagJelzes = " ⚠️ RITKA";
                     
-                    results.Add($"- {partnerNev} ({adoszam}){novo}\n" +
-                               $"  Forgalom: {forgalom:N0} Ft | Tranzakciók: {transzCount} db | Aktív hónapok: {akticvHónapok}\n" +
+                    results.Add($"- {partnerNev} ({adoszam}){ritkasagJelzes}\n" +
+                               $"  Forgalom: {forgalom:N0} Ft | Tranzakciók: {transzCount} db | Aktív hónapok: {aktivHonapok}\n" +
                                $"  Első: {elso} | Utolsó: {utolso}");
                 }
                 
@@ -1240,24 +1240,24 @@ namespace NortaLio.Services
                 using var reader = await command.ExecuteReaderAsync();
                 // Rows are buffered first, because each group's percentage needs the grand total,
                 // which is known only after all rows are read.
-                var temp = new List<(string d, decimal o)>();
+                var csoportok = new List<(string focsoport, decimal osszesen)>();
                 while (await reader.ReadAsync())
                 {
                     // A null group key would fail here. The '5%' filter already excludes null
                     // accounts, so every row has a key.
-                    var d = reader.GetString(0);
-                    var o = reader.GetDecimal(1);
-                    temp.Add((d, o));
-                    total += o;
+                    var focsoport = reader.GetString(0);
+                    var osszesen = reader.GetDecimal(1);
+                    csoportok.Add((focsoport, osszesen));
+                    total += osszesen;
                 }
 
-                foreach (var (d, o) in temp)
+                foreach (var (focsoport, osszesen) in csoportok)
                 {
                     // Each group's percentage is its share of the total of all groups. If the
                     // total is zero or negative, every share is shown as 0 to avoid division by
                     // zero or a meaningless sign.
-                    var per = total > 0 ? (double)(o / total * 100) : 0;
-                    results.Add($"- {d}-es csoport: {o:N0} Ft ({per:N1}%)");
+                    var szazalek = total > 0 ? (double)(osszesen / total * 100) : 0;
+                    results.Add($"- {focsoport}-es csoport: {osszesen:N0} Ft ({szazalek:N1}%)");
                 }
 
                 // The heading is always present, so a count of 1 means no groups were read.

@@ -321,7 +321,7 @@ namespace NortaLio.Services
             string sql          = $"INSERT INTO {QuoteIdentifier(tableName)} ({colList}) VALUES ({placeholders})";
 
             int imported = 0;
-            const int batchSize = 500;
+            const int progressInterval = 500;
 
             // All rows go in within one transaction. Any failing row rolls back every row already
             // inserted and rethrows.
@@ -353,7 +353,7 @@ namespace NortaLio.Services
 
                     // Progress is reported every 500 rows, for example at 500 and 1000, and once
                     // more after the commit with the final count.
-                    if (imported % batchSize == 0 && progress != null)
+                    if (imported % progressInterval == 0 && progress != null)
                         progress.Report(imported);
                 }
 

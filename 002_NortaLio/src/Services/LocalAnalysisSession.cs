@@ -1193,9 +1193,9 @@ internal sealed class LocalAnalysisSession : IDisposable
             : string.Join(", ", Enumerable.Range(0, outputColumns.Count).Select(index => "col_" + index)) + ", ";
         // The remaining group columns act as tie-breaks after the amount, which keeps the row
         // order stable between runs.
-        var columnSelection = outputColumns.Count == 0
+        var tieBreakColumns = outputColumns.Count == 0
             ? "" : ", " + columnNames[..^2];
-        var sql = request.Measure.Expression is null ? "COUNT(*)" : "SUM(amount_value)";
+        var aggregateExpression = request.Measure.Expression is null ? "COUNT(*)" : "SUM(amount_value)";
         var sortDirection = request.Order == "value_asc" ? "ASC" : "DESC";
 
         if (!request.IsComparison)
@@ -1207,12 +1207,12 @@ internal sealed class LocalAnalysisSession : IDisposable
                    {{periods}} input_data AS (SELECT {{string.Join(", ", inputColumns)}} {{from}}),
                    grouped AS (
                        SELECT {{columnPrefix}}
-                              CASE WHEN COUNT(amount_value) = COUNT(*) THEN {{sql}} END AS amount,
+                              CASE WHEN COUNT(amount_value) = COUNT(*) THEN {{aggregateExpression}} END AS amount,
                               COUNT(DISTINCT CASE WHEN amount_value IS NOT NULL THEN document_key END) AS support
                        FROM input_data {{groupClause}}
                    )
                    SELECT {{columnNames}}amount, support FROM grouped
-                   ORDER BY amount {{sortDirection}} NULLS LAST{{columnSelection}} LIMIT ?
+                   ORDER BY amount {{sortDirection}} NULLS LAST{{tieBreakColumns}} LIMIT ?
                    """;
         }
 
@@ -1222,12 +1222,12 @@ internal sealed class LocalAnalysisSession : IDisposable
             "growth_percent_desc" => "growth_percent",
             _ => "current_amount"
         };
-        var minimum = "";
+        var growthFilter = "";
         if (request.MinimumGrowth is { } growth)
         {
             // Groups with a NULL growth_percent fail this test, so the threshold drops groups
             // whose base is not positive or whose amounts are unknown.
-            minimum = "WHERE growth_percent >= ?";
+            growthFilter = "WHERE growth_percent >= ?";
             SqlParameterBindingHelper.AddDecimalParameter(command, growth);
         }
 
@@ -1240,9 +1240,9 @@ internal sealed class LocalAnalysisSession : IDisposable
                grouped AS (
                    SELECT {{columnPrefix}}
                           CASE WHEN COUNT(amount_value) FILTER (WHERE is_base) = COUNT(*) FILTER (WHERE is_base)
-                               THEN COALESCE({{sql}} FILTER (WHERE is_base), 0) END AS base_amount,
+                               THEN COALESCE({{aggregateExpression}} FILTER (WHERE is_base), 0) END AS base_amount,
                           CASE WHEN COUNT(amount_value) FILTER (WHERE NOT is_base) = COUNT(*) FILTER (WHERE NOT is_base)
-                               THEN COALESCE({{sql}} FILTER (WHERE NOT is_base), 0) END AS current_amount,
+                               THEN COALESCE({{aggregateExpression}} FILTER (WHERE NOT is_base), 0) END AS current_amount,
                           LEAST(COUNT(DISTINCT document_key) FILTER (WHERE is_base AND amount_value IS NOT NULL),
                                 COUNT(DISTINCT document_key) FILTER (WHERE NOT is_base AND amount_value IS NOT NULL)) AS support
                           {{partnerColumn}}
@@ -1254,7 +1254,7 @@ internal sealed class LocalAnalysisSession : IDisposable
                )
                SELECT {{columnNames}}base_amount, current_amount, delta, growth_percent, support
                       {{(request.KeepsPartners ? ", partner_key" : "")}}
-               FROM compared {{minimum}} ORDER BY {{orderColumn}} {{sortDirection}} NULLS LAST{{columnSelection}} LIMIT ?
+               FROM compared {{growthFilter}} ORDER BY {{orderColumn}} {{sortDirection}} NULLS LAST{{tieBreakColumns}} LIMIT ?
                """;
     }
 

@@ -294,17 +294,17 @@ ORDER BY rate_date, currency_code";
 
                 // Starts the day after the newest stored date, but never before syncFrom; gaps
                 // earlier than the newest date are not refilled.
-                var asyncFrom = lastSyncedDate != null
+                var fetchFrom = lastSyncedDate != null
                     ? (lastSyncedDate.Value.AddDays(1) > syncFrom ? lastSyncedDate.Value.AddDays(1) : syncFrom)
                     : syncFrom;
 
                 // Future days are cut off because no rates exist for them yet.
-                var asyncTo = syncTo > DateTime.Today ? DateTime.Today : syncTo;
+                var fetchTo = syncTo > DateTime.Today ? DateTime.Today : syncTo;
 
-                if (asyncFrom > asyncTo)
+                if (fetchFrom > fetchTo)
                     return;
 
-                var data = await FetchRatesAsync(asyncFrom, asyncTo).ConfigureAwait(false);
+                var data = await FetchRatesAsync(fetchFrom, fetchTo).ConfigureAwait(false);
                 if (data.Count > 0)
                     SaveRates(dbPath, data);
             }

@@ -102,7 +102,7 @@ namespace NortaLio.Services
 
             // Under UseAbsolute, a negative amount counts by its size. Example: -250 enters the
             // population as 250.
-            var absExpression = negativeHandling == NegativeValueHandling.UseAbsolute
+            var valueExpression = negativeHandling == NegativeValueHandling.UseAbsolute
                 ? $"ABS({valueColumn})"
                 : valueColumn;
 
@@ -115,14 +115,14 @@ namespace NortaLio.Services
                 sql = $@"
                 SELECT MIN(row_index) AS row_index,
                        CAST({groupByColumn} AS VARCHAR) AS group_key,
-                       SUM({absExpression}) AS item_value,
+                       SUM({valueExpression}) AS item_value,
                        CAST({groupByColumn} AS VARCHAR) AS reporting_key
                 FROM {tableName}
                 WHERE query_result_id = ?
                   AND {valueColumn} IS NOT NULL
                   {negativeFilter}
                 GROUP BY {groupByColumn}
-                HAVING SUM({absExpression}) > 0
+                HAVING SUM({valueExpression}) > 0
                 ORDER BY MIN(row_index)";
             }
             else
@@ -135,7 +135,7 @@ namespace NortaLio.Services
                 sql = $@"
                 SELECT row_index,
                        NULL AS group_key,
-                       {absExpression} AS item_value,
+                       {valueExpression} AS item_value,
                        {reportingKeyExpr} AS reporting_key
                 FROM {tableName}
                 WHERE query_result_id = ?

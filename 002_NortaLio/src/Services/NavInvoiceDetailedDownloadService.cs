@@ -122,8 +122,8 @@ public class NavInvoiceDetailedDownloadService
         var lines = invoice?.InvoiceLines?.Lines ?? [];
         var supplier = invoice?.InvoiceHead?.SupplierInfo;
         var customer = invoice?.InvoiceHead?.CustomerInfo;
-        var sa = supplier?.SupplierAddress?.DetailedAddress;
-        var ca = customer?.CustomerAddress?.DetailedAddress;
+        var supplierAddress = supplier?.SupplierAddress?.DetailedAddress;
+        var customerAddress = customer?.CustomerAddress?.DetailedAddress;
         lock (connection)
         {
             using var transaction = connection.BeginTransaction();
@@ -156,7 +156,7 @@ public class NavInvoiceDetailedDownloadService
                 customer_postal_code = ?, customer_city = ?, customer_country_code = ?, supplier_bank_account_number = ?, customer_vat_status = ?,
                 line_count = ?, detailed_download_status = 'completed', detailed_download_attempted_at = CURRENT_TIMESTAMP,
                 detailed_download_completed_at = CURRENT_TIMESTAMP, detailed_download_error = NULL WHERE id = ?",
-                sa?.PostalCode, sa?.City, sa?.CountryCode, ca?.PostalCode, ca?.City, ca?.CountryCode,
+                supplierAddress?.PostalCode, supplierAddress?.City, supplierAddress?.CountryCode, customerAddress?.PostalCode, customerAddress?.City, customerAddress?.CountryCode,
                 supplier?.SupplierBankAccountNumber, customer?.CustomerVatStatus, lines.Count, id))
                 update.ExecuteNonQuery();
             transaction.Commit();

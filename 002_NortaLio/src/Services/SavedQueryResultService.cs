@@ -620,16 +620,16 @@ public class SavedQueryResultService
         };
 
         // Második query: Oszlopnevek lekérése a megfelelő táblából
-        using var cmd2 = connection.CreateCommand();
+        using var columnsCmd = connection.CreateCommand();
         // LIMIT 0 returns the schema of the table with no rows. The names therefore come back even
         // when the result has no saved rows.
-        cmd2.CommandText = $@"
+        columnsCmd.CommandText = $@"
             SELECT * FROM {tableName}
             WHERE query_result_id = ?
             LIMIT 0";  // Csak a metaadatok, nem az adatok
-        cmd2.Parameters.Add(new DuckDBParameter { Value = queryResultId });
+        columnsCmd.Parameters.Add(new DuckDBParameter { Value = queryResultId });
 
-        using var reader2 = cmd2.ExecuteReader();
+        using var columnsReader = columnsCmd.ExecuteReader();
         
         // Filterezzük ki a belső oszlopokat
         var excludedColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -638,9 +638,9 @@ public class SavedQueryResultService
         };
 
         var columns = new List<string>();
-        for (int i = 0; i < reader2.FieldCount; i++)
+        for (int i = 0; i < columnsReader.FieldCount; i++)
         {
-            var colName = reader2.GetName(i);
+            var colName = columnsReader.GetName(i);
             if (!excludedColumns.Contains(colName))
             {
                 columns.Add(colName);

@@ -1060,10 +1060,9 @@ QUERYBUILDER: Komplex szűréseknél, amikor a felhasználó interaktívan szere
         {
             // Non-string values fall back to the default. For example, {"limit":"10"} read with
             // Int uses the default because the value is a string.
-            var defaultValue = e.ValueKind != JsonValueKind.Undefined && e.TryGetProperty(key, out var el) && el.ValueKind == JsonValueKind.String
+            return e.ValueKind != JsonValueKind.Undefined && e.TryGetProperty(key, out var el) && el.ValueKind == JsonValueKind.String
                 ? el.GetString() ?? def
                 : def;
-            return defaultValue;
         }
 
         private static string? StrOrNull(JsonElement e, string key)
@@ -1109,10 +1108,10 @@ QUERYBUILDER: Komplex szűréseknél, amikor a felhasználó interaktívan szere
             // The company is checked again after the modal dialog, because it may have been closed
             // while the dialog was open.
             if (saveDialog.ShowDialog() != true || !IsCurrentCompany) return;
-            var keynotes = new List<string>();
-            if (!string.IsNullOrEmpty(UsageModel)) keynotes.Add("AI modell: " + UsageModel);
-            if (_companyYear != null) keynotes.Add("Időszak: " + _companyYear);
-            ExcelExportService.ExportDataTable(Application.Current.MainWindow, table, saveDialog.FileName, "AI Asszisztens – Exportált Adatok", "AI elemzés eredménye", keynotes, null, "AI Eredmény", null, null, null, true);
+            var extraInfoLines = new List<string>();
+            if (!string.IsNullOrEmpty(UsageModel)) extraInfoLines.Add("AI modell: " + UsageModel);
+            if (_companyYear != null) extraInfoLines.Add("Időszak: " + _companyYear);
+            ExcelExportService.ExportDataTable(Application.Current.MainWindow, table, saveDialog.FileName, "AI Asszisztens – Exportált Adatok", "AI elemzés eredménye", extraInfoLines, null, "AI Eredmény", null, null, null, true);
         }
 
         // ====== HTML EXPORT A TELJES CHAT BESZÉLGETÉSRŐL ======

@@ -211,10 +211,10 @@ public class CustomerSupplierTurnoverViewModel : ObservableObject
     private static QueryResult LoadRows(string dbPath, DateTime dateFrom, DateTime dateTo, string partnerTypeFilter)
     {
         using var conn = DatabaseConnectionHelper.CreateReadOnlyConnection(dbPath);
-        using var compatCmd = conn.CreateCommand();
+        using var patternCheckCmd = conn.CreateCommand();
         // The same configured-or-fallback decision must be passed to both BuildFilter calls so
         // that the debit and credit branches filter the same way.
-        var configuredPatternsAvailable = PartnerAccountPatterns.HasConfiguredPatterns(compatCmd);
+        var configuredPatternsAvailable = PartnerAccountPatterns.HasConfiguredPatterns(patternCheckCmd);
         var roleTypes = ResolveRoleTypes(partnerTypeFilter);
         var roleLabel = string.Join(" + ", roleTypes.Select(ToRoleDisplayName));
         // The label records whether configured account parameters or the fallback patterns were

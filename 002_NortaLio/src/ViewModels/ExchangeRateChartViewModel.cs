@@ -190,7 +190,7 @@ ORDER BY currency_code";
 
             // ── X tengely (dátum, heti vagy havi osztásközzel) ────────────────
             var isWeekly = periodType == "Heti";
-            var xAxes = new LiveChartsCore.SkiaSharpView.DateTimeAxis(
+            var xAxis = new LiveChartsCore.SkiaSharpView.DateTimeAxis(
                     isWeekly ? TimeSpan.FromDays(7) : TimeSpan.FromDays(30),
                     date => isWeekly ? $"{date:MM.dd}" : $"{date:yyyy.MM}")
                 {
@@ -208,7 +208,7 @@ ORDER BY currency_code";
             // is 0.
             var padding = (max - min) * 0.05;
 
-            var yAxes = new LiveChartsCore.SkiaSharpView.Axis
+            var yAxis = new LiveChartsCore.SkiaSharpView.Axis
             {
                 LabelsPaint = new SolidColorPaint(new SKColor(75, 85, 99)),
                 TextSize = 11,
@@ -219,8 +219,8 @@ ORDER BY currency_code";
             };
 
             Series = new ISeries[] { candlesticks };
-            XAxes = new LiveChartsCore.SkiaSharpView.Axis[] { xAxes };
-            YAxes = new[] { yAxes };
+            XAxes = new LiveChartsCore.SkiaSharpView.Axis[] { xAxis };
+            YAxes = new[] { yAxis };
             CandleCount = candles.Count;
             // The chart gets 50 px per candle, with a floor of 800 px. For example, 20 candles
             // give 1000 px.
@@ -293,12 +293,12 @@ ORDER BY currency_code";
         if (rates.Count == 0)
             return (new List<ExchangeRateCandlePoint>(), new List<MnbExchangeRate>());
 
-        bool IsWeekly(DateTime d) => periodType == "Heti";
+        var isWeekly = periodType == "Heti";
 
         // Időszakonként (hetente vagy havonként) csoportosítunk; a kulcs az időszak
         // kezdő dátuma (Hétfő a heti, az adott hónap 1-je a havi esetén).
         var groups = rates
-            .GroupBy(r => IsWeekly(r.RateDate)
+            .GroupBy(r => isWeekly
                 ? GetWeekStart(r.RateDate)
                 : new DateTime(r.RateDate.Year, r.RateDate.Month, 1));
 
@@ -316,7 +316,7 @@ ORDER BY currency_code";
             static double Normalize(MnbExchangeRate r) => r.Unit > 1 ? r.RateHuf / r.Unit : r.RateHuf;
 
             var rateValues = orderedRates.Select(Normalize).ToList();
-            var periodLabel = IsWeekly(g.Key)
+            var periodLabel = isWeekly
                 ? $"{g.Key:yyyy.MM.dd}"
                 : $"{g.Key:yyyy.MM}";
 

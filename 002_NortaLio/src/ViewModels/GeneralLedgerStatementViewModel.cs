@@ -297,39 +297,39 @@ public partial class GeneralLedgerStatementViewModel : ObservableObject
                                     // columns fit on the page.
                                     float fontSize = showMonthlyBreakdown ? 6.5f : 8f;
 
-                                    var cell1 = table.Cell().Element(x =>
+                                    var codeCell = table.Cell().Element(x =>
                                         x.Background(bgColor).BorderBottom(0.5f)
                                          .BorderColor(Colors.Grey.Lighten3)
                                          .PaddingVertical(5)
                                          .PaddingHorizontal(4)
                                     ).Text(stmt.Tkod).FontSize(fontSize);
-                                    if (isSummary) cell1.SemiBold();
+                                    if (isSummary) codeCell.SemiBold();
 
-                                    var cell2 = table.Cell().Element(x =>
+                                    var nameCell = table.Cell().Element(x =>
                                         x.Background(bgColor).BorderBottom(0.5f)
                                          .BorderColor(Colors.Grey.Lighten3)
                                          .PaddingVertical(5)
                                          .PaddingHorizontal(4)
                                     ).Text(stmt.Nev).FontSize(fontSize);
-                                    if (isSummary) cell2.SemiBold();
+                                    if (isSummary) nameCell.SemiBold();
 
-                                    var cell3 = table.Cell().Element(x =>
+                                    var debitCell = table.Cell().Element(x =>
                                         x.Background(bgColor).BorderBottom(0.5f)
                                          .BorderColor(Colors.Grey.Lighten3)
                                          .PaddingVertical(5)
                                          .PaddingHorizontal(4)
                                          .AlignRight()
                                     ).Text(stmt.Tartozik.ToString("N2")).FontSize(fontSize);
-                                    if (isSummary) cell3.SemiBold();
+                                    if (isSummary) debitCell.SemiBold();
 
-                                    var cell4 = table.Cell().Element(x =>
+                                    var creditCell = table.Cell().Element(x =>
                                         x.Background(bgColor).BorderBottom(0.5f)
                                          .BorderColor(Colors.Grey.Lighten3)
                                          .PaddingVertical(5)
                                          .PaddingHorizontal(4)
                                          .AlignRight()
                                     ).Text(stmt.Kovetel.ToString("N2")).FontSize(fontSize);
-                                    if (isSummary) cell4.SemiBold();
+                                    if (isSummary) creditCell.SemiBold();
 
                                     if (showMonthlyBreakdown)
                                     {

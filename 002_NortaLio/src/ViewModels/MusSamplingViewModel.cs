@@ -1968,13 +1968,13 @@ namespace NortaLio.ViewModels
                 : new HashSet<string>(_pendingSelectedExportFieldNames, StringComparer.OrdinalIgnoreCase);
 
             // Összeg oszlopot mindig kizárjuk – ezt mindig automatikusan exportáljuk
-            var excludedColumns = _allAvailableExportColumns
+            var exportableColumns = _allAvailableExportColumns
                 .Where(c => !string.Equals(c, ValueColumnName, StringComparison.OrdinalIgnoreCase))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
             AvailableExportFields = new ObservableCollection<MusExportFieldOption>(
-                excludedColumns
+                exportableColumns
                     .Select(column => new MusExportFieldOption
                     {
                         ColumnName = column,

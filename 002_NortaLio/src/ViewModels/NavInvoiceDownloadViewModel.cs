@@ -392,10 +392,8 @@ public partial class NavInvoiceDownloadViewModel : ObservableObject
                         allParameters.Add(new DuckDBParameter(invoice.ExchangeRate));
                         allParameters.Add(new DuckDBParameter(invoice.ModificationIndex ?? (object)DBNull.Value));
                         allParameters.Add(new DuckDBParameter(invoice.BatchIndex ?? (object)DBNull.Value));
-                        DateTime? modikDate = deliveryDate;
-                        allParameters.Add(new DuckDBParameter(modikDate ?? (object)DBNull.Value));
-                        DateTime? modikDate2 = paymentDate;
-                        allParameters.Add(new DuckDBParameter(modikDate2 ?? (object)DBNull.Value));
+                        allParameters.Add(new DuckDBParameter(deliveryDate ?? (object)DBNull.Value));
+                        allParameters.Add(new DuckDBParameter(paymentDate ?? (object)DBNull.Value));
                         allParameters.Add(new DuckDBParameter(invoice.PaymentMethod ?? (object)DBNull.Value));
                         allParameters.Add(new DuckDBParameter(invoice.InvoiceAppearance ?? (object)DBNull.Value));
                         allParameters.Add(new DuckDBParameter(invoice.TransactionId));

@@ -293,7 +293,7 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
         DateTime? toDate)
     {
         var rows = new List<ReversalEntryRow>();
-        var seenBizids = new HashSet<string>();
+        var seenKeys = new HashSet<string>();
 
         using var connection = DatabaseConnectionHelper.CreateReadOnlyConnection(databasePath);
 
@@ -333,7 +333,7 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
                 // found by an earlier method keeps that method's label. Method order sets
                 // precedence: negative, then keyword, then pair.
                 var key = $"{row.Bizszam}|{row.NaploNev}|{row.Tszamla}|{row.Kszamla}|{row.Osszeg}|{row.TeljdatumFormatted}";
-                if (seenBizids.Add(key))
+                if (seenKeys.Add(key))
                     rows.Add(row);
             }
         }
@@ -383,7 +383,7 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
                 // A positive row that matches a keyword and also has a mirrored pair counts as a
                 // keyword hit here and is skipped when the pair query runs.
                 var key = $"{row.Bizszam}|{row.NaploNev}|{row.Tszamla}|{row.Kszamla}|{row.Osszeg}|{row.TeljdatumFormatted}";
-                if (seenBizids.Add(key))
+                if (seenKeys.Add(key))
                     rows.Add(row);
             }
         }
@@ -435,7 +435,7 @@ public partial class ReversalAnalysisViewModel : AiAnalysisViewModelBase
                 // 311↔466".
                 var row = ReadRow(reader, $"T/K pár: {tszamla}↔{kszamla}");
                 var key = $"{row.Bizszam}|{row.NaploNev}|{row.Tszamla}|{row.Kszamla}|{row.Osszeg}|{row.TeljdatumFormatted}";
-                if (seenBizids.Add(key))
+                if (seenKeys.Add(key))
                     rows.Add(row);
             }
         }
