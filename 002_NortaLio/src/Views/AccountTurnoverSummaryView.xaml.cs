@@ -260,9 +260,9 @@ namespace NortaLio.Views
                     // The net balance goes to exactly one side. For example, T=1500 and K=400
                     // gives debit balance 1100 and credit balance 0, and T=K gives 0 on both
                     // sides.
-                    decimal egyenlegT = t - k;
-                    decimal egyenlegT_t = egyenlegT > 0 ? egyenlegT : 0;
-                    decimal egyenlegK_k = egyenlegT < 0 ? -egyenlegT : 0;
+                    decimal egyenleg = t - k;
+                    decimal egyenlegTartozik = egyenleg > 0 ? egyenleg : 0;
+                    decimal egyenlegKovetel = egyenleg < 0 ? -egyenleg : 0;
 
                     string displayName;
                     // The custom name is used only if the summary levels hold a key exactly equal
@@ -282,8 +282,8 @@ namespace NortaLio.Views
                         Megnevezes = displayName,
                         ForgalomTartozik = t,
                         ForgalomKovetel = k,
-                        EgyenlegTartozik = egyenlegT_t,
-                        EgyenlegKovetel = egyenlegK_k,
+                        EgyenlegTartozik = egyenlegTartozik,
+                        EgyenlegKovetel = egyenlegKovetel,
                         IsBold = false
                     });
 
@@ -574,29 +574,29 @@ namespace NortaLio.Views
                                         .Text(item.Megnevezes ?? "").FontSize(9);
                                     if (item.IsBold) nameCell.SemiBold();
 
-                                    var t1Cell = table.Cell().Background(background).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3)
+                                    var forgalomTartozikCell = table.Cell().Background(background).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3)
                                         .PaddingVertical(5).PaddingHorizontal(6)
                                         .AlignRight()
                                         .Text(item.ForgalomTartozik?.ToString("N2") ?? "").FontSize(9);
-                                    if (item.IsBold) t1Cell.SemiBold();
+                                    if (item.IsBold) forgalomTartozikCell.SemiBold();
 
-                                    var k1Cell = table.Cell().Background(background).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3)
+                                    var forgalomKovetelCell = table.Cell().Background(background).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3)
                                         .PaddingVertical(5).PaddingHorizontal(6)
                                         .AlignRight()
                                         .Text(item.ForgalomKovetel?.ToString("N2") ?? "").FontSize(9);
-                                    if (item.IsBold) k1Cell.SemiBold();
+                                    if (item.IsBold) forgalomKovetelCell.SemiBold();
 
-                                    var egyenlegT1Cell = table.Cell().Background(background).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3)
+                                    var egyenlegTartozikCell = table.Cell().Background(background).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3)
                                         .PaddingVertical(5).PaddingHorizontal(6)
                                         .AlignRight()
                                         .Text(item.EgyenlegTartozik?.ToString("N2") ?? "").FontSize(9);
-                                    if (item.IsBold) egyenlegT1Cell.SemiBold();
+                                    if (item.IsBold) egyenlegTartozikCell.SemiBold();
 
-                                    var egyenlegK1Cell = table.Cell().Background(background).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3)
+                                    var egyenlegKovetelCell = table.Cell().Background(background).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3)
                                         .PaddingVertical(5).PaddingHorizontal(6)
                                         .AlignRight()
                                         .Text(item.EgyenlegKovetel?.ToString("N2") ?? "").FontSize(9);
-                                    if (item.IsBold) egyenlegK1Cell.SemiBold();
+                                    if (item.IsBold) egyenlegKovetelCell.SemiBold();
                                 }
                             });
                         });

@@ -49,7 +49,7 @@ public partial class AiDataSharingDialog : Window
         DimensionList.ItemsSource = _columns.Where(item => AiDataSharingPolicy.AutomaticDimensions.Contains(item.Key));
         MeasureList.ItemsSource = _columns.Where(item => AiDataSharingPolicy.AutomaticMeasures.Contains(item.Key));
         AutomaticRowLimit.Text = policy.RowLimit.ToString(CultureInfo.CurrentCulture);
-        MinimumSupport.Text = policy.MinimumGroupSize.ToString(CultureInfo.CurrentCulture);
+        MinimumGroupSize.Text = policy.MinimumGroupSize.ToString(CultureInfo.CurrentCulture);
         RoundingDigits.Text = policy.RoundingDigits.ToString(CultureInfo.CurrentCulture);
         var disclosures = model.ReadDataDisclosures();
         // With no earlier transfers, a single placeholder line is shown instead of an empty list.
@@ -141,7 +141,7 @@ public partial class AiDataSharingDialog : Window
         // These ranges match the ones printed in the field labels. Any unparsable or out-of-range
         // value keeps the dialog open and changes nothing.
         if (!int.TryParse(AutomaticRowLimit.Text, out var rowLimit) || rowLimit is < 1 or > 20
-            || !int.TryParse(MinimumSupport.Text, out var minimum) || minimum is < 5 or > 10000
+            || !int.TryParse(MinimumGroupSize.Text, out var minimum) || minimum is < 5 or > 10000
             || !int.TryParse(RoundingDigits.Text, out var digits) || digits is < 0 or > 2)
         {
             ValidationText.Text = "Ellenőrizze a sorlimitet, a minimális bizonylatszámot és a kerekítést.";

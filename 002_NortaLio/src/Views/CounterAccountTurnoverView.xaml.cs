@@ -183,7 +183,7 @@ public partial class CounterAccountTurnoverView : UserControl, IContextHelpProvi
             MinWidth = 160,
         });
 
-        var colBgF1 = new SolidColorBrush(Color.FromRgb(239, 246, 255));
+        var alternateMonthBg = new SolidColorBrush(Color.FromRgb(239, 246, 255));
         var totalBg = new SolidColorBrush(Color.FromRgb(245, 243, 255));
 
         int i = 0;
@@ -192,7 +192,7 @@ public partial class CounterAccountTurnoverView : UserControl, IContextHelpProvi
             var monthLabel = $"{year}.{month:D2}";
             // Every other month gets a tinted background to group its three columns; odd months
             // keep the default.
-            var cellBg = (i % 2 == 0) ? colBgF1 : null;
+            var cellBg = (i % 2 == 0) ? alternateMonthBg : null;
 
             // Column keys come from the view model's FCol/TCol/KCol so bindings, export mapping
             // and chart lookup all use the same names.
@@ -215,13 +215,13 @@ public partial class CounterAccountTurnoverView : UserControl, IContextHelpProvi
     /// </summary>
     private static DataGridTextColumn MakeMonthCol(string colKey, string topLabel, string bottomLabel, Brush? cellGroupBrush = null, bool bold = false, double width = 92)
     {
-        var fDynTop = new FrameworkElementFactory(typeof(TextBlock));
-        fDynTop.SetValue(TextBlock.TextProperty, topLabel);
-        fDynTop.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
-        fDynTop.SetValue(TextBlock.FontSizeProperty, 9.5);
-        fDynTop.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Center);
-        fDynTop.SetValue(TextBlock.ForegroundProperty, Brushes.White);
-        fDynTop.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Stretch);
+        var fTopText = new FrameworkElementFactory(typeof(TextBlock));
+        fTopText.SetValue(TextBlock.TextProperty, topLabel);
+        fTopText.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+        fTopText.SetValue(TextBlock.FontSizeProperty, 9.5);
+        fTopText.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Center);
+        fTopText.SetValue(TextBlock.ForegroundProperty, Brushes.White);
+        fTopText.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Stretch);
 
         var fBottomText = new FrameworkElementFactory(typeof(TextBlock));
         fBottomText.SetValue(TextBlock.TextProperty, bottomLabel);
@@ -234,7 +234,7 @@ public partial class CounterAccountTurnoverView : UserControl, IContextHelpProvi
         fStack.SetValue(StackPanel.OrientationProperty, Orientation.Vertical);
         fStack.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Stretch);
         fStack.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        fStack.AppendChild(fDynTop);
+        fStack.AppendChild(fTopText);
         fStack.AppendChild(fBottomText);
 
         var cellStyle = MakeCellStyle(TextAlignment.Right, "Consolas", 12, bold ? FontWeights.SemiBold : FontWeights.Normal);

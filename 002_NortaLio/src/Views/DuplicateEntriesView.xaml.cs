@@ -408,10 +408,10 @@ namespace NortaLio.Views;
                 using var fs = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write, FileShare.None);
                 // Encoding.UTF8 writes a byte-order mark at the start of the file, which lets
                 // spreadsheet programs read the accented header names correctly.
-                using var sw2 = new StreamWriter(fs, Encoding.UTF8);
+                using var writer = new StreamWriter(fs, Encoding.UTF8);
 
                 // Header — mapped column names
-                sw2.WriteLine(string.Join(";", ColumnMapping.Values));
+                writer.WriteLine(string.Join(";", ColumnMapping.Values));
 
                 // Data
                 foreach (var r in rows)
@@ -426,7 +426,7 @@ namespace NortaLio.Views;
                         r.DupCount.ToString(),
                         Csv(r.Bizonylatok),
                     };
-                    sw2.WriteLine(string.Join(";", line));
+                    writer.WriteLine(string.Join(";", line));
                 }
 
                 sw.Stop();

@@ -192,14 +192,14 @@ public partial class OppositeSignEntriesView : UserControl, IContextHelpProvider
             using var fs = new FileStream(dialog.FileName, FileMode.Create, FileAccess.Write, FileShare.None);
             // Encoding.UTF8 writes a byte order mark, which lets Excel read the accented Hungarian
             // headers correctly.
-            using var sw2 = new StreamWriter(fs, Encoding.UTF8);
+            using var writer = new StreamWriter(fs, Encoding.UTF8);
 
             // The semicolon separator means text fields have any ';' replaced with ',' below;
             // account numbers, dates and the amount are written unchanged.
-            sw2.WriteLine(string.Join(";", ColumnMapping.Values));
+            writer.WriteLine(string.Join(";", ColumnMapping.Values));
             foreach (var row in rows)
             {
-                sw2.WriteLine(string.Join(";",
+                writer.WriteLine(string.Join(";",
                     row.Bizszam.Replace(";", ","),
                     row.NaploNev.Replace(";", ","),
                     row.TeljdatumFormatted,

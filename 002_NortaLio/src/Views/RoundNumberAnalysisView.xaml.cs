@@ -309,12 +309,12 @@ public partial class RoundNumberAnalysisView : UserControl, IContextHelpProvider
             using var fs = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write, FileShare.None);
             // Encoding.UTF8 writes a byte-order mark, which lets spreadsheet programs read the
             // accented Hungarian headers correctly.
-            using var sw2 = new StreamWriter(fs, System.Text.Encoding.UTF8);
-            sw2.WriteLine(string.Join(";", ColumnMapping.Values));
+            using var writer = new StreamWriter(fs, System.Text.Encoding.UTF8);
+            writer.WriteLine(string.Join(";", ColumnMapping.Values));
             // Numbers are formatted with the current culture, so a comma may appear as the decimal
             // separator. The semicolon delimiter keeps such values in one field.
             foreach (var r in rows)
-                sw2.WriteLine(string.Join(";",
+                writer.WriteLine(string.Join(";",
                     Csv(r.DivisorLabel), r.Count.ToString("N0"),
                     r.Percentage.ToString("F2"), r.ExpectedPct.ToString("F3"),
                     Csv(r.RatioFormatted), Csv(r.Status)));
