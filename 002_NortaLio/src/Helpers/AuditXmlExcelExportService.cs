@@ -316,7 +316,7 @@ namespace NortaLio.Helpers
                             ref nextSheetId,
                             partSheetName,
                             headers,
-                            columnCount: includeHeaderBlock ? headers.Length : headers.Length,
+                            columnCount: headers.Length,
                             frozenRowCount: includeHeaderBlock ? GetHeaderBlockRowCount(companyName) + 1 : 1);
 
                         WriteStandardSheetHeader(

@@ -1030,7 +1030,7 @@ public class ExcelExportService
 
             // 7. Save as Excel XLSX format
             // Convert filepath to LibreOffice URI format
-            string fileUrl = new Uri(filePath).AbsoluteUri.Replace("file:///", "file:///");
+            string fileUrl = new Uri(filePath).AbsoluteUri;
 
             dynamic[] saveProperties = loManager.Bridge_GetStruct("com.sun.star.beans.PropertyValue[1]");
             var prop = saveProperties[0];

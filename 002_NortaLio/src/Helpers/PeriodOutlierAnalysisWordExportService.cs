@@ -54,7 +54,7 @@ public static class PeriodOutlierAnalysisWordExportService
             new PageMargin
             {
                 Top = 850, Bottom = 850,
-                Left = (UInt32Value)850, Right = (UInt32Value)850
+                Left = 850, Right = 850
             }
         );
 

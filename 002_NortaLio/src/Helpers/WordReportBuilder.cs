@@ -93,10 +93,9 @@ namespace NortaLio.Helpers
             var fs = _theme.KeyValueFontSize;
             var table = new Table();
             table.AppendChild(CreateTableProperties(1, "E5E7EB", DefaultTableWidth()));
-            var tbl = table;
             // The grid widths should match the cell widths below, since both are in twips from the
             // same theme values.
-            tbl.AppendChild(new TableGrid(
+            table.AppendChild(new TableGrid(
                 new GridColumn { Width = $"{_theme.KeyColWidth}" },
                 new GridColumn { Width = $"{_theme.ValueColWidth}" }));
 
@@ -110,10 +109,10 @@ namespace NortaLio.Helpers
                 tr.AppendChild(new TableCell(
                     CellProperties(100, "FFFFFF", width: _theme.ValueColWidth),
                     new Paragraph(new Run(RunProperties(fs, color: "374151"), new Text(value) { Space = SpaceProcessingModeValues.Preserve }))));
-                tbl.AppendChild(tr);
+                table.AppendChild(tr);
             }
 
-            _body.AppendChild(tbl);
+            _body.AppendChild(table);
         }
 
         /// <summary>Normál szöveg bekezdés.</summary>

@@ -46,8 +46,7 @@ public static class DatabaseConnectionHelper
         var readWriteConnectionString = AddAccessModeParameter(connectionString, "READ_WRITE");
         
         // The connection is returned unopened; the caller owns opening and disposing it.
-        var connection = new DuckDBConnection(readWriteConnectionString);
-        return connection;
+        return new DuckDBConnection(readWriteConnectionString);
     }
 
     /// <summary>

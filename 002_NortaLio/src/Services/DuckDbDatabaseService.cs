@@ -142,8 +142,7 @@ public class DuckDbDatabaseService : IDatabaseService
                         using var reader = command.ExecuteReader();
                         if (reader.Read())
                         {
-                            var dbInfo = ReadDbInfo(reader);
-                            fileInfo.DbInfo = dbInfo;
+                            fileInfo.DbInfo = ReadDbInfo(reader);
                             fileInfo.IsValid = true;
                         }
                         else

@@ -79,8 +79,7 @@ namespace NortaLio.Services
                 // in the typed saved_query_*_data tables, so load it into a
                 // DataTable (via SavedQueryResultService) and run the same
                 // grouping/filtering logic in memory.
-                var savedQuerySvc = new SavedQueryResultService();
-                var dt = savedQuerySvc.LoadQueryResult(dbPath, savedQueryResultId);
+                var dt = new SavedQueryResultService().LoadQueryResult(dbPath, savedQueryResultId);
                 return BuildPopulationFromDataTable(dt, valueColumn, groupByColumn,
                     negativeHandling, reportingGroupColumn);
             }

@@ -254,8 +254,7 @@ INNER JOIN nav_invoice_lines l ON l.nav_invoice_id = i.id
             parameters.Add(request.DeliveryDateTo.Value.Date);
         }
 
-        var whereClause = "WHERE " + string.Join(" AND ", conditions);
-        return (whereClause, parameters);
+        return ("WHERE " + string.Join(" AND ", conditions), parameters);
     }
 
     private static void AddParameters(DuckDBCommand command, IReadOnlyList<object> parameters)

@@ -513,8 +513,7 @@ public class SavedQueryResultService
         
         while (reader.Read())
         {
-            var json = reader.GetString(0);
-            var rowData = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
+            var rowData = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(reader.GetString(0));
 
             if (rowData != null)
             {

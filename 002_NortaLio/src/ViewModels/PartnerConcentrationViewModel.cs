@@ -94,9 +94,6 @@ public partial class PartnerConcentrationViewModel : AiAnalysisViewModelBase
     private async Task LoadDataSourcesAsync()
     {
         if (!CompanyGuard.RequireOpen()) return;
-        var dbPath = CompanyGuard.DatabasePath!;
-        _ = dbPath; // silence "not used" after guard
-
         var ds = new ObservableCollection<BenfordDataSource>
         {
             new()
@@ -442,7 +439,7 @@ public partial class PartnerConcentrationViewModel : AiAnalysisViewModelBase
         // Names longer than 18 characters are cut to 15 plus an ellipsis, so a 20-character name
         // becomes 16 characters.
         var labels     = rows.Select(r => r.PartnerName.Length > 18 ? r.PartnerName[..15] + "…" : r.PartnerName).ToArray();
-        var shareVals  = rows.Select(r => (double)Math.Round(r.SharePct, 2)).ToArray();
+        var shareVals  = rows.Select(r => Math.Round(r.SharePct, 2)).ToArray();
         var cumulVals  = rows.Select(r => r.CumulativePct).ToArray();
 
         var barSeries = new ColumnSeries<double>

@@ -304,7 +304,7 @@ public partial class ThresholdAnalysisViewModel : ObservableObject
 
         // Parameters are positional and must follow the placeholder order: lower bound, threshold,
         // then the saved query id.
-        command.Parameters.Add(new DuckDBParameter { Value = (double)lowerBound });
+        command.Parameters.Add(new DuckDBParameter { Value = lowerBound });
         command.Parameters.Add(new DuckDBParameter { Value = (double)threshold });
 
         if (!dataSource.IsFullAuditXml)
@@ -365,7 +365,7 @@ public partial class ThresholdAnalysisViewModel : ObservableObject
             ORDER BY {columnName} DESC
             LIMIT 1000";
 
-        command.Parameters.Add(new DuckDBParameter { Value = (double)lowerBound });
+        command.Parameters.Add(new DuckDBParameter { Value = lowerBound });
         command.Parameters.Add(new DuckDBParameter { Value = (double)threshold });
 
         if (!dataSource.IsFullNavHeader)

@@ -62,8 +62,7 @@ public partial class CompanyInfoWindow : Window, IContextHelpProvider
             // Cím
             bool includeHeader = NortaLio.Models.AppSettings.Instance.ExcelExportIncludeHeader;
             
-            var companyData = _companyData;
-            var companyName = companyData?.LongName?.FirstOrDefault()?.Name ?? "N/A";
+            var companyName = _companyData?.LongName?.FirstOrDefault()?.Name ?? "N/A";
             
             // When the header is disabled the year header lands on row 1 and everything below
             // shifts up; all later rows derive from currentRow, so nothing else needs adjusting.
@@ -222,7 +221,7 @@ public partial class CompanyInfoWindow : Window, IContextHelpProvider
                     if (dataPoint != null && dataPoint.Value.HasValue)
                     {
                         // Multiplier alkalmazása
-                        var actualValue = dataPoint.Value.Value * (decimal)dataPoint.Multiplier;
+                        var actualValue = dataPoint.Value.Value * dataPoint.Multiplier;
                         ws.Cell(currentRow, dataCol).Value = actualValue;
                     }
                     else

@@ -381,9 +381,8 @@ public partial class CompanyInfoWindow : Window, IContextHelpProvider
                 if (point != null && point.Value.HasValue)
                 {
                     // The stored value is scaled by its multiplier, so 1234 with a multiplier of
-                    // 1000 is written as 1234000. The multiplier is cast to decimal, which throws
-                    // OverflowException if it is outside the decimal range.
-                    decimal adjusted = point.Value.Value * (decimal)point.Multiplier;
+                    // 1000 is written as 1234000.
+                    decimal adjusted = point.Value.Value * point.Multiplier;
                     ws.Cell(currentRow, y + 2).Value = adjusted;
                     ws.Cell(currentRow, y + 2).Style.NumberFormat.Format = "#,##0";
                     ws.Cell(currentRow, y + 2).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;

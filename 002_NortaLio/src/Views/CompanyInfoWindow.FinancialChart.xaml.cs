@@ -75,7 +75,7 @@ namespace NortaLio.Views
                     // Value times Multiplier gives forints, and dividing by one million gives MFt.
                     // For example, 2,500,000 with multiplier 1000 is 2,500,000,000 Ft, which is
                     // 2500 MFt. The math is done in decimal and cast to double only for the chart.
-                    double rawValueMfts = (double)(point.Value.Value * (decimal)point.Multiplier / 1_000_000m);
+                    double rawValueMfts = (double)(point.Value.Value * point.Multiplier / 1_000_000m);
                     revenueValues.Add(rawValueMfts);
                 }
                 else
@@ -94,7 +94,7 @@ namespace NortaLio.Views
                 var point = (profitRow.Data ?? new List<FinancialDataPoint>()).FirstOrDefault(d => d.Year == year);
                 if (point != null && point.Value.HasValue)
                 {
-                    double rawValueMfts = (double)(point.Value.Value * (decimal)point.Multiplier / 1_000_000m);
+                    double rawValueMfts = (double)(point.Value.Value * point.Multiplier / 1_000_000m);
                     profitValues.Add(rawValueMfts);
                 }
                 else

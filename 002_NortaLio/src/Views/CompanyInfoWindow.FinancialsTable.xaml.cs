@@ -221,7 +221,7 @@ namespace NortaLio.Views
 							// The value is scaled by its multiplier, so 1234 with multiplier 1000
 							// displays as "1,234,000 HUF" in the current culture's grouping. A
 							// missing currency defaults to HUF.
-							var rawValue = yearData.Value.Value * (decimal)yearData.Multiplier;
+							var rawValue = yearData.Value.Value * yearData.Multiplier;
 							row.YearValues[year!] = $"{rawValue:N0} {yearData.Currency ?? "HUF"}";
 						}
 						else

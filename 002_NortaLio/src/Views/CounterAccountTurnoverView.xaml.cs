@@ -285,7 +285,7 @@ public partial class CounterAccountTurnoverView : UserControl, IContextHelpProvi
         var hit = e.OriginalSource as DependencyObject;
         // The clicked element is mapped to its row; double-clicks on headers or empty space give
         // no row and are ignored.
-        var row = ItemsControl.ContainerFromElement((System.Windows.Controls.ItemsControl)dataGrid, hit) as DataGridRow;
+        var row = ItemsControl.ContainerFromElement(dataGrid, hit) as DataGridRow;
         if (row?.Item is not System.Data.DataRowView rowView) return;
 
         var isSpecial = rowView["is_total"];

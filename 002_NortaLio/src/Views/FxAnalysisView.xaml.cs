@@ -133,8 +133,7 @@ public partial class FxAnalysisView : UserControl, IContextHelpProvider
 
         // The mapping depends on item order in the XAML: index 1 is AuditXML, and any other index,
         // including -1 when nothing is selected, counts as NAV.
-        var ds = cmbDataSource.SelectedIndex == 1 ? DataSourceType.AuditXML : DataSourceType.NAVHeader;
-        vm.SelectedDataSource = ds;
+        vm.SelectedDataSource = cmbDataSource.SelectedIndex == 1 ? DataSourceType.AuditXML : DataSourceType.NAVHeader;
     }
 
     private void BtnExport_Click(object sender, RoutedEventArgs e)

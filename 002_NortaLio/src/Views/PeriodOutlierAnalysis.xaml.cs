@@ -385,8 +385,7 @@ public class EnumToBooleanConverter : System.Windows.Data.IValueConverter
         // parsing is attempted.
         if (!System.Enum.IsDefined(value.GetType(), value)) return false;
         // Throws if the parameter is not a member name of the enum.
-        var enumParsed = System.Enum.Parse(value.GetType(), enumValue);
-        return enumParsed.Equals(value);
+        return System.Enum.Parse(value.GetType(), enumValue).Equals(value);
     }
 
     public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
