@@ -23,7 +23,7 @@ namespace NortaLio.Helpers
         private const uint DecimalStyleIndex = 6;
         private const uint IntegerStyleIndex = 7;
         private const uint InfoStyleIndex = 8;
-        private const int ExcelMaxRowsPerSheet = 1048576;
+        private const int ExcelMaxRowsPerSheet = AppSettings.ExcelWorksheetMaxRowCount;
 
         public static void Export(
             string filePath,

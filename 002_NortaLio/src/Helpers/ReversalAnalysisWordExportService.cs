@@ -135,8 +135,8 @@ public static class ReversalAnalysisWordExportService
             new GridColumn { Width = $"{ColDatum}" },
             new GridColumn { Width = $"{ColKeses}" },
             new GridColumn { Width = $"{ColOsszeg}" },
-            new GridColumn { Width = "680" },
-            new GridColumn { Width = "680" },
+            new GridColumn { Width = $"{ColTszamla}" },
+            new GridColumn { Width = $"{ColKszamla}" },
             new GridColumn { Width = $"{ColPartner}" },
             new GridColumn { Width = $"{ColSzoveg}" },
             new GridColumn { Width = $"{ColDetektalas}" }));

@@ -107,7 +107,7 @@ public class UserSettings
     public bool BetaChannelAcknowledged { get; set; } = false;
     public bool ExcelExportIncludeHeader { get; set; } = true;
     public bool ExcelExportUseHungarianColumnNames { get; set; } = true;
-    public int ExcelExportMaxRowsPerSheet { get; set; } = 800000;
+    public int ExcelExportMaxRowsPerSheet { get; set; } = AppSettings.DefaultExcelExportMaxRowsPerSheet;
     public string? LastOpenedCompanyPath { get; set; }
     public string? LastOpenedCompanyName { get; set; }
     public string? LastOpenedCompanyTaxNumber { get; set; }

@@ -62,7 +62,7 @@ internal sealed class AiOutboundExtract
         // rowLimit is larger.
         IEnumerable<int> rows = rowSelection
             .Where(index => index >= 0 && index < result.Table.Rows.Count)
-            .Distinct().Take(Math.Min(rowLimit, 25));
+            .Distinct().Take(Math.Min(rowLimit, AiDataSharingPolicy.MaxApprovedRows));
         return Build(result, indices, rows, null);
     }
 

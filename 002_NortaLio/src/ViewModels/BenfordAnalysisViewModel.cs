@@ -727,7 +727,7 @@ public partial class BenfordAnalysisViewModel : ObservableObject
         // The labels assume ten bins of width 0.1. They must change together with
         // MantissaHistogramBinCount.
         var histogramLabels = Enumerable.Range(0, MantissaHistogramBinCount)
-            .Select(i => $"{i / 10.0:0.0}–{(i + 1) / 10.0:0.0}")
+            .Select(i => $"{(double)i / MantissaHistogramBinCount:0.0}–{(double)(i + 1) / MantissaHistogramBinCount:0.0}")
             .ToArray();
 
         // Percentages are taken of TotalCount, so the bins sum to 100% when there is data. With no

@@ -120,8 +120,8 @@ public partial class AiDataSharingDialog : Window
         var rows = _rows.Select((row, index) => (row, index)).Where(item => item.row.Selected).Select(item => item.index).ToArray();
         // More than 25 selected rows gives no extract and skips BuildApproved. Otherwise the
         // extract is built from the selected column keys, with 25 passed as the limit.
-        Extract = rows.Length > 25 ? null : AiOutboundExtract.BuildApproved(_source,
-            _columns.Where(item => item.Selected).Select(item => item.Key), 25, rows);
+        Extract = rows.Length > AiDataSharingPolicy.MaxApprovedRows ? null : AiOutboundExtract.BuildApproved(_source,
+            _columns.Where(item => item.Selected).Select(item => item.Key), AiDataSharingPolicy.MaxApprovedRows, rows);
         ExtractPreview.Text = Extract?.Json ?? "";
         // Accept stays disabled until the current selection yields an extract.
         AcceptButton.IsEnabled = Extract is not null;
@@ -140,8 +140,8 @@ public partial class AiDataSharingDialog : Window
         }
         // These ranges match the ones printed in the field labels. Any unparsable or out-of-range
         // value keeps the dialog open and changes nothing.
-        if (!int.TryParse(AutomaticRowLimit.Text, out var rowLimit) || rowLimit is < 1 or > 20
-            || !int.TryParse(MinimumGroupSize.Text, out var minimum) || minimum is < 5 or > 10000
+        if (!int.TryParse(AutomaticRowLimit.Text, out var rowLimit) || rowLimit is < 1 or > AiDataSharingPolicy.MaxAutomaticRows
+            || !int.TryParse(MinimumGroupSize.Text, out var minimum) || minimum is < AiDataSharingPolicy.MinimumSupport or > AiDataSharingPolicy.MaximumSupport
             || !int.TryParse(RoundingDigits.Text, out var digits) || digits is < 0 or > 2)
         {
             ValidationText.Text = "Ellenőrizze a sorlimitet, a minimális bizonylatszámot és a kerekítést.";

@@ -71,9 +71,9 @@ namespace NortaLio.Views
         /// clamped to 1..1048576, so "0" becomes 1 and "2000000" becomes 1048576.
         /// </summary>
         private void CommitExcelMaxRowsPerSheet() {
-            int limit = 800000;
+            int limit = AppSettings.DefaultExcelExportMaxRowsPerSheet;
             if (int.TryParse(txtExcelMaxRowsPerSheet.Text, out int parsed)) limit = parsed;
-            limit = Math.Clamp(limit, 1, 1048576);
+            limit = Math.Clamp(limit, 1, AppSettings.ExcelWorksheetMaxRowCount);
             AppSettings.Instance.ExcelExportMaxRowsPerSheet = limit;
             // Writing the clamped number back keeps the box equal to the stored value.
             txtExcelMaxRowsPerSheet.Text = limit.ToString();
