@@ -95,7 +95,7 @@ namespace NortaLio.Models
 
         /// <summary>
         /// Részletes XML feldolgozás az összes invoice adat kinyeréséhez
-        /// Support tétel #24: Exception-safe parsing fallback XDocument-re
+        /// Exception-safe parsing, fallback XDocument-re
         /// </summary>
         private void ParseXmlData(string xml)
         {
@@ -106,7 +106,7 @@ namespace NortaLio.Models
             // overwritten.
             try
             {
-                // Modern: XML Serializer (Support tétel #24: Exception-safe parsing)
+                // Modern: XML Serializer (exception-safe parsing)
                 var serializer = new System.Xml.Serialization.XmlSerializer(typeof(InvoiceData));
                 InvoiceData? invoiceData;
                 using (var reader = new System.IO.StringReader(xml))

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace NortaLio.Models
 {
     /// <summary>
-    /// Egy betöltött adatbázis fájl alapadatai a partner összefoglalókhoz (F5)
+    /// Egy betöltött adatbázis fájl alapadatai a partner összefoglalókhoz
     /// </summary>
     public class DatabaseFileInfo : ObservableObject
     {

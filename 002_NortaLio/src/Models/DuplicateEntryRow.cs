@@ -1,7 +1,7 @@
 namespace NortaLio.Models
 {
     /// <summary>
-    /// F11b – Dupla bevételezés/kiadás gyanú: egy sora a SP_DuplaBevetKiad_Gyanu eredménycsoportjainak.
+    /// Dupla bevételezés/kiadás gyanú: egy sora a SP_DuplaBevetKiad_Gyanu eredménycsoportjainak.
     /// </summary>
     public class DuplicateEntryRow
     {

@@ -3,7 +3,7 @@ using System;
 namespace NortaLio.Models
 {
     /// <summary>
-    /// F8: Napi (zajos) és havi konszolidált candlestick chart adatpont.
+    /// Napi (zajos) és havi konszolidált candlestick chart adatpont.
     /// </summary>
     public class ExchangeRateCandlePoint
     {

@@ -3,7 +3,7 @@ using System;
 namespace NortaLio.Models
 {
     /// <summary>
-    /// F8 Deviza elemzés: egy sor (könyvelt vs MNB árfolyam összehasonlítás).
+    /// Deviza elemzés: egy sor (könyvelt vs MNB árfolyam összehasonlítás).
     /// </summary>
     public class FxAnalysisRow
     {

@@ -3,7 +3,7 @@ using System;
 namespace NortaLio.Models
 {
     /// <summary>
-    /// Egy importált adathalmaz (tábla) metaadatai - Step 1 döntési képernyő.
+    /// Egy importált adathalmaz (tábla) metaadatai.
     /// Kombinált objektum az ExporterImportResults és information_schema.tables alapján.
     /// </summary>
     public class ImportedFileInfo

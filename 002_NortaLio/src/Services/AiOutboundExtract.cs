@@ -7,7 +7,7 @@ using NortaLio.Models;
 
 namespace NortaLio.Services;
 
-/// <summary>Odobrene adatküldés egyetlen célgépi hívásához.</summary>
+/// <summary>Jóváhagyott adatküldés egyetlen célgépi hívásához.</summary>
 internal sealed class AiOutboundExtract
 {
     private const int MaxJsonLength = 16_000;

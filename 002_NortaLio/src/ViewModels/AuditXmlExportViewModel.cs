@@ -14,7 +14,7 @@ namespace NortaLio.ViewModels
 {
     /// <summary>
     /// AuditXML Excel export ViewModel
-    /// TISZTA MVVM - NINCS service lager
+    /// TISZTA MVVM - NINCS service layer
     /// Export logika: Helpers/AuditXmlExcelExportService.cs
     /// </summary>
     public partial class AuditXmlExportViewModel : ObservableObject

@@ -212,7 +212,7 @@ namespace NortaLio.ViewModels
         {
             if (!CompanyGuard.RequireOpen()) return;
 
-            // AC25 – require at least one detection method to be ON
+            // At least one detection method must be on
             if (!IncludeElotte && !IncludeUtana && !IncludeMasIdoszak)
             {
                 ++_loadVersion;

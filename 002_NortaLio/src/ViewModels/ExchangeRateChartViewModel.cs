@@ -170,7 +170,7 @@ ORDER BY currency_code";
                 return;
             }
 
-            // ── Gyertyák (CandlestickSeries) ──────────────────────────────────
+            // ── Gyertyák (CandlesticksSeries) ──────────────────────────────────
             var values = candles.Select(c => new FinancialPoint(
                 c.PeriodStart,
                 high: c.High,

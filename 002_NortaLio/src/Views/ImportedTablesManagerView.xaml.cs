@@ -9,7 +9,7 @@ using Microsoft.Win32;
 namespace NortaLio.Views;
 
 /// <summary>
-/// Importált táblák kezelése (BDW-83): DuckDB-ben létrejött <c>tabla_*</c>
+/// Importált táblák kezelése: DuckDB-ben létrejött <c>tabla_*</c>
 /// táblák listázása + böngészése. Baloldalt fájl-lista, jobbra fejléc +
 /// metaadatok + 100 soros preview.
 /// </summary>
