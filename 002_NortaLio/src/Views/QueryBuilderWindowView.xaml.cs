@@ -523,7 +523,7 @@ namespace NortaLio.Views
         /// <summary>
         /// Importált táblák betöltése
         /// </summary>
-        private async void LoadImportedTablesAsync()
+        private async Task LoadImportedTablesAsync()
         {
             var tables = await _importService.GetImportedFilesAsync(_connectionString);
             cmbImportedTable.ItemsSource = tables;
@@ -837,8 +837,15 @@ namespace NortaLio.Views
                 UpdateAggregateSummary(results, totalCount);
 
                 // Eredmények megjelenítése
+                // Groupings whose columns the grid did not have yet, such as those loaded before
+                // the first query, join the live ones once the new columns exist.
+                var groupedColumnNames = GetCurrentGroupedColumnNames()
+                    .Union(_groupedColumnNames.Where(columnName => !HasResultColumn(columnName)), StringComparer.OrdinalIgnoreCase)
+                    .ToList();
                 ConfigureResultColumns(results);
                 dataGridResults.ItemsSource = results.DefaultView;
+                _groupedColumnNames = groupedColumnNames;
+                ApplyGrouping();
                 mainTabControl.SelectedIndex = 1; // Váltás eredményekre
 
                 // The "shown / total" form appears only when the cap actually cut the results.
@@ -2062,7 +2069,7 @@ namespace NortaLio.Views
         /// <summary>
         /// Feltételek betöltése fájlból
         /// </summary>
-        private void BtnLoadFilter_Click(object sender, RoutedEventArgs e)
+        private async void BtnLoadFilter_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -2094,6 +2101,18 @@ namespace NortaLio.Views
                     return;
                 }
 
+                // Meglévő feltételek törlése
+                if (_conditions.Count > 0 || GetCurrentGroupedColumnNames().Count > 0)
+                {
+                    var result = MessageBox.Show(
+                        "A meglévő feltételek és csoportosítások törlésre kerülnek. Folytatja?",
+                        "Megerősítés",
+                        MessageBoxButton.YesNo,
+                        MessageBoxImage.Question);
+
+                    if (result != MessageBoxResult.Yes) return;
+                }
+
                 // Adatforrás ellenőrzése
                 DataSourceType loadedDataSource = DataSourceType.AuditXML;
                 // A missing or unknown DataSource falls back to AuditXML.
@@ -2120,6 +2139,12 @@ namespace NortaLio.Views
                     };
                     cmbDataSource.SelectionChanged += CmbDataSource_SelectionChanged;
                     InitializeFields();
+                    cmbImportedTable.Visibility = _currentDataSource == DataSourceType.ImportedTable ? Visibility.Visible : Visibility.Collapsed;
+                    if (_currentDataSource == DataSourceType.ImportedTable)
+                    {
+                        // Selecting the first table loads its fields before the conditions below look them up.
+                        await LoadImportedTablesAsync();
+                    }
 
                     // Ablak címének frissítése
                     if (txtTitle != null)
@@ -2130,21 +2155,9 @@ namespace NortaLio.Views
                     }
                 }
 
-                // Meglévő feltételek törlése
-                if (_conditions.Count > 0 || GetCurrentGroupedColumnNames().Count > 0)
-                {
-                    var result = MessageBox.Show(
-                        "A meglévő feltételek és csoportosítások törlésre kerülnek. Folytatja?",
-                        "Megerősítés",
-                        MessageBoxButton.YesNo,
-                        MessageBoxImage.Question);
-
-                    if (result != MessageBoxResult.Yes) return;
-                }
-
                 _conditions.Clear();
                 // Grouping is applied before any query runs. ApplyGrouping skips columns the grid
-                // does not have, while _groupedColumnNames keeps them all.
+                // does not have, while _groupedColumnNames keeps them all for the next query.
                 _groupedColumnNames = filterData.GroupedColumnNames
                     .Where(columnName => !string.IsNullOrWhiteSpace(columnName))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
