@@ -153,6 +153,7 @@ public class CompanyJobsTests : CompanyTest
 
         Assert.Equal(["INTEGER", "VARCHAR", "VARCHAR", "DATE"], vm.Columns.Select(c => c.SelectedType));
         Assert.Equal("BIGINT", ExcelImportService.DetectColumnType(["101", "36301234567"]));
+        Assert.Equal(["DECIMAL(18,2)", "DECIMAL(38,10)"], new[] { new[] { "1500,50", "-20" }, new[] { "1500,50", "0,12345" } }.Select(ExcelImportService.DetectColumnType));
         Assert.True(vm.ImportSuccess, vm.StatusMessage);
         Assert.Equal(3, vm.ImportedRows);
         Assert.Equal<object?>([101, "Alfa Kft.", "1500,50", "2024-01-31"], Query(db, "SELECT kod, nev, egyenleg_ft, CAST(utolso_szamla AS VARCHAR) FROM import_partnerek_2024 ORDER BY kod").First());

@@ -11,7 +11,7 @@ namespace NortaLio.Models
         /// </summary>
         public static readonly string[] AvailableTypes = new[]
         {
-            "VARCHAR", "INTEGER", "BIGINT", "DECIMAL(18,2)", "DATE", "TIMESTAMP", "BOOLEAN"
+            "VARCHAR", "INTEGER", "BIGINT", "DECIMAL(18,2)", "DECIMAL(38,10)", "DATE", "TIMESTAMP", "BOOLEAN"
         };
 
         /// <summary>

@@ -101,11 +101,14 @@ namespace NortaLio.Services
             if (nonEmpty.All(v => long.TryParse(v, out _)))
                 return "BIGINT";
 
-            // DECIMAL — a vesszőt pontra cseréljük
+            // DECIMAL — a vesszőt pontra cseréljük; a két tizedesnél finomabb értékek
+            // (árfolyamok, koordináták) a tágabb skálát kapják, hogy ne kerekedjenek.
             if (nonEmpty.All(v => decimal.TryParse(
                     v.Replace(',', '.'), NumberStyles.Any,
                     CultureInfo.InvariantCulture, out _)))
-                return "DECIMAL(18,2)";
+                return nonEmpty.All(v => decimal.Parse(v.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture) % 0.01m == 0)
+                    ? "DECIMAL(18,2)"
+                    : "DECIMAL(38,10)";
 
             // DATE  (ISO és magyar formátum egyaránt)
             string[] dateFmts = { "yyyy-MM-dd","yyyy.MM.dd","yyyy/MM/dd",
