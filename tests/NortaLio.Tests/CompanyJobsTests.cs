@@ -67,6 +67,16 @@ public class CompanyJobsTests : CompanyTest
         Assert.False(File.Exists(path));
         Assert.Empty(vm.Companies);
         Assert.Empty(RegistryDbService.GetRegisteredDatabases());
+
+        // A listed company whose file was removed since is still taken off the list.
+        Assert.True(db.CreateDatabase(path, info, out error), error);
+        RegistryDbService.RegisterDatabase(path, info.Cegnev, info.Adoszam, info.CegEv);
+        await vm.LoadCompaniesCommand.ExecuteAsync(null);
+        File.Delete(path);
+        vm.SelectedCompany = vm.Companies[0];
+        await vm.DeleteCompanyCommand.ExecuteAsync(null);
+        Assert.Empty(vm.Companies);
+        Assert.Equal("A cég sikeresen törölve!", Dialogs.Messages[^1]);
     }
 
     [Fact]

@@ -445,25 +445,24 @@ public partial class CompanyManagementViewModel : ObservableObject
                     CloseTabsAfterClosingCompany?.Invoke(this, EventArgs.Empty);
                 }
 
-                // When the file no longer exists, nothing is unregistered, the list is not
-                // reloaded and no message is shown.
+                // A file that no longer exists is only unregistered.
                 if (File.Exists(SelectedCompany.FilePath))
                 {
                     File.Delete(SelectedCompany.FilePath);
-
-                    // A registry failure is ignored once the file is gone, so a stale entry can
-                    // remain until the next reload.
-                    try
-                    {
-                        RegistryDbService.UnregisterDatabase(SelectedCompany.FilePath);
-                    }
-                    catch
-                    {
-                    }
-
-                    await LoadCompaniesAsync();
-                    Dialog.Info("A cég sikeresen törölve!", "Siker");
                 }
+
+                // A registry failure is ignored once the file is gone, so a stale entry can
+                // remain until the next reload.
+                try
+                {
+                    RegistryDbService.UnregisterDatabase(SelectedCompany.FilePath);
+                }
+                catch
+                {
+                }
+
+                await LoadCompaniesAsync();
+                Dialog.Info("A cég sikeresen törölve!", "Siker");
             }
             catch (Exception ex)
             {
