@@ -84,12 +84,12 @@ public sealed class AnalysisTests : CompanyTest
     [Fact]
     public async Task RoundNumberRuleSkipsZeroAndFlagsALevelFromTwiceItsExpectedShare()
     {
-        Amounts("0", "1", "2", "3", "4", "-10");
+        Amounts("0", "1", "2", "3", "4", "-10", "20", "0.3", "5.25", "7.5", "99999.6");
         var vm = new RoundNumberAnalysisViewModel();
         await vm.LoadDataSourcesCommand.ExecuteAsync(null);
 
-        Assert.Equal("5", vm.TotalCountText);
-        Assert.Equal([1, 0, 0, 0, 0, 0], vm.Rows.Select(r => r.Count));
+        Assert.Equal("10", vm.TotalCountText);
+        Assert.Equal([2, 0, 0, 0, 0, 0], vm.Rows.Select(r => r.Count));
         Assert.Equal([true, false, false, false, false, false], vm.Rows.Select(r => r.IsSuspicious));
     }
 

@@ -298,12 +298,12 @@ public partial class RoundNumberAnalysisViewModel : ObservableObject
         // az 10 000-rel is).
         cmd.CommandText = $@"
             SELECT
-                SUM(CASE WHEN CAST(ABS({valueColumn}) AS BIGINT) % 10 = 0 THEN 1 ELSE 0 END),
-                SUM(CASE WHEN CAST(ABS({valueColumn}) AS BIGINT) % 100 = 0 THEN 1 ELSE 0 END),
-                SUM(CASE WHEN CAST(ABS({valueColumn}) AS BIGINT) % 1000 = 0 THEN 1 ELSE 0 END),
-                SUM(CASE WHEN CAST(ABS({valueColumn}) AS BIGINT) % 10000 = 0 THEN 1 ELSE 0 END),
-                SUM(CASE WHEN CAST(ABS({valueColumn}) AS BIGINT) % 100000 = 0 THEN 1 ELSE 0 END),
-                SUM(CASE WHEN CAST(ABS({valueColumn}) AS BIGINT) % 1000000 = 0 THEN 1 ELSE 0 END),
+                SUM(CASE WHEN ABS({valueColumn}) % 10 = 0 THEN 1 ELSE 0 END),
+                SUM(CASE WHEN ABS({valueColumn}) % 100 = 0 THEN 1 ELSE 0 END),
+                SUM(CASE WHEN ABS({valueColumn}) % 1000 = 0 THEN 1 ELSE 0 END),
+                SUM(CASE WHEN ABS({valueColumn}) % 10000 = 0 THEN 1 ELSE 0 END),
+                SUM(CASE WHEN ABS({valueColumn}) % 100000 = 0 THEN 1 ELSE 0 END),
+                SUM(CASE WHEN ABS({valueColumn}) % 1000000 = 0 THEN 1 ELSE 0 END),
                 COUNT(*)
             FROM {tableName}
             WHERE {valueColumn} <> 0{filterClause}";

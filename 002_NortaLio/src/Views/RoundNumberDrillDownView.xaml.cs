@@ -177,14 +177,14 @@ public partial class RoundNumberDrillDownView : Window
 
         using DuckDBConnection conn = DatabaseConnectionHelper.CreateReadOnlyConnection(_dbPath);
         using DuckDBCommand    cmd  = conn.CreateCommand();
-        // A row matches when its absolute amount, cast to BIGINT, divides evenly by the divisor.
+        // A row matches when its absolute amount divides evenly by the divisor.
         // For example, with divisor 1000, -25000 gives 25000 % 1000 = 0 and matches, while 25500
         // does not. Zero amounts are excluded explicitly, because 0 would match every divisor.
         cmd.CommandText = $"""
             SELECT {selectCols}
             FROM   {sourceTable}
             WHERE  {_valueCol} <> 0
-              AND  CAST(ABS({_valueCol}) AS BIGINT) % ? = 0{filterCond}
+              AND  ABS({_valueCol}) % ? = 0{filterCond}
             ORDER BY ABS({_valueCol}) DESC
             LIMIT 5000
             """;
@@ -624,7 +624,7 @@ public partial class RoundNumberDrillDownView : Window
             SELECT {colSelect}
             FROM   {sourceTable}
             WHERE  {_valueCol} <> 0
-              AND  CAST(ABS({_valueCol}) AS BIGINT) % ? = 0{filterCond}
+              AND  ABS({_valueCol}) % ? = 0{filterCond}
             """;
         cmd.Parameters.Add(new DuckDBParameter { Value = _divisorValue });
         if (!string.IsNullOrEmpty(filterCond))
@@ -660,7 +660,7 @@ public partial class RoundNumberDrillDownView : Window
             $"-- Adatforrás: {_dataSource.DisplayName}\n" +
             $"SELECT * FROM {srcTable}\n" +
             $"WHERE {_valueCol} <> 0\n" +
-            $"  AND CAST(ABS({_valueCol}) AS BIGINT) % {_divisorValue} = 0";
+            $"  AND ABS({_valueCol}) % {_divisorValue} = 0";
     }
 
     // ------------------------------------------------------------------ //
